@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TortaRia.QdBrowser
+{
+    /// <summary>Builds a record for a manual row from an anchor record and the row's table fields.</summary>
+    public static class QdManualRowBuilder
+    {
+        /// <summary>
+        /// Builds the field data for a manual row from its non-blank cells. The record copies the
+        /// anchor's position, and links to the row's anchor handle, else the anchor's handle, else
+        /// the anchor's linked handles.
+        /// </summary>
+        public static QdRecord ToRecord(QdManualRow row, QdRecord anchor)
+        {
+            var xdata = new Dictionary<string, string>(StringComparer.Ordinal);
+            var tableDrawing = anchor.TableCells.Count > 0;
+            // New table columns are numbered after the anchor's highest cell index, starting at 1
+            // at the least.
+            var nextTableIndex = tableDrawing ? Math.Max(1, anchor.TableCells.Max(cell => cell.Index) + 1) : 1;
+            var processParts = new List<string>();
+            foreach (var cell in row.Cells)
+            {
+                var value = cell.Value.Trim();
+                if (value.Length == 0) continue;
+                var header = cell.Header.Trim();
+                var normalized = QdEditFieldMap.Normalize(header);
+                // Columns whose normalized header contains "粘条" are never stored.
+                if (normalized.Contains("粘条")) continue;
+                if (tableDrawing)
+                {
+                    var existing = anchor.TableCells.FirstOrDefault(item => string.Equals(QdEditFieldMap.Normalize(item.HeaderText), normalized, StringComparison.Ordinal));
+                    // A header the anchor already has reuses its index; other new ones take the
+                    // next number, capped at 99, so several extra columns can end up sharing index
+                    // 99.
+                    var index = existing == null ? Math.Min(99, nextTableIndex++) : existing.Index;
+                    xdata[QdXDataKeys.TableCellKey(index, header)] = QdXDataKeys.ToMText(value);
+                }
+                // A known field also gets its fixed key; the table cell key written above stays as
+                // well.
+                switch (QdEditFieldMap.FromHeader(header))
+                {
+                    case QdEditField.BoxNo:
+                        xdata["01石材分箱"] = value;
+                        continue;
+                    case QdEditField.Location:
+                        xdata["02施工部位"] = value;
+                        continue;
+                    case QdEditField.Material:
+                        xdata["03材料名称"] = value;
+                        continue;
+                    case QdEditField.Number:
+                        xdata["04石材编号"] = value;
+                        continue;
+                    case QdEditField.Length:
+                        xdata["QD_05石材长度"] = value;
+                        continue;
+                    case QdEditField.Height:
+                        xdata["QD_06石材高度"] = value;
+                        continue;
+                    case QdEditField.Thickness:
+                        xdata["07石材厚度"] = value;
+                        continue;
+                    case QdEditField.Quantity:
+                        xdata["QD数量"] = value;
+                        continue;
+                    case QdEditField.ProcessingNotes:
+                        xdata["08加工说明"] = QdXDataKeys.ToMText(value);
+                        continue;
+                    case QdEditField.Area:
+                        xdata["QD面积"] = value;
+                        continue;
+                }
+                var storageKey = QdXDataKeys.BackBoltKey(normalized);
+                // Other columns with a positive number go into "QD加工统计" as "header=value" joined
+                // with ";", but only for non-table drawings.
+                if (storageKey != null) xdata[storageKey] = value;
+                else if (!tableDrawing && QdXDataKeys.IsPositiveNumber(value)) processParts.Add(header + "=" + value);
+            }
+            if (processParts.Count > 0) xdata["QD加工统计"] = string.Join(";", processParts);
+
+            var anchorHandles = string.IsNullOrWhiteSpace(row.AnchorHandle) ? anchor.Handle : row.AnchorHandle;
+            return QdRecordFactory.FromTextAndXData(
+                    row.ValueOf("编号").Trim(),
+                    xdata,
+                    string.Empty,
+                    anchor.CenterX,
+                    anchor.CenterY,
+                    anchor.CenterZ,
+                    string.IsNullOrWhiteSpace(anchorHandles) ? anchor.LinkedHandles : (IReadOnlyList<string>)new[] { anchorHandles })
+                .With(manualRow: row);
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TortaRia.ImageInsert
+{
+    public static class DpiFontScaler
+    {
+        public const float DefaultMinFontSize = 6f;
+
+        /// <summary>
+        /// Divides by the DPI scale, clamped to 1..3, because the form already grows with DPI
+        /// scaling; a 9 pt font at 150% becomes 6 pt. Zero or negative sizes return the minimum.
+        /// </summary>
+        public static float ScaleFontSize(
+            float baseSize,
+            float dpiScale,
+            float minSize = DefaultMinFontSize)
+        {
+            if (baseSize <= 0)
+            {
+                return minSize;
+            }
+
+            float safeScale = Math.Min(Math.Max(dpiScale, 1.0f), 3.0f);
+            return Math.Max(minSize, baseSize / safeScale);
+        }
+
+        public static float GetDpiScale(Control control)
+        {
+            return control == null
+                ? 1.0f
+                : Math.Min(Math.Max(control.DeviceDpi / 96.0f, 1.0f), 3.0f);
+        }
+
+        /// <summary>
+        /// Recurses through every child control, replacing each font with a new scaled one.
+        /// </summary>
+        public static void ApplyTo(Control root, float dpiScale)
+        {
+            if (root == null)
+            {
+                return;
+            }
+
+            Font font = root.Font;
+            if (font != null)
+            {
+                root.Font = new Font(
+                    font.FontFamily,
+                    ScaleFontSize(font.SizeInPoints, dpiScale),
+                    font.Style,
+                    GraphicsUnit.Point);
+            }
+
+            foreach (Control child in root.Controls)
+            {
+                ApplyTo(child, dpiScale);
+            }
+        }
+    }
+}
