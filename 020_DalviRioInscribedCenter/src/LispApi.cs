@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using NetTopologySuite.Algorithm.Construct;
 using NetTopologySuite.Geometries;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace DalviRio.InscribedCenter
 {

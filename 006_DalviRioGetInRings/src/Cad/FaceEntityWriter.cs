@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using DalviRio.GetInRings.Geometry;

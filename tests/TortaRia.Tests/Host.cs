@@ -1,0 +1,25 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using AcadHost;
+
+namespace TortaRia.Tests
+{
+    /// <summary>Runs script lines through the AutoCAD stand-in with TortaRia.dll loaded, as typed input.</summary>
+    internal static class Host
+    {
+        internal static string PluginDirectory => AppDomain.CurrentDomain.BaseDirectory;
+
+        internal static string Run(params string[] lines) =>
+            CommandLine.Run(string.Join("\n", lines), Path.Combine(PluginDirectory, "TortaRia.dll"));
+
+        /// <summary>The value printed for the last LISP call of the output.</summary>
+        internal static string LastValue(string output) =>
+            output.Split('\n').Where(line => line.Length > 0).Last();
+
+        /// <summary>The numbers of a printed list such as (1.0 2.0 3.0).</summary>
+        internal static double[] Numbers(string printed) =>
+            printed.Trim('(', ')').Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+    }
+}
