@@ -1,27 +1,35 @@
 using System;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
 
 namespace TortaRia.Update
 {
     /// <summary>
-    /// Keys are NIST P-256 with SHA-256; the public key is text "base64(X).base64(Y)".
+    /// Keys are NIST P-256 with SHA-256; the public key is text "base64(X).base64(Y)" and a
+    /// signature is r||s, 32 bytes each. The curve work is BouncyCastle's, as Mono has no ECDsa.
     /// </summary>
     public static class UpdateSigning
     {
+        private const string Algorithm = "SHA-256withPLAIN-ECDSA";
+        private static readonly ECDomainParameters P256 = ECDomainParameters.LookupName("P-256");
+
         /// <summary>
         /// Q is supplied with D so the public key string is checked to belong to the private scalar
         /// when the key is imported.
         /// </summary>
         public static byte[] Sign(byte[] privateD, string publicKey, byte[] data)
         {
-            var (x, y) = SplitPublic(publicKey);
-            using var ecdsa = ECDsa.Create(new ECParameters
-            {
-                Curve = ECCurve.NamedCurves.nistP256,
-                D = privateD,
-                Q = new ECPoint { X = x, Y = y }
-            });
-            return ecdsa.SignData(data, HashAlgorithmName.SHA256);
+            var q = PublicKey(publicKey).Q;
+            var key = new ECPrivateKeyParameters(new BigInteger(1, privateD), P256);
+            if (!P256.G.Multiply(key.D).Equals(q)) throw new CryptographicException("公钥与私钥不匹配。");
+            var signer = SignerUtilities.GetSigner(Algorithm);
+            signer.Init(true, key);
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.GenerateSignature();
         }
 
         public static bool Verify(string publicKey, byte[] data, byte[] signature)
@@ -30,25 +38,34 @@ namespace TortaRia.Update
             // failure path.
             try
             {
-                var (x, y) = SplitPublic(publicKey);
-                using var ecdsa = ECDsa.Create(new ECParameters
-                {
-                    Curve = ECCurve.NamedCurves.nistP256,
-                    Q = new ECPoint { X = x, Y = y }
-                });
-                return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
+                var signer = SignerUtilities.GetSigner(Algorithm);
+                signer.Init(false, PublicKey(publicKey));
+                signer.BlockUpdate(data, 0, data.Length);
+                return signer.VerifySignature(signature);
             }
-            catch (CryptographicException) { return false; }
+            catch (ArgumentException) { return false; }
             catch (FormatException) { return false; }
         }
 
         public static (byte[] privateD, string publicKey) Generate()
         {
-            using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var p = ecdsa.ExportParameters(true);
-            // Export with private parameters so D is present; the public half uses the same
-            // dot-separated form SplitPublic reads.
-            return (p.D!, Convert.ToBase64String(p.Q.X!) + "." + Convert.ToBase64String(p.Q.Y!));
+            var generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(P256, new SecureRandom()));
+            var pair = generator.GenerateKeyPair();
+            var q = ((ECPublicKeyParameters)pair.Public).Q;
+            // D and both coordinates are 32 bytes; the public half uses the same dot-separated form
+            // SplitPublic reads.
+            return (BigIntegers.AsUnsignedByteArray(32, ((ECPrivateKeyParameters)pair.Private).D),
+                Convert.ToBase64String(q.AffineXCoord.GetEncoded()) + "." + Convert.ToBase64String(q.AffineYCoord.GetEncoded()));
+        }
+
+        /// <summary>
+        /// A point that is not on the curve throws ArgumentException.
+        /// </summary>
+        private static ECPublicKeyParameters PublicKey(string publicKey)
+        {
+            var (x, y) = SplitPublic(publicKey);
+            return new ECPublicKeyParameters(P256.Curve.CreatePoint(new BigInteger(1, x), new BigInteger(1, y)), P256);
         }
 
         private static (byte[] x, byte[] y) SplitPublic(string publicKey)

@@ -24,6 +24,7 @@ namespace TortaRia.Update
         /// Throws FormatException unless mtime is exactly the form FormatTime writes, e.g.
         /// "2024-01-02T03:04:05Z"; the result is UTC.
         /// </summary>
+        [ScriptIgnore]
         public DateTime MtimeUtc => DateTime.ParseExact(mtime, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
     }
 

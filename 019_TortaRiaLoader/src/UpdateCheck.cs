@@ -40,7 +40,7 @@ namespace TortaRia.Loader
             }
 
             string updater = Path.Combine(installDir, "HsUpdater.exe");
-            string versionFile = Path.Combine(installDir, "hs_lib\\hs_version.txt");
+            string versionFile = Path.Combine(installDir, "hs_lib", "hs_version.txt");
             if (!File.Exists(updater) || !File.Exists(versionFile))
             {
                 // Without the updater or the installed version there is nothing to offer, so no
@@ -56,7 +56,7 @@ namespace TortaRia.Loader
                 try
                 {
                     string installedVersion = File.ReadAllText(versionFile).Trim();
-                    string channelFile = Path.Combine(installDir, "hs_lib\\hs_channel.txt");
+                    string channelFile = Path.Combine(installDir, "hs_lib", "hs_channel.txt");
                     // With no channel file the request uses the "001" channel.
                     string channel = File.Exists(channelFile) ? File.ReadAllText(channelFile).Trim() : "001";
                     Notice notice = Fetch(channel, installedVersion);

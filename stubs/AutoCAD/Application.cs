@@ -16,6 +16,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static Windows.Window MainWindow { get; } = new Windows.Window();
 
+        internal static bool HasIdleHandlers => Idle != null;
+
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
 
         /// <summary>Calls the registered LISP function named by the first value with the rest as its arguments.</summary>

@@ -189,6 +189,15 @@ namespace AcadHost
                 if (line == null)
                 {
                     if (sources.Count > 1) return null;
+                    // While a handler waits on Idle (for work of a background thread), the session
+                    // stays open a while, as a drawing program left alone would.
+                    DateTime until = DateTime.UtcNow.AddSeconds(10);
+                    while (Autodesk.AutoCAD.ApplicationServices.Core.Application.HasIdleHandlers && pending.Count == 0 && DateTime.UtcNow < until)
+                    {
+                        PumpEvents();
+                        Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
+                        Thread.Sleep(20);
+                    }
                     PumpEvents();
                     return pending.Count > 0 ? Pop() : null;
                 }

@@ -11,6 +11,17 @@ namespace TortaRia.Tests
     {
         internal static string PluginDirectory => AppDomain.CurrentDomain.BaseDirectory;
 
+        /// <summary>The folder of TortaRia.sln, above the test output.</summary>
+        internal static string RepositoryRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(PluginDirectory);
+                while (!File.Exists(Path.Combine(dir.FullName, "TortaRia.sln"))) dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
         internal static string Run(params string[] lines) =>
             CommandLine.Run(string.Join("\n", lines), Path.Combine(PluginDirectory, "TortaRia.dll"));
 
