@@ -103,7 +103,7 @@ internal static class CommonCutRetreat
         // Toolpath restrictions, fast rectangle mode, plans with fewer than two parts and parts
         // with toolpath members are returned unchanged.
         if (options.HasToolpathRestriction ||
-            options.Mode == NestingMode.FastRectangles ||
+            options.Mode == PackingMode.Quick ||
             baseline.Placements.Count < 2 ||
             baseline.Placements.Any(
                 placement => placement.Part.ToolpathMembers != null))

@@ -49,7 +49,8 @@ public static class CurrentBoardFill
                 GrainBoardFitLayout.Candidates(
                     sources,
                     boards,
-                    options));
+                    options,
+                    options.AllowRotation));
         var virtualEngine = new LinkRectNestEngine();
         var tested = new HashSet<string>(StringComparer.Ordinal);
         NestingPlan best = null;

@@ -19,7 +19,7 @@ internal static class DirectionalToolpathPlanner
         // Exhaustive mode tries only 2 orderings; otherwise 4, or 8 with guillotine cuts. Ordering
         // % 4 picks the sort priority, and orderings 4 and up also search positions in gaps
         // between placed parts.
-        int layouts = options.Mode == OptimizationMode.Exhaustive ? 2 : options.AllowGuillotineCuts ? 8 : 4;
+        int layouts = options.Mode == PackingMode.Optimal ? 2 : options.AllowGuillotineCuts ? 8 : 4;
         for (int ordering = 0; ordering < layouts; ordering++)
         {
             NestingSearchScope.Checkpoint(nameof(DirectionalToolpathPlanner));
@@ -237,7 +237,7 @@ internal static class DirectionalToolpathPlanner
             double height = members.Max(placed => placed.Y + placed.Height) - y;
             var part = new NestingPart(group.Key.Item2, members.Min(placed => placed.Part.SourceIndex),
                 width, height, false);
-            collapsed.Add(new Placement(part, group.Key.Item1, x, y, width, height));
+            collapsed.Add(new Placement(part, group.Key.Item1, x, y, width, height, false));
         }
         return new NestingPlan(collapsed, plan.UnplacedParts.ToList());
     }

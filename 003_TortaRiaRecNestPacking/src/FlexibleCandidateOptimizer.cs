@@ -15,7 +15,7 @@ namespace TortaRia.RecNest.Packing
         {
             // Guillotine search is skipped when guillotine cuts are off, in fast mode, or when any
             // part carries toolpath members; the baseline is then returned unchanged.
-            if (!options.AllowGuillotineCuts || options.Mode == PackingMode.Fast
+            if (!options.AllowGuillotineCuts || options.Mode == PackingMode.Quick
                 || parts.Any(part => part.ToolpathMembers != null))
             {
                 return baseline;

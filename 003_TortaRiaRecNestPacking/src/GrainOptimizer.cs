@@ -1,6 +1,5 @@
 using TortaRia.RecNest.Geometry;
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -426,7 +425,7 @@ namespace TortaRia.RecNest.Packing
                     board,
                     options,
                     optimized,
-                    preferRegular: true);
+                    fullSweep: true);
 
                 // The optimized board is rejected if it exceeds the budget, leaves anything
                 // unplaced, or rotates or moves a bundle, because the member offsets assume no

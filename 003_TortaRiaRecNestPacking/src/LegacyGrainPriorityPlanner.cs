@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TortaRia.RecNest.Algorithms;
 
 namespace TortaRia.RecNest.Packing
 {
@@ -125,7 +124,7 @@ namespace TortaRia.RecNest.Packing
             return fillers.Count == 0
                 ? expandedPlan
                 : new LinkRectNestEngine().Fill(expandedPlan, fillers, boards,
-                    options, allowRotation: false);
+                    options);
         }
 
         internal static bool Better(

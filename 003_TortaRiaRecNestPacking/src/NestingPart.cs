@@ -22,6 +22,8 @@ namespace TortaRia.RecNest.Packing
             Identifier = identifier ?? string.Empty;
         }
 
+        public NestingPart(string sourceId, int sourceIndex, double width, double height) : this(sourceId, sourceIndex, width, height, false) { }
+
         public string SourceId { get; }
         public int SourceIndex { get; }
         public double Width { get; }
@@ -94,6 +96,8 @@ namespace TortaRia.RecNest.Packing
             Height = height;
             UsablePolygon = usablePolygon;
         }
+
+        public NestingBoard(string sourceId, double width, double height) : this(sourceId, width, height, null) { }
 
         public string SourceId { get; }
         public double Width { get; }

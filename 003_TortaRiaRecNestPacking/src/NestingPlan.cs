@@ -64,7 +64,7 @@ namespace TortaRia.RecNest.Packing
         /// <summary>
         /// The lists are copied, so later changes to the caller's lists do not reach the plan.
         /// </summary>
-        internal NestingPlan(IList<Placement> placements, IList<NestingPart> unplaced)
+        internal NestingPlan(IEnumerable<Placement> placements, IEnumerable<NestingPart> unplaced)
         {
             Placements = new ReadOnlyCollection<Placement>(new List<Placement>(placements));
             UnplacedParts = new ReadOnlyCollection<NestingPart>(new List<NestingPart>(unplaced));

@@ -3,6 +3,6 @@ namespace TortaRia.RecNest.Packing {
  /// <summary>
  /// Flags let Horizontal and Vertical combine; None is zero so it tests as no restriction.
  /// </summary>
- public enum PackingMode { Quick, Optimized, Grain, Optimal, SharedEdge }; public enum GrainPolicy { None, Preserve, Prefer }; [Flags] public enum ToolpathRestriction { None = 0x00, Horizontal = 0x01, Vertical = 0x02 }; public enum SearchQuality { Quick, Optimized, Optimal }; public enum BoardShapePolicy { Polygon, InscribedRectangle, Auto };
- public enum LayoutPolicy { Auto, Area, Strip }; public enum PartOrdering { Area, LongestSide };
+ public enum PackingMode { Quick, Optimized, Grain, Optimal, SharedEdge, Design = Quick, Single = Optimized, Minimum = Optimal }; public enum GrainPolicy { None, Preserve, Prefer, Height = Preserve, Width = Prefer }; [Flags] public enum ToolpathRestriction { None = 0x00, Horizontal = 0x01, Vertical = 0x02, AllowHorizontal = Horizontal, AllowVertical = Vertical }; public enum SearchQuality { Quick, Optimized, Optimal, Deep = Optimized, Ultra = Optimal }; public enum BoardShapePolicy { Polygon, InscribedRectangle, Auto, None = Polygon, Rectangular = InscribedRectangle, ShortRowFill = Auto };
+ public enum LayoutPolicy { Auto, Area, Strip, ShortRowFill = Auto, Fast = Area, Industrial = Strip }; public enum PartOrdering { Area, LongestSide, AreaDesc = Area, WidthDescThenHeightDesc = LongestSide };
 }

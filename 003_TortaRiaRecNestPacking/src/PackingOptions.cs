@@ -26,7 +26,7 @@ namespace TortaRia.RecNest.Packing
         /// </summary>
         public static NestingJobOptions FromLegacy(PackingOptions packingOptions) {
             if (packingOptions == null) throw new ArgumentNullException("packingOptions");
-            GrainPolicy grain = packingOptions.Mode == PackingMode.Grain ? GrainPolicy.Vertical : GrainPolicy.Free;
+            GrainPolicy grain = packingOptions.Mode == PackingMode.Grain ? GrainPolicy.Preserve : GrainPolicy.None;
             SearchQuality quality = packingOptions.Mode == PackingMode.Quick ? SearchQuality.Quick
                 : (packingOptions.Mode == PackingMode.Optimal ? SearchQuality.Optimal : SearchQuality.Optimized);
             return new NestingJobOptions(packingOptions, LayoutPolicy.Auto, grain, quality, 0);

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using TortaRia.RecNest.Geometry;
 
 namespace TortaRia.RecNest.Packing;

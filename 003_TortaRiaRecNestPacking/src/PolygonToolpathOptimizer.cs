@@ -1,4 +1,3 @@
-using TortaRia.RecNest.Core;
 using TortaRia.RecNest.Geometry;
 using System;
 using System.Collections.Generic;

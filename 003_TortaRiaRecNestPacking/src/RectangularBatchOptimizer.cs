@@ -126,7 +126,7 @@ namespace TortaRia.RecNest.Packing
                     best.UnplacedParts.Concat(finalParts).ToArray());
                 NestingPlan filled = new LinkRectNestEngine().Fill(improved,
                     finalParts, boards.Take(last).ToArray(), options,
-                    alwaysFillOpenBoards: true);
+                    fillInteriorGaps: true);
                 // A fill is accepted only if it places exactly as many parts as before and the
                 // engine ranks it better. This keeps the round from trading placed parts for fewer
                 // boards.

@@ -444,15 +444,15 @@ namespace TortaRia.RecNest.Packing
                             double partHeight = rotated ? part.Width : part.Height;
                             double depth = vertical ? partWidth : partHeight;
                             double span = vertical ? partHeight : partWidth;
-                            if (span > candidateShelf.Depth + Epsilon || candidateShelf.Cursor + depth > strip - options.ProcessEdge + Epsilon) continue;
+                            if (depth > candidateShelf.Depth + Epsilon || candidateShelf.Cursor + span > strip - options.ProcessEdge + Epsilon) continue;
                             Placement candidate = board.UsablePolygon == null
                                 ? new Placement(part, boardIndex, vertical ? candidateShelf.Origin : candidateShelf.Cursor, vertical ? candidateShelf.Cursor : candidateShelf.Origin, partWidth, partHeight, rotated)
                                 : PolygonToolpathOptimizer.FindShelfPlacement(part, boardIndex, board, options, vertical,
                                     openNew, candidateShelf.Origin, candidateShelf.Cursor, partWidth, partHeight, rotated, sharedPitch);
                             // The first fit always wins; with preferShallow a later orientation
-                            // replaces it only when its span is strictly shallower, so ties keep
+                            // replaces it only when its depth is strictly shallower, so ties keep
                             // the unrotated form.
-                            if (candidate != null && (best == null || preferShallow && span < (vertical ? best.Width : best.Height) - Epsilon)) { best = candidate; bestShelf = candidateShelf; bestOpenNew = openNew; }
+                            if (candidate != null && (best == null || preferShallow && depth < (vertical ? best.Width : best.Height) - Epsilon)) { best = candidate; bestShelf = candidateShelf; bestOpenNew = openNew; }
                         }
                     }
                     if (best == null) continue;
