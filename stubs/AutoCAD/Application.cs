@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => AcadHost.CommandLine.Current.Documents;
 
@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
 
@@ -50,9 +50,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
-    public sealed class DocumentCollection : IEnumerable
+    public sealed partial class DocumentCollection : IEnumerable
     {
         private readonly List<Document> documents = new List<Document>();
+
 
         public Document MdiActiveDocument { get; private set; }
         public int Count => documents.Count;
@@ -72,7 +73,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public IEnumerator GetEnumerator() => documents.GetEnumerator();
     }
 
-    public sealed class Document
+    public sealed partial class Document
     {
         private static long nextPointer = 0x10000;
 
@@ -97,7 +98,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public sealed class Editor
+    public sealed partial class Editor
     {
         internal Editor(ApplicationServices.Document document) { Document = document; }
 

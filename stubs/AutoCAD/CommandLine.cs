@@ -26,7 +26,9 @@ namespace AcadHost
         private readonly Stack<Func<string>> sources = new Stack<Func<string>>();
         private readonly LinkedList<string> pending = new LinkedList<string>();
         private readonly Dictionary<string, Action> builtIns;
-        private readonly Dictionary<string, MethodInfo> commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (MethodInfo method, CommandFlags flags)> commands = new Dictionary<string, (MethodInfo, CommandFlags)>(StringComparer.OrdinalIgnoreCase);
+        private readonly Stack<(string name, CommandFlags flags)> running = new Stack<(string, CommandFlags)>();
+        private int lispDepth;
         private readonly Dictionary<string, MethodInfo> lispFunctions = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<Type, object> instances = new Dictionary<Type, object>();
         private readonly Lisp lisp;
@@ -45,6 +47,10 @@ namespace AcadHost
                 ["ARC"] = DrawArc,
                 ["PLINE"] = DrawPolyline,
                 ["LIST"] = ListEntities,
+                ["TEXT"] = DrawText,
+                ["MTEXT"] = DrawMText,
+                ["ERASE"] = EraseEntities,
+                ["-LAYER"] = LayerCommand,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
@@ -115,7 +121,7 @@ namespace AcadHost
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance))
                 {
                     foreach (CommandMethodAttribute command in method.GetCustomAttributes<CommandMethodAttribute>())
-                        commands[command.GlobalName] = method;
+                        commands[command.GlobalName] = (method, command.Flags);
                     foreach (LispFunctionAttribute function in method.GetCustomAttributes<LispFunctionAttribute>())
                         lispFunctions[function.GlobalName] = method;
                 }
@@ -252,7 +258,7 @@ namespace AcadHost
                 Write("\nCommand: " + trimmed);
                 try
                 {
-                    object value = lisp.EvaluateText(trimmed);
+                    object value = EvaluateLisp(trimmed);
                     Write("\n" + Lisp.Print(value));
                 }
                 catch (LispException e)
@@ -279,29 +285,63 @@ namespace AcadHost
         {
             Write("\nCommand: " + name);
             string key = name.TrimStart('_', '.');
+            bool known = commands.TryGetValue(key, out var command);
+            if (!known && !builtIns.ContainsKey(key))
+            {
+                Write("\nUnknown command \"" + key.ToUpperInvariant() + "\".  Press F1 for help.");
+                return;
+            }
+            Document document = Document;
+            bool cancelled = false;
+            running.Push((key, known ? command.flags : CommandFlags.Modal));
+            document.OnCommand(key, true, false);
             try
             {
-                if (commands.TryGetValue(key, out MethodInfo method))
-                {
-                    method.Invoke(method.IsStatic ? null : Instance(method.DeclaringType), null);
-                }
-                else if (builtIns.TryGetValue(key, out Action action))
-                {
-                    action();
-                }
-                else
-                {
-                    Write("\nUnknown command \"" + key.ToUpperInvariant() + "\".  Press F1 for help.");
-                }
+                if (known) command.method.Invoke(command.method.IsStatic ? null : Instance(command.method.DeclaringType), null);
+                else builtIns[key]();
             }
             catch (System.Exception e) when (Unwrap(e) is CancelException)
             {
+                cancelled = true;
                 Write("\n*Cancel*");
             }
             catch (System.Exception e)
             {
+                cancelled = true;
                 System.Exception inner = Unwrap(e);
                 Write("\n; error: " + inner.GetType().Name + ": " + inner.Message);
+            }
+            finally
+            {
+                running.Pop();
+            }
+            // A command that may use the pick-first set leaves it empty.
+            if (known && (command.flags & CommandFlags.UsePickSet) != 0) document.ClearPickFirst();
+            document.OnCommand(key, false, cancelled);
+        }
+
+        /// <summary>Whether the running command was registered with CommandFlags.UsePickSet.</summary>
+        internal bool CommandUsesPickSet => running.Count > 0 && (running.Peek().flags & CommandFlags.UsePickSet) != 0;
+
+        internal string CommandInProgress => running.Count > 0 ? running.Peek().name.ToUpperInvariant() : string.Empty;
+
+        /// <summary>CMDACTIVE: 1 while a command runs, 32 while an AutoLISP expression does.</summary>
+        internal short CommandActive => (short)((running.Count > 0 ? 1 : 0) | (lispDepth > 0 ? 32 : 0));
+
+        /// <summary>Evaluates a LISP line between the document's LispWillStart and LispEnded.</summary>
+        internal object EvaluateLisp(string text)
+        {
+            Document document = Document;
+            lispDepth++;
+            document.OnLisp(true);
+            try
+            {
+                return lisp.EvaluateText(text);
+            }
+            finally
+            {
+                lispDepth--;
+                document.OnLisp(false);
             }
         }
 
@@ -407,12 +447,12 @@ namespace AcadHost
         }
 
         /// <summary>Reads "Select objects:" answers (handles, L, ALL) until an empty one.</summary>
-        internal List<ObjectId> ReadSelection()
+        internal List<ObjectId> ReadSelection(string prompt = "\nSelect objects: ")
         {
             var ids = new List<ObjectId>();
             while (true)
             {
-                string input = ReadPromptInput("\nSelect objects: ");
+                string input = ReadPromptInput(prompt);
                 if (input == null || input.Trim().Length == 0) break;
                 if (input.Trim() == "*Cancel*") throw new CancelException();
                 foreach (string word in input.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries))

@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class DBObject : IDisposable
+    public partial class DBObject : IDisposable
     {
         internal Database OwningDatabase;
         internal long HandleValue;
@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class Database : IDisposable
+    public sealed partial class Database : IDisposable
     {
         private readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         private long nextHandle = 1;
@@ -154,6 +154,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var layer0 = new LayerTableRecord { Name = "0" };
             layers.AddRecord(layer0);
             Clayer = layer0.ObjectId;
+            var regApps = new RegAppTable();
+            RegAppTableId = AddObject(regApps, ObjectId.Null);
+            regApps.AddRecord(new RegAppTableRecord { Name = "ACAD" });
+            var styles = new TextStyleTable();
+            TextStyleTableId = AddObject(styles, ObjectId.Null);
+            Textstyle = styles.AddRecord(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+            NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
             var model = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             blocks.AddRecord(model);
             var paper = new BlockTableRecord { Name = BlockTableRecord.PaperSpace };
@@ -164,6 +171,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
+        public ObjectId RegAppTableId { get; }
+        public ObjectId TextStyleTableId { get; }
+        public ObjectId NamedObjectsDictionaryId { get; }
+        public ObjectId Textstyle { get; set; }
         public ObjectId CurrentSpaceId { get; internal set; }
         public ObjectId Clayer { get; set; }
         public string Filename { get; internal set; } = string.Empty;
@@ -386,6 +397,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LayerTableRecord : SymbolTableRecord
     {
+        public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public bool IsLocked { get; set; }
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }

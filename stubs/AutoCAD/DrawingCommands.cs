@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -217,6 +218,96 @@ namespace AcadHost
             return Math.Tan(between / 2);
         }
 
+        private double AskNumber(string prompt, double defaultValue)
+        {
+            while (true)
+            {
+                string input = Ask(prompt);
+                if (input.Length == 0) return defaultValue;
+                if (double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) return value;
+                Write("\nRequires a number.");
+            }
+        }
+
+        /// <summary>TEXT: start point, height, rotation in degrees, then the text (spaces kept).</summary>
+        private void DrawText()
+        {
+            Point3d position = AskPoint("\nSpecify start point of text: ");
+            double height = AskNumber("\nSpecify height <2.5>: ", 2.5);
+            double rotation = AskNumber("\nSpecify rotation angle of text <0>: ", 0);
+            string text = ReadPromptInput("\nEnter text: ") ?? throw new CancelException();
+            Append(new DBText { Position = position, AlignmentPoint = position, Height = height, Rotation = rotation * Math.PI / 180, TextString = text, TextStyleId = Database.Textstyle });
+        }
+
+        /// <summary>MTEXT: two corners (the width), then lines of text until an empty one.</summary>
+        private void DrawMText()
+        {
+            Point3d first = AskPoint("\nSpecify first corner: ");
+            Point3d second = AskPoint("\nSpecify opposite corner: ");
+            var lines = new List<string>();
+            string line;
+            while ((line = ReadPromptInput("\nEnter text: ")) != null && line.Length > 0) lines.Add(line);
+            Append(new MText
+            {
+                Location = new Point3d(Math.Min(first.X, second.X), Math.Max(first.Y, second.Y), first.Z),
+                Width = Math.Abs(second.X - first.X),
+                TextHeight = Convert.ToDouble(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("TEXTSIZE"), CultureInfo.InvariantCulture),
+                Contents = string.Join("\\P", lines),
+                TextStyleId = Database.Textstyle,
+            });
+        }
+
+        private void EraseEntities()
+        {
+            List<ObjectId> ids = ReadSelection();
+            using (Transaction transaction = Database.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in ids) transaction.GetObject(id, OpenMode.ForWrite).Erase();
+                transaction.Commit();
+            }
+        }
+
+        /// <summary>-LAYER: Make, Set, New, Color, LOck, Unlock, ON, OFF, Freeze, Thaw; Enter ends.</summary>
+        private void LayerCommand()
+        {
+            while (true)
+            {
+                string option = Ask("\nEnter an option [Make/Set/New/Color/LOck/Unlock/ON/OFF/Freeze/Thaw]: ").ToUpperInvariant();
+                if (option.Length == 0) return;
+                using (Transaction transaction = Database.TransactionManager.StartTransaction())
+                {
+                    var layers = (LayerTable)transaction.GetObject(Database.LayerTableId, OpenMode.ForWrite);
+                    short color = 7;
+                    if (option == "C" && !short.TryParse(Ask("\nEnter color name or number (1-255): "), out color)) color = 7;
+                    foreach (string name in Ask("\nEnter name list of layer(s): ").Split(',').Select(n => n.Trim()).Where(n => n.Length > 0))
+                    {
+                        if (!layers.Has(name))
+                        {
+                            if (option != "M" && option != "N")
+                            {
+                                Write("\nCannot find layer \"" + name + "\".");
+                                continue;
+                            }
+                            layers.Add(new LayerTableRecord { Name = name });
+                        }
+                        var layer = (LayerTableRecord)transaction.GetObject(layers[name], OpenMode.ForWrite);
+                        switch (option)
+                        {
+                            case "M": case "S": Database.Clayer = layer.ObjectId; break;
+                            case "C": layer.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, color); break;
+                            case "LO": layer.IsLocked = true; break;
+                            case "U": layer.IsLocked = false; break;
+                            case "ON": layer.IsOff = false; break;
+                            case "OFF": layer.IsOff = true; break;
+                            case "F": layer.IsFrozen = true; break;
+                            case "T": layer.IsFrozen = false; break;
+                        }
+                    }
+                    transaction.Commit();
+                }
+            }
+        }
+
         private void ListEntities()
         {
             foreach (ObjectId id in ReadSelection())
@@ -225,7 +316,7 @@ namespace AcadHost
                 Write("\n                  " + entity.DxfName + "  Layer: \"" + entity.Layer + "\"");
                 Write("\n                            Space: Model space");
                 Write("\n                   Handle = " + id.Handle.ToString().ToLowerInvariant());
-                foreach (string line in entity.Describe()) Write("\n                 " + line);
+                foreach (string line in entity.Describe().Concat(entity.DescribeXData())) Write("\n                 " + line);
             }
         }
     }

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         private ObjectId layerId;
 

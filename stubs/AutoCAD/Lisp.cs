@@ -152,6 +152,10 @@ namespace AcadHost
                     return SelectionSetOf(args.Count > 0 && string.Equals(args[0] as string, "X", StringComparison.OrdinalIgnoreCase)
                         ? host.AllEntities().Select(e => e.ObjectId).ToList()
                         : host.ReadSelection());
+                case "sssetfirst":
+                    // (sssetfirst nil ss): the set becomes the pick-first selection.
+                    host.Document.SetPickFirst(args.Count > 1 && args[1] is SelectionSet set ? set.GetObjectIds() : new ObjectId[0]);
+                    return new List<object> { null, args.Count > 1 ? args[1] : null };
                 case "load":
                     return host.Load(args.Count > 0 ? args[0] as string ?? throw new LispException("bad argument type: stringp " + Print(args[0])) : throw new LispException("too few arguments"));
                 case "command":

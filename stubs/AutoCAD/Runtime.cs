@@ -74,6 +74,9 @@ namespace Autodesk.AutoCAD.Runtime
         NullObjectId = 90,
         InvalidKey = 57,
         DuplicateKey = 68,
+        InvalidExtents = 112,
+        RegAppIdNotFound = 139,
+        OnLockedLayer = 157,
     }
 
     public class Exception : System.Exception

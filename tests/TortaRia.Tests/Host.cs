@@ -29,6 +29,10 @@ namespace TortaRia.Tests
         internal static string LastValue(string output) =>
             output.Split('\n').Where(line => line.Length > 0).Last();
 
+        /// <summary>The handles that LIST printed, in order.</summary>
+        internal static string[] Handles(string output) =>
+            System.Text.RegularExpressions.Regex.Matches(output, "Handle = ([0-9a-f]+)").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToArray();
+
         /// <summary>The numbers of a printed list such as (1.0 2.0 3.0).</summary>
         internal static double[] Numbers(string printed) =>
             printed.Trim('(', ')').Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
