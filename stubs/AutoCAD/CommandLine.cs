@@ -2,6 +2,7 @@
 // then reads one input a line, as an AutoCAD script does: commands, their prompts' answers, and
 // AutoLISP calls. Tests drive it in-process through CommandLine.Run.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -25,6 +26,7 @@ namespace AcadHost
         private readonly TextWriter output;
         private readonly Stack<Func<string>> sources = new Stack<Func<string>>();
         private readonly LinkedList<string> pending = new LinkedList<string>();
+        private readonly BlockingCollection<string> scriptLines = new BlockingCollection<string>();
         private readonly Dictionary<string, Action> builtIns;
         private readonly Dictionary<string, (MethodInfo method, CommandFlags flags)> commands = new Dictionary<string, (MethodInfo, CommandFlags)>(StringComparer.OrdinalIgnoreCase);
         private readonly Stack<(string name, CommandFlags flags)> running = new Stack<(string, CommandFlags)>();
@@ -36,7 +38,16 @@ namespace AcadHost
         public CommandLine(TextReader script, TextWriter output)
         {
             this.output = output;
-            sources.Push(script.ReadLine);
+            // The script is read on a thread of its own, so that forms stay live and Idle is raised
+            // while the command line waits for its next line.
+            var reader = new Thread(() =>
+            {
+                string line;
+                while ((line = script.ReadLine()) != null) scriptLines.Add(line);
+                scriptLines.CompleteAdding();
+            }) { IsBackground = true };
+            reader.Start();
+            sources.Push(TakeScriptLine);
             Current = this;
             lisp = new Lisp(this);
             builtIns = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase)
@@ -51,6 +62,7 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["DIMALIGNED"] = DrawAlignedDimension,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
@@ -66,7 +78,10 @@ namespace AcadHost
         /// Runs a script in-process on an STA thread, as `acad.exe plug-ins &lt; script` would, and
         /// returns what it printed.
         /// </summary>
-        public static string Run(string script, params string[] plugins)
+        public static string Run(string script, params string[] plugins) => Run(new StringReader(script), plugins);
+
+        /// <summary>The same, with the script's lines read as the reader gives them.</summary>
+        public static string Run(TextReader script, params string[] plugins)
         {
             var writer = new StringWriter();
             System.Exception failure = null;
@@ -74,7 +89,7 @@ namespace AcadHost
             {
                 try
                 {
-                    var commandLine = new CommandLine(new StringReader(script), writer);
+                    var commandLine = new CommandLine(script, writer);
                     foreach (string plugin in plugins) commandLine.NetLoad(plugin);
                     commandLine.Execute();
                 }
@@ -191,7 +206,13 @@ namespace AcadHost
                 PumpEvents();
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
                 if (pending.Count > 0) continue;
-                string line = ReadSourceLine();
+                string line;
+                if (sources.Count > 1) line = ReadSourceLine();
+                else if (!scriptLines.TryTake(out line, 20))
+                {
+                    if (!scriptLines.IsCompleted) continue;
+                    line = null;
+                }
                 if (line == null)
                 {
                     if (sources.Count > 1) return null;
@@ -226,6 +247,18 @@ namespace AcadHost
         }
 
         private string ReadSourceLine() => sources.Peek()();
+
+        /// <summary>The next script line, pumping window events while it waits; null at the end.</summary>
+        private string TakeScriptLine()
+        {
+            string line;
+            while (!scriptLines.TryTake(out line, 20))
+            {
+                if (scriptLines.IsCompleted) return null;
+                PumpEvents();
+            }
+            return line;
+        }
 
         /// <summary>The next answer to a prompt, or null where the script has ended.</summary>
         internal string ReadPromptInput(string prompt)

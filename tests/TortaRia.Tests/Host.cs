@@ -25,6 +25,83 @@ namespace TortaRia.Tests
         internal static string Run(params string[] lines) =>
             CommandLine.Run(string.Join("\n", lines), Path.Combine(PluginDirectory, "TortaRia.dll"));
 
+        /// <summary>Runs the lines that a feeder hands on, as a person types them while forms are open.</summary>
+        internal static string Run(Feeder feeder) =>
+            CommandLine.Run(feeder, Path.Combine(PluginDirectory, "TortaRia.dll"));
+
+        /// <summary>The form of the given type among the open ones, waited for up to ten seconds.</summary>
+        internal static T WaitForForm<T>() where T : System.Windows.Forms.Form
+        {
+            for (int i = 0; i < 500; i++)
+            {
+                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form != null) return form;
+                System.Threading.Thread.Sleep(20);
+            }
+            throw new TimeoutException(typeof(T).Name + " did not show.");
+        }
+
+        /// <summary>Waits up to ten seconds for the form to be hidden or closed.</summary>
+        internal static void WaitUntilHidden(System.Windows.Forms.Form form)
+        {
+            for (int i = 0; i < 500 && form.Visible; i++) System.Threading.Thread.Sleep(20);
+            if (form.Visible) throw new TimeoutException(form.GetType().Name + " stayed open.");
+        }
+
+        /// <summary>Runs an action on the form's thread and waits for it.</summary>
+        internal static void OnForm(System.Windows.Forms.Form form, Action<System.Windows.Forms.Form> action) =>
+            form.Invoke(new Action(() => action(form)));
+
+        internal static System.Windows.Forms.Control Find(System.Windows.Forms.Form form, string name) => form.Controls.Find(name, true).Single();
+
+        /// <summary>
+        /// Runs a static test body in an application domain of its own, so that the statics of the
+        /// plug-in (a part's one form, its once-a-session checks) start afresh.
+        /// </summary>
+        internal static void InFreshDomain(Action body)
+        {
+            AppDomain domain = AppDomain.CreateDomain("job", null, new AppDomainSetup { ApplicationBase = PluginDirectory });
+            try
+            {
+                domain.SetData("body", body.Method.DeclaringType.AssemblyQualifiedName + "|" + body.Method.Name);
+                domain.DoCallBack(RunBody);
+                if (domain.GetData("failure") is string failure) throw new Xunit.Sdk.XunitException(failure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void RunBody()
+        {
+            string[] body = ((string)AppDomain.CurrentDomain.GetData("body")).Split('|');
+            try
+            {
+                Type.GetType(body[0]).GetMethod(body[1], System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                AppDomain.CurrentDomain.SetData("failure", e.InnerException.ToString());
+            }
+        }
+
+        /// <summary>Script lines handed on one batch at a time from the test's thread.</summary>
+        internal sealed class Feeder : TextReader
+        {
+            private readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
+
+            internal Feeder Send(params string[] batch)
+            {
+                foreach (string line in batch) lines.Add(line);
+                return this;
+            }
+
+            internal void End() => lines.CompleteAdding();
+
+            public override string ReadLine() => lines.TryTake(out string line, -1) ? line : null;
+        }
+
         /// <summary>The value printed for the last LISP call of the output.</summary>
         internal static string LastValue(string output) =>
             output.Split('\n').Where(line => line.Length > 0).Last();
