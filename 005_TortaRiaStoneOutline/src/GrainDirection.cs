@@ -2,16 +2,6 @@ namespace TortaRia.StoneOutline;
 
 using System;
 
-/// <summary>线性纹路分类。</summary>
-public enum GrainKind
-{
-    Horizontal,
-    Vertical,
-    LeftDiagonal,
-    RightDiagonal,
-    None
-}
-
 /// <summary>检测得到的纹路结论。</summary>
 public sealed class GrainResult
 {

@@ -27,7 +27,7 @@ public static class InsetMask
         // rectangle already changed, because the rectangle contains the ellipse.
         Cv2.Erode(source, destination, structureOriginal, iterations: 1, borderType: BorderTypes.Isolated, borderValue: Scalar.All(0));
         using var diff = new Mat();
-        Cv2.Compare(source, destination, diff, CmpType.NE);
+        Cv2.Compare(source, destination, diff, CmpTypes.NE);
         // When more than a third of the pixels changed, tiling would cost more than one full
         // erode.
         if (Cv2.CountNonZero(diff) > (long)source.Width * source.Height / 3)

@@ -38,7 +38,7 @@ internal static class GarririaExecution
             {
                 ImageSnapshot snapshot;
                 using (var read = document.Database.TransactionManager.StartOpenCloseTransaction())
-                    snapshot = ImageSnapshot.Read(document.Database, read, imageId, wait: true);
+                    snapshot = ImageSnapshot.Read(document.Database, read, imageId, allowClip: true);
                 trace.Value("file", Path.GetFileName(snapshot.Path));
                 trace.Value("mode", settings.WholeImage ? "whole" : "scan");
                 trace.Value("clipVertices", snapshot.Clip?.Length ?? 0);
@@ -122,7 +122,7 @@ internal static class GarririaExecution
             }
             // Rectangle output runs outside the main try so a rectangle failure leaves the outline
             // in place and the image still counted as generated.
-            if (committed && settings.Output != GarririaOutput.Shape && currentSnapshot != null && currentVertices != null)
+            if (committed && settings.Output != GarririaOutput.Outline && currentSnapshot != null && currentVertices != null)
             {
                 try
                 {
@@ -132,7 +132,7 @@ internal static class GarririaExecution
                     // so the image is never left with nothing drawn.
                     if (rectangle.IsNull)
                         document.Editor.WriteMessage($"\n图片 {imageId.Handle} 的轮廓求不出内接矩形，已保留轮廓。");
-                    else if (settings.Output == GarririaOutput.Rect) Erase(document.Database, currentId);
+                    else if (settings.Output == GarririaOutput.Rectangle) Erase(document.Database, currentId);
                 }
                 catch (Exception rectangleException)
                 {

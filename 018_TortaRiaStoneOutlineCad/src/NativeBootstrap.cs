@@ -27,7 +27,7 @@ public static class NativeBootstrap {
         LoadedPath,
         LoadPackaged);
 
-    public static void Ensure() { Session.Ensure(); }
+    public static void Ensure() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) Session.Ensure(); }
     private static string FindPackaged() {
         string root = Path.GetDirectoryName(typeof(NativeBootstrap).Assembly.Location);
         // Probed in this order: next to the assembly, then the dll\x64 layout, then the runtimes

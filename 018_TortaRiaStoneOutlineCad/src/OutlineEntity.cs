@@ -43,7 +43,7 @@ public static class OutlineEntity {
                         orientation.Xaxis.Z),
                     new ImageVector(orientation.Yaxis.X, orientation.Yaxis.Y,
                         orientation.Yaxis.Z));
-                var outline = new Point3d(mapped.X, mapped.Y, mapped.Z);
+                var outline = new Autodesk.AutoCAD.Geometry.Point3d(mapped.X, mapped.Y, mapped.Z);
                 // Vertices are stored in the plane's own coordinates; only X and Y are kept after
                 // the transform.
                 var local = outline.TransformBy(inverse);

@@ -51,6 +51,8 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["-IMAGE"] = ImageCommand,
+                ["IMAGEATTACH"] = AttachImage,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));

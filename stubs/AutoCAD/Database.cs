@@ -373,7 +373,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class BlockTable : SymbolTable { }
 
-    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public sealed partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";

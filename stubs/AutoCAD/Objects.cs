@@ -100,7 +100,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class TextStyleTable : SymbolTable { }
 
-    public sealed class TextStyleTableRecord : SymbolTableRecord
+    public sealed partial class TextStyleTableRecord : SymbolTableRecord
     {
         public double TextSize { get; set; }
         public double XScale { get; set; } = 1;
