@@ -63,6 +63,8 @@ namespace AcadHost
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
                 ["DIMALIGNED"] = DrawAlignedDimension,
+                ["-IMAGE"] = ImageCommand,
+                ["IMAGEATTACH"] = AttachImage,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
