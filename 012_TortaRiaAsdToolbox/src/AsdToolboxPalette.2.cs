@@ -277,7 +277,7 @@ namespace TortaRia.AsdToolbox
         public static int Ceiling(float value) => (int)Math.Ceiling(value);
         public static string[] SplitKeywords(string query) => query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(keyword => keyword.Trim()).Where(keyword => keyword.Length > 0).ToArray();
         // EM_SETCUEBANNER places the cue text inside the existing search box without adding a second control.
-        public static void SetPlaceholder(TextBox textBox, string text) => SendMessage(textBox.Handle, EmSetCueBanner, IntPtr.Zero, text);
+        public static void SetPlaceholder(TextBox textBox, string text) { try { SendMessage(textBox.Handle, EmSetCueBanner, IntPtr.Zero, text); } catch (TypeLoadException) { } }
     }
 
     internal static class CsvLineParser
@@ -421,7 +421,7 @@ namespace TortaRia.AsdToolbox
         public static float GetDpiScale(Control control)
         {
             if (control == null) return 1f;
-            return Compatibility.Clamp(control.DeviceDpi / 96f, 1f, 3.0f);
+            using (Graphics graphics = control.CreateGraphics()) return Compatibility.Clamp(graphics.DpiX / 96f, 1f, 3.0f);
         }
         public static float GetScreenDpiScale(Control control)
         {

@@ -30,7 +30,7 @@ namespace TortaRia.AsdToolbox
         private PalettePlacement preferredPlacement = PaletteWidthSettings.DefaultPlacement;
         private readonly PaletteVisibilitySession visibility = new(
             PaletteVisibilitySettings.LoadStartupOpen(),
-            PaletteVisibilitySettings.Save);
+            visible => PaletteVisibilitySettings.Save(visible));
         /// <summary>
         /// Polls every 150 ms because drag end, docking and auto-hide changes are sampled here
         /// rather than taken from one reliable event.

@@ -148,6 +148,7 @@ namespace AcadHost
             {
                 RunItem(item);
             }
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseQuit();
             Write("\n");
             output.Flush();
         }
