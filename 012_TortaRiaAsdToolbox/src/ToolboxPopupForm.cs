@@ -55,7 +55,9 @@ namespace TortaRia.AsdToolbox
                 }
 
                 var item = new ToolboxItemControl(node, settings.FontSize) { Height = itemHeight };
-                item.ItemMouseDown += (_, e) => onClick(node, e.Button, childLocation(node, item), level + 1, item);
+                // A row acts when the button is released, as menus do: the popup may close on the
+                // click, and its window is then gone only after the button is up.
+                item.MouseUp += (_, e) => onClick(node, e.Button, childLocation(node, item), level + 1, item);
                 item.ItemMouseEnter += (_, _) => hoverStart(node, item, level);
                 item.ItemMouseLeave += (_, _) => hoverEnd(node, item, level);
                 width = Math.Max(width, TextRenderer.MeasureText(item.Text, item.Font).Width + item.Padding.Horizontal + 8);

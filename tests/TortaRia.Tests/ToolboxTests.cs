@@ -185,10 +185,14 @@ namespace TortaRia.Tests
             Assert.Equal("绘图[直线=LINE 更多[圆=CIRCLE]] 工具[刷新菜单=HSREFRESH]", Describe(nodes));
         }
 
-        [Fact]
-        public void CsvMenuBuildsLevelsFromItsHeaders()
+        [Theory]
+        [InlineData(65001, true)]
+        [InlineData(65001, false)]
+        [InlineData(936, false)]
+        public void CsvMenuBuildsLevelsFromItsHeaders(int codePage, bool byteOrderMark)
         {
             string path = Path.Combine(NewFolder(), "HSCmd.csv");
+            System.Text.Encoding encoding = codePage == 65001 ? new System.Text.UTF8Encoding(byteOrderMark) : System.Text.Encoding.GetEncoding(codePage);
             File.WriteAllText(path,
                 "类型,一级菜单,二级菜单,三级菜单,显示名称,命令,前景色\n" +
                 "标题,我的工具箱,,,,,\n" +
@@ -197,7 +201,7 @@ namespace TortaRia.Tests
                 ",绘图,线,多段线,多段线(闭合),PLINE,\n" +
                 ",绘图,圆,,,CIRCLE,\n" +
                 ",,没有一级,,,ERASE,\n" +
-                ",\"清单,表\",,,,qdd,\n");
+                ",\"清单,表\",,,,qdd,\n", encoding);
 
             IReadOnlyList<ToolboxMenuNode> nodes = ToolboxCsvMenuParser.Load(path);
 
@@ -349,9 +353,14 @@ namespace TortaRia.Tests
         private static ToolStripItem MenuItem(string text) =>
             All(Palette()).OfType<Panel>().First(p => p.ContextMenuStrip != null).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text);
 
+        /// <summary>A click on a row: the palette's rows act on the press, a popup's on the release.</summary>
         private static string Press(Control row, MouseButtons button)
         {
-            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(row, new object[] { new MouseEventArgs(button, 1, 5, 5, 0) });
+            foreach (string handler in new[] { "OnMouseDown", "OnMouseUp" })
+            {
+                if (row.IsDisposed) break;
+                typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(row, new object[] { new MouseEventArgs(button, 1, 5, 5, 0) });
+            }
             return "";
         }
 
