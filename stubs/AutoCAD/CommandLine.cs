@@ -165,6 +165,7 @@ namespace AcadHost
             {
                 RunItem(item);
             }
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseQuit();
             Write("\n");
             output.Flush();
         }
