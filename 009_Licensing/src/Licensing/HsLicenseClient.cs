@@ -284,7 +284,7 @@ namespace Licensing
 
             // A token needs both a non-empty claims object and a signature; either missing yields
             // null rather than an unsigned token.
-            return claims.Keys().Any() && signature.Length > 0
+            return claims.Keys.Any() && signature.Length > 0
                 ? new LicenseToken(claims, signature)
                 : null;
         }

@@ -25,7 +25,7 @@ namespace Licensing {
             {
                 // Created lazily under the lock, so there is one shared session per process.
                 return session ?? (session = new AuthSession(new LicenseClient2(LicenseClient2.ReadUrlFromFile(null), null, null),
-                    new SessionFileStore(SessionFileStore.DefaultFilePath()), CreateVerifier(), SessionRegistry.GetOrCreateMachineId(), null));
+                    new SessionFileStore(SessionFileStore.DefaultFilePath), CreateVerifier(), SessionRegistry.GetOrCreateMachineId(), null));
             }
         }
         private static LicenseVerifier CreateVerifier() => LicenseVerifier.FromEmbeddedKey();

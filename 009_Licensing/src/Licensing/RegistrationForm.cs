@@ -58,7 +58,7 @@ internal sealed class RegistrationForm : Form
                 // A name from the live session wins over the saved one; the saved password is
                 // filled in only when the saved name matches the shown name without case, so one
                 // account's password never goes with another name.
-                userNameBox.Text = ((n.GetState().UserName().Length == 0) ? (tuple?.Item1 ?? string.Empty) : n.GetState().UserName());
+                userNameBox.Text = ((n.GetState.UserName.Length == 0) ? (tuple?.Item1 ?? string.Empty) : n.GetState.UserName);
                 if (tuple.HasValue && string.Equals(tuple.Value.Item1, userNameBox.Text, StringComparison.OrdinalIgnoreCase))
                 {
                         passwordBox.Text = tuple.Value.Item2;
@@ -199,7 +199,7 @@ internal sealed class RegistrationForm : Form
                         });
                         // A failed register or login has already been reported by RunLicenseAsync,
                         // so nothing else is shown and the typed fields are kept.
-                        if (!session.GetState().IsSignedIn())
+                        if (!session.GetState.IsSignedIn())
                         {
                                 return;
                         }
@@ -277,7 +277,7 @@ internal sealed class RegistrationForm : Form
         {
                 // When not signed in, this button instead removes the device for the typed account
                 // and forgets its saved credentials.
-                if (!session.GetState().IsSignedIn())
+                if (!session.GetState.IsSignedIn())
                 {
                         await SaveAccountAsync();
                         return;
@@ -352,9 +352,9 @@ internal sealed class RegistrationForm : Form
                 LicenseToken ticket = LicenseManager.Current?.Ticket;
                 // The given name is left empty when it equals the placeholder value, and the
                 // company when it only repeats the name, so the dialog does not prefill them.
-                string text = ((ticket == null || ticket.GivenName() == StringTable.CachedString143()) ? string.Empty : ticket.GivenName());
-                string text2 = ((ticket == null || string.Equals(ticket.Company(), ticket.Name(), StringComparison.OrdinalIgnoreCase)) ? string.Empty : ticket.Company());
-                using (ActivationDialog dialog = new ActivationDialog(text, text2, code, ticket?.FamilyName() ?? string.Empty))
+                string text = ((ticket == null || ticket.GivenName == StringTable.CachedString143()) ? string.Empty : ticket.GivenName);
+                string text2 = ((ticket == null || string.Equals(ticket.Company, ticket.Name, StringComparison.OrdinalIgnoreCase)) ? string.Empty : ticket.Company);
+                using (ActivationDialog dialog = new ActivationDialog(text, text2, code, ticket?.FamilyName ?? string.Empty))
                 {
                         if (dialog.ShowDialog(this) != DialogResult.OK)
                         {
@@ -399,7 +399,7 @@ internal sealed class RegistrationForm : Form
         /// </summary>
         private async Task<bool> TryLoginAsync()
         {
-                if (session.GetState().IsSignedIn())
+                if (session.GetState.IsSignedIn())
                 {
                         return true;
                 }
@@ -415,7 +415,7 @@ internal sealed class RegistrationForm : Form
                         session.Authenticate(account, password, null);
                         return null;
                 });
-                return session.GetState().IsSignedIn();
+                return session.GetState.IsSignedIn();
         }
 
         /// <summary>
@@ -434,7 +434,7 @@ internal sealed class RegistrationForm : Form
                 if (result.GetStatus() == StringTable.CachedString75())
                 {
                         LicenseToken ticket = result.Ticket;
-                        ShowMessage(n + StringTable.CachedString176() + TortaRia.LicenseClient.Cad.LispFunctions.ExpiryText(ticket) + StringTable.CachedString177() + TortaRia.LicenseClient.Cad.LispFunctions.EditionName(ticket.Plan()) + StringTable.CachedString178());
+                        ShowMessage(n + StringTable.CachedString176() + TortaRia.LicenseClient.Cad.LispFunctions.ExpiryText(ticket) + StringTable.CachedString177() + TortaRia.LicenseClient.Cad.LispFunctions.EditionName(ticket.Plan) + StringTable.CachedString178());
                         // Setting DialogResult before Close lets the caller see OK only for this
                         // status; other statuses keep the form open.
                         DialogResult = DialogResult.OK;
@@ -489,8 +489,8 @@ internal sealed class RegistrationForm : Form
 
         private void UpdateStatus()
         {
-                bool n = session.GetState().IsSignedIn();
-                signedInLabel.Text = (n ? (StringTable.CachedString180() + session.GetState().UserName()) : string.Empty);
+                bool n = session.GetState.IsSignedIn();
+                signedInLabel.Text = (n ? (StringTable.CachedString180() + session.GetState.UserName) : string.Empty);
                 signedInLabel.Visible = n;
                 statusLabel.Text = (n ? string.Empty : StringTable.CachedString181());
         }

@@ -53,6 +53,15 @@ namespace Licensing
             get { return this.Token.Length > 0; }
         }
 
+        /// <summary>
+        /// Signed in means holding a session token; a cleared session keeps the authenticated flag
+        /// but is signed out.
+        /// </summary>
+        public bool IsSignedIn()
+        {
+            return this.HasToken;
+        }
+
         public bool IsAuthenticated
         {
             get { return this.isAuthenticated; }

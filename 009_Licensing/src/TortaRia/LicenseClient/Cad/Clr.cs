@@ -43,8 +43,8 @@ using Localization;
         /// </summary>
         internal static bool Grants(LicenseToken ticket, string feature)
         {
-            return !string.IsNullOrEmpty(feature) && (ticket.Features().Contains(feature, StringComparer.Ordinal)
-                               || (feature == StringTable.CachedString190() && ticket.Plan() == StringTable.CachedString191()));
+            return !string.IsNullOrEmpty(feature) && (ticket.Features.Contains(feature, StringComparer.Ordinal)
+                               || (feature == StringTable.CachedString190() && ticket.Plan == StringTable.CachedString191()));
         }
     }
 }

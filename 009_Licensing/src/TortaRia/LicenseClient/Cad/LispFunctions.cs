@@ -16,7 +16,7 @@ using Localization;
         /// </summary>
         [Autodesk.AutoCAD.Runtime.LispFunction("hs-lic-check")]
         public ResultBuffer Check(ResultBuffer args)
-            => ToLisp(Run(() => LicenseManager.GetSession().RestoreSession(SessionRegistry.LoadCredentials, LicenseClient2.defaultTimeout)), args);
+            => ToLisp(Run(() => LicenseManager.GetSession().MigrateLegacyCredentials(SessionRegistry.LoadCredentials, LicenseClient2.defaultTimeout)), args);
 
         [Autodesk.AutoCAD.Runtime.LispFunction("hs-lic-login")]
         public ResultBuffer Login(ResultBuffer args)
@@ -66,18 +66,18 @@ using Localization;
             var current = LicenseManager.Current;
             var lines = new System.Collections.Generic.List<string>
             {
-                StringTable.CachedString203() + client.Endpoint(),
-                StringTable.CachedString204() + client.UserKey(),
-                StringTable.CachedString205() + (client.GetState().UserName().Length == 0 ? StringTable.CachedString181() : client.GetState().UserName())
+                StringTable.CachedString203() + client.Endpoint,
+                StringTable.CachedString204() + client.UserKey,
+                StringTable.CachedString205() + (client.GetState.UserName.Length == 0 ? StringTable.CachedString181() : client.GetState.UserName)
             };
             // Plan, expiry and features lines appear only when the current result carries a
             // ticket.
             if (current?.Ticket != null)
             {
                 var ticket = current.Ticket;
-                lines.Add(StringTable.CachedString206() + EditionName(ticket.Plan()));
+                lines.Add(StringTable.CachedString206() + EditionName(ticket.Plan));
                 lines.Add(StringTable.CachedString207() + ExpiryText(ticket));
-                lines.Add(StringTable.CachedString208() + (ticket.Features().Count == 0 ? StringTable.CachedString210() : string.Join(StringTable.CachedString209(), ticket.Features())));
+                lines.Add(StringTable.CachedString208() + (ticket.Features.Count == 0 ? StringTable.CachedString210() : string.Join(StringTable.CachedString209(), ticket.Features)));
             }
             lines.Add(StringTable.CachedString211() + (current?.GetMessage() ?? StringTable.CachedString212()));
             return string.Join(StringTable.CachedString213(), lines);
@@ -94,8 +94,8 @@ using Localization;
         /// An active ticket shows a fixed label. Otherwise it shows the local maintenance end date,
         /// or empty if there is none.
         /// </summary>
-        internal static string ExpiryText(LicenseToken ticket) => ticket.IsActive() ? StringTable.CachedString219() :
-            ticket.MaintenanceUntil()?.ToLocalTime().ToString(StringTable.CachedString220()) ?? string.Empty;
+        internal static string ExpiryText(LicenseToken ticket) => ticket.IsActive ? StringTable.CachedString219() :
+            ticket.MaintenanceUntil?.ToLocalTime().ToString(StringTable.CachedString220()) ?? string.Empty;
 
         /// <summary>
         /// Turns every exception into an error result. A rejected licence gets a status distinct
@@ -119,11 +119,11 @@ using Localization;
         private static ResultBuffer ToLisp(ValidationResult result, ResultBuffer args)
         {
             var ticket = result.Ticket;
-            var plan = ticket?.Plan() ?? string.Empty;
-            var seats = ticket?.Seats() ?? 0;
-            var features = ticket == null ? string.Empty : string.Join(StringTable.CachedString221(), ticket.Features());
+            var plan = ticket?.Plan ?? string.Empty;
+            var seats = ticket?.Seats ?? 0;
+            var features = ticket == null ? string.Empty : string.Join(StringTable.CachedString221(), ticket.Features);
             var expiry = ticket == null ? string.Empty : ExpiryText(ticket);
-            var active = ticket != null && ticket.IsActive();
+            var active = ticket != null && ticket.IsActive;
             // The first text argument, if any, is treated as a nonce. With no text argument,
             // FirstOrDefault yields a default TypedValue whose Value is not a string, so nonce
             // ends up null.
