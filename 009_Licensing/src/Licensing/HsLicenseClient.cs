@@ -19,11 +19,13 @@ namespace Licensing
 
         public static byte[] Protect(byte[] payload, byte[] entropy)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return ProtectedData.Protect(payload, entropy, DataProtectionScope.CurrentUser);
             return CryptProtect(payload, entropy, false);
         }
 
         public static byte[] Unprotect(byte[] protectedPayload, byte[] entropy)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return ProtectedData.Unprotect(protectedPayload, entropy, DataProtectionScope.CurrentUser);
             return CryptProtect(protectedPayload, entropy, true);
         }
 
@@ -35,6 +37,7 @@ namespace Licensing
             {
                 return Array.Empty<byte>();
             }
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return Encoding.Default.GetBytes(value);
 
             // The first call with a null buffer only returns the needed size; the second fills the
             // buffer. Characters missing from the active ANSI code page are replaced silently, so
@@ -127,7 +130,7 @@ namespace Licensing
             {
                 // wParam 1 keeps the cue text visible while the box has focus, until the user
                 // types.
-                SendMessage(textBox.Handle, EmSetCueBanner, (IntPtr)1, text);
+                try { SendMessage(textBox.Handle, EmSetCueBanner, (IntPtr)1, text); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
             }
 
             if (textBox.IsHandleCreated)

@@ -12,7 +12,7 @@ namespace Licensing
         /// <summary>
         /// DPI relative to 96, clamped to 1..3. For example, 144 DPI gives 1.5.
         /// </summary>
-        public static float GetScaleFactor(Control control) => control == null ? 1F : Math.Min(Math.Max(control.DeviceDpi / 96F, 1F), 3F);
+        public static float GetScaleFactor(Control control) { if (control == null) return 1F; using (var graphics = control.CreateGraphics()) return Math.Min(Math.Max(graphics.DpiX / 96F, 1F), 3F); }
         public static void ScaleFonts(Control control, float scale)
         {
             if (control == null) return;
@@ -215,7 +215,7 @@ namespace Licensing
         protected override void OnLoad(System.EventArgs e)
         {
             base.OnLoad(e);
-            // Runs after load, so DeviceDpi reflects the monitor the dialog actually shows on.
+            // Runs after load, so the DPI reflects the monitor the dialog actually shows on.
             DpiScaling.ScaleFonts(this, DpiScaling.GetScaleFactor(this));
         }
     }
