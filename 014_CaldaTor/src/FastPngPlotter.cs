@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.PlottingServices;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace CaldaTor {
     /// <summary>

@@ -112,7 +112,7 @@ public sealed class BatchPlotService
             // media name.
             var plotOrientation = options.Target == PlotTarget.Paper
                 ? PlotOrientation.FromFrameAndPaperSize(frame, plotSettings.PlotPaperSize.X, plotSettings.PlotPaperSize.Y)
-                : PlotOrientation.FromFrameAndMedia(frame, mediaName, useSwappedMediaSize: false);
+                : PlotOrientation.FromFrameAndMedia(frame, mediaName, assumeUnknownMediaPortrait: false);
             stage = "SetPlotWindowArea:" + FormatWindow(frame);
             // The frame is in world coordinates, but the plot window expects coordinates in the
             // current view. The frame is therefore converted first.

@@ -35,7 +35,8 @@ public static class DpiFontScaler
         }
 
         // 96 DPI is 1.0. The result is clamped to [1,3], so 144 DPI gives 1.5.
-        return Math.Min(Math.Max(control.DeviceDpi / 96.0f, 1.0f), 3.0f);
+        using var graphics = control.CreateGraphics();
+        return Math.Min(Math.Max(graphics.DpiX / 96.0f, 1.0f), 3.0f);
     }
 
     public static void ApplyTo(Control? root, float dpiScale)

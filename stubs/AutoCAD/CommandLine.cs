@@ -51,6 +51,8 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["-BLOCK"] = BlockCommand,
+                ["-INSERT"] = InsertCommand,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));

@@ -373,7 +373,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class BlockTable : SymbolTable { }
 
-    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public sealed partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -395,7 +395,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LayerTable : SymbolTable { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord
+    public sealed partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public bool IsLocked { get; set; }

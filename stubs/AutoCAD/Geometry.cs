@@ -82,7 +82,7 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     /// <summary>A 4x4 affine matrix, row-major, applied to column vectors.</summary>
-    public struct Matrix3d
+    public partial struct Matrix3d
     {
         private readonly double[] m;
 
