@@ -287,10 +287,11 @@ public sealed class Commands : IExtensionApplication
         if (options.OpenPdfFile && !string.IsNullOrWhiteSpace(pdfPath) && File.Exists(pdfPath))
         {
             // Shell execute opens the PDF with whatever program is registered for the file type.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pdfPath)
-            {
-                UseShellExecute = true
-            });
+            // Mono's shell execute never reaches its xdg-open fallback for a document, so there
+            // xdg-open is started by name.
+            System.Diagnostics.Process.Start(Type.GetType("Mono.Runtime") == null
+                ? new System.Diagnostics.ProcessStartInfo(pdfPath) { UseShellExecute = true }
+                : new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{pdfPath}\"") { UseShellExecute = false });
         }
     }
 

@@ -213,11 +213,19 @@ namespace AcadHost
             PointF corner2 = ToMedia(new Point3d(window.MaxPoint.X, window.MaxPoint.Y, 0));
             page.Clip = RectangleF.FromLTRB(Math.Min(corner1.X, corner2.X), Math.Min(corner1.Y, corner2.Y), Math.Max(corner1.X, corner2.X), Math.Max(corner1.Y, corner2.Y));
 
+            // What lies wholly outside the window is left out; what crosses its edge is clipped.
             PlotDrawing.Walk(entities, Matrix3d.Identity, null,
-                (stroke, layer) => { if (Plots(layer)) page.Strokes.Add(stroke.Select(ToMedia).ToArray()); },
-                (text, layer) => { if (Plots(layer)) page.Fills.AddRange(Glyphs(text, ToMedia)); });
+                (stroke, layer) =>
+                {
+                    PointF[] points = stroke.Select(ToMedia).ToArray();
+                    if (Plots(layer) && page.Shows(points)) page.Strokes.Add(points);
+                },
+                (text, layer) => { if (Plots(layer)) page.Fills.AddRange(Glyphs(text, ToMedia).Where(f => page.Shows(f.Points))); });
             return page;
         }
+
+        private bool Shows(PointF[] points) =>
+            points.Max(p => p.X) >= Clip.Left && points.Min(p => p.X) <= Clip.Right && points.Max(p => p.Y) >= Clip.Top && points.Min(p => p.Y) <= Clip.Bottom;
 
         private static bool Plots(LayerTableRecord layer) => layer == null || (layer.IsPlottable && !layer.IsOff && !layer.IsFrozen);
 
