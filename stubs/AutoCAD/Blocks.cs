@@ -28,7 +28,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class BlockTableRecord
     {
         /// <summary>The base point: the point of the definition that lands on a reference's position.</summary>
-        public Point3d Origin { get; set; }
+        internal Point3d Origin { get; set; }
     }
 
     /// <summary>A reference to a block definition, placed at a position with scales and a rotation.</summary>
@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock => false;
         public ObjectId DynamicBlockTableRecord => blockId;
 
-        public string Name => (Database?.Lookup(blockId) as BlockTableRecord)?.Name ?? string.Empty;
+        internal string Name => (Database?.Lookup(blockId) as BlockTableRecord)?.Name ?? string.Empty;
 
         internal Vector3d Scale
         {
@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>Definition coordinates to world: off the base point, scaled, turned, onto the position.</summary>
-        public Matrix3d BlockTransform
+        internal Matrix3d BlockTransform
         {
             get
             {

@@ -178,7 +178,7 @@ namespace AcadHost
         /// Lays the plot window onto the media: turned by the plot rotation (counter-clockwise),
         /// scaled to fit (else 1 media unit a drawing unit), centred when asked, else from the lower
         /// left. The window is taken in the plan view of the world, which the command line shows;
-        /// a plot type other than Window plots the drawing's extents.
+        /// the Display plot type plots the drawing's extents.
         /// </summary>
         internal static PlotPage Compose(Database database, PlotSettings settings)
         {

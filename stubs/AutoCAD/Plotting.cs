@@ -27,11 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum PlotType
     {
         Display = 0,
-        Extents = 1,
-        Limits = 2,
-        View = 3,
         Window = 4,
-        Layout = 5,
     }
 
     public enum StdScaleType
@@ -54,15 +50,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotSettings(bool modelType) { ModelType = modelType; }
 
         public bool ModelType { get; private set; }
-        public string PlotConfigurationName { get; internal set; } = AcadHost.PlotDevice.NoneName;
-        public string CanonicalMediaName { get; internal set; } = string.Empty;
-        public string CurrentStyleSheet { get; internal set; } = string.Empty;
-        public Extents2d PlotWindowArea { get; internal set; }
-        public PlotType PlotType { get; internal set; } = PlotType.Display;
-        public bool UseStandardScale { get; internal set; }
-        public StdScaleType StdScaleType { get; internal set; } = StdScaleType.ScaleToFit;
-        public bool PlotCentered { get; internal set; }
-        public PlotRotation PlotRotation { get; internal set; }
+        internal string PlotConfigurationName { get; set; } = AcadHost.PlotDevice.NoneName;
+        internal string CanonicalMediaName { get; set; } = string.Empty;
+        internal string CurrentStyleSheet { get; set; } = string.Empty;
+        internal Extents2d PlotWindowArea { get; set; }
+        internal PlotType PlotType { get; set; } = PlotType.Display;
+        internal bool UseStandardScale { get; set; }
+        internal StdScaleType StdScaleType { get; set; } = StdScaleType.ScaleToFit;
+        internal bool PlotCentered { get; set; }
+        internal PlotRotation PlotRotation { get; set; }
         public bool PlotPlotStyles { get; set; } = true;
 
         /// <summary>The media's width and height: millimetres for sheets, pixels for a raster device.</summary>
@@ -92,17 +88,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    /// <summary>A layout: its plot settings and the block it shows. The stand-in has the Model layout.</summary>
+    /// <summary>A layout and its plot settings. The stand-in has the Model layout, which shows model space.</summary>
     public sealed class Layout : PlotSettings
     {
-        internal Layout(string name, ObjectId blockTableRecordId) : base(true)
-        {
-            LayoutName = name;
-            BlockTableRecordId = blockTableRecordId;
-        }
-
-        public string LayoutName { get; }
-        public ObjectId BlockTableRecordId { get; }
+        internal Layout() : base(true) { }
     }
 
     public sealed class LayoutManager
@@ -127,11 +116,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The Model layout, made when first asked for (again, if a transaction took it back).</summary>
         internal ObjectId ModelLayoutId()
         {
-            if (!modelLayoutId.IsValid)
-            {
-                var model = ((BlockTable)Lookup(BlockTableId))[BlockTableRecord.ModelSpace];
-                modelLayoutId = AddObject(new Layout("Model", model), NamedObjectsDictionaryId);
-            }
+            if (!modelLayoutId.IsValid) modelLayoutId = AddObject(new Layout(), NamedObjectsDictionaryId);
             return modelLayoutId;
         }
     }
@@ -145,8 +130,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Reads the device list again (the Plotters folder and the system's printers) on its next use.</summary>
         public void RefreshLists(PlotSettings plotSettings) => AcadHost.PlotDevice.Refresh();
-
-        public StringCollection GetPlotDeviceList() => Collection(AcadHost.PlotDevice.All().Select(d => d.Name));
 
         public StringCollection GetPlotStyleSheetList() => Collection(AcadHost.StandInFolders.PlotStyleSheets());
 
@@ -203,24 +186,18 @@ namespace Autodesk.AutoCAD.PlottingServices
     {
         NotPlotting = 0,
         ForegroundPlotting = 1,
-        BackgroundPlotting = 2,
     }
 
     public enum MatchingPolicy
     {
         MatchDisabled = 1,
         MatchEnabled = 2,
-        MatchEnabledCustom = 3,
-        MatchEnabledTmpCustom = 4,
     }
 
     public enum PlotMessageIndex
     {
         DialogTitle = 0,
         CancelJobButtonMessage = 1,
-        CancelSheetButtonMessage = 2,
-        SheetSetProgressCaption = 3,
-        SheetProgressCaption = 4,
     }
 
     /// <summary>What to plot: a layout, and settings that override the layout's own.</summary>
@@ -228,8 +205,8 @@ namespace Autodesk.AutoCAD.PlottingServices
     {
         public ObjectId Layout { get; set; }
         public PlotSettings OverrideSettings { get; set; }
-        public PlotSettings ValidatedSettings { get; internal set; }
-        public bool IsValidated => ValidatedSettings != null;
+        internal PlotSettings ValidatedSettings { get; set; }
+        internal bool IsValidated => ValidatedSettings != null;
         public void Dispose() { }
     }
 
@@ -407,11 +384,20 @@ namespace AcadHost
             All().FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
 
         private static List<PlotDevice> devices;
+        private static CommandLine devicesSession;
 
         internal static void Refresh() => devices = null;
 
-        /// <summary>The devices as last read; read when first asked for, and again after Refresh.</summary>
-        internal static IReadOnlyList<PlotDevice> All() => devices ?? (devices = Read().ToList());
+        /// <summary>The devices as last read in this session; read when first asked for, and again after Refresh.</summary>
+        internal static IReadOnlyList<PlotDevice> All()
+        {
+            if (devices == null || devicesSession != CommandLine.Current)
+            {
+                devices = Read().ToList();
+                devicesSession = CommandLine.Current;
+            }
+            return devices;
+        }
 
         private static IEnumerable<PlotDevice> Read()
         {
