@@ -32,7 +32,7 @@ namespace CaldaTor {
                 // The device is sized to the fitted pixel dimensions, so each distinct size gets
                 // its own configuration files.
                 string pc3Name = _configCache.Ensure(size, rasterHdiPath, printerConfigDir);
-                Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath)) ?? ".");
 
                 using (Transaction transaction = document.Database.TransactionManager.StartTransaction()) {
                     ObjectId layoutId = LayoutManager.Current.GetLayoutId(LayoutManager.Current.CurrentLayout);

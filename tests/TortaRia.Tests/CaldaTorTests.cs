@@ -48,6 +48,24 @@ namespace TortaRia.Tests
         }
 
         [Fact]
+        public void ABareFileNameIsPlottedInTheCurrentFolder()
+        {
+            string dir = TempFolder(), current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                string output = Host.Run("CIRCLE", "0,0", "10", $"(CALDATOR_PNG -10 -10 10 10 \"bare.png\" nil 200 200 \"{Plotters}\")");
+
+                Assert.Equal("\"T\"", Host.LastValue(output));
+                Assert.True(File.Exists(Path.Combine(dir, "bare.png")));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+        }
+
+        [Fact]
         public void APlotDeviceOutsideThePlottersFolderIsNotFound()
         {
             string dir = TempFolder();
