@@ -65,6 +65,8 @@ namespace AcadHost
                 ["DIMALIGNED"] = DrawAlignedDimension,
                 ["-IMAGE"] = ImageCommand,
                 ["IMAGEATTACH"] = AttachImage,
+                ["-BLOCK"] = BlockCommand,
+                ["-INSERT"] = InsertCommand,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));

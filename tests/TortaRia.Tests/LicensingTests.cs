@@ -81,7 +81,9 @@ namespace TortaRia.Tests
         /// typed values the client refuses, because the media type's name forms no request.
         /// </summary>
         [Fact]
-        public void LoginWindowShowsItsOwnCheckAndTheClientsRefusal()
+        public void LoginWindowShowsItsOwnCheckAndTheClientsRefusal() => Host.InFreshDomain(LoginWindow);
+
+        private static void LoginWindow()
         {
             var messages = new List<string>();
             Form window = null;
