@@ -81,7 +81,7 @@ namespace TortaRia.QdBrowser
                         if (xdata.ManualRowChunks.Count > 0)
                         {
                             var rows = QdManualRowCodec.Decode(xdata.ManualRowChunks, handle);
-                            record = record.With(manualRows: rows);
+                            record = record.With(attachedManualRows: rows);
                         }
 
                         records.Add(record);

@@ -260,7 +260,7 @@ namespace TortaRia.QdBrowser
                 return;
             }
 
-            IReadOnlyList<QdRowPresentation> displayRows = QdDisplayRows.Build(result.Records, settings);
+            IReadOnlyList<QdRecord> displayRows = QdDisplayRows.Build(result.Records, settings);
             QdTableSnapshot snapshot = QdTableSnapshot.FromRecords(
                 QdTableSchema.BuildTitle(settings),
                 QdTableSchema.BuildColumns(displayRows, settings),
@@ -556,10 +556,9 @@ namespace TortaRia.QdBrowser
                 return;
             }
 
-            // The dialog's own export options and theme are discarded, and the current values are
-            // kept, because those two are changed elsewhere (the theme toggle and the export
-            // flow).
-            browserSettings = dialog.Settings.With(cadExportOptions: browserSettings.CadExportOptions, useDarkTheme: browserSettings.UseDarkTheme);
+            // The dialog's export options take effect; the theme is kept, because the theme toggle
+            // changes it.
+            browserSettings = dialog.Settings.With(useDarkTheme: browserSettings.UseDarkTheme);
             browserSettings.Save();
             Palette.ApplySettings(browserSettings);
 

@@ -25,8 +25,12 @@ namespace TortaRia.QdBrowser
         {
             if (control != null)
             {
-                // 96 DPI is the unscaled baseline, so 144 DPI gives 1.5.
-                return Math.Min(Math.Max(control.DeviceDpi / 96f, 1f), 3f);
+                // 96 DPI is the unscaled baseline, so 144 DPI gives 1.5. Mono has no DeviceDpi, so
+                // the DPI of the control's Graphics is read.
+                using (Graphics graphics = control.CreateGraphics())
+                {
+                    return Math.Min(Math.Max(graphics.DpiX / 96f, 1f), 3f);
+                }
             }
 
             return 1f;

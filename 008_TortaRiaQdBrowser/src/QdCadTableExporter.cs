@@ -344,7 +344,7 @@ namespace TortaRia.QdBrowser
                 AppendCellText(transaction, modelSpace, created, formattedValue, center, textHeight, TableLayerName, textStyleId);
                 // The kind check guards the segment lookup. Header rows never reach it because
                 // their underline flag is false.
-                if (underline && QdCadCellFormatter.GetUnderlineKind(headers, values, column) != QdUnderlineKind.None)
+                if (underline && QdCadCellFormatter.GetUnderlineKind(headers, values, column) != QdCellUnderlineKind.None)
                 {
                     // The underline is capped at 90% of the column width, so it stays inside the
                     // cell borders even when the text overflows.

@@ -121,12 +121,12 @@ public static class QdDisplayRows
                 processingTotal: string.Empty,
                 lineProcessingStats: string.Empty,
                 blockProcessingStats: string.Empty,
-                hasOpening: true,
+                isSummary: true,
                 stickyStripArea: string.Empty,
                 stickyStripMaterialArea: string.Empty,
                 stickyStripRows: string.Empty,
-                isDerived: true,
-                sourceRowNumber: i,
+                isStickyStrip: true,
+                stickyStripIndex: i,
                 linkedHandles: QdEditRules.TargetHandles(source),
                 tableCells: Array.Empty<QdTableCell>(),
                 attachedManualRows: Array.Empty<QdManualRow>()));
@@ -705,10 +705,10 @@ public static class QdDisplayRows
             area: source.StickyStripArea,
             processingNotes: string.Empty,
             processingTotal: string.Empty,
-            hasOpening: true,
+            isSummary: true,
             stickyStripArea: string.Empty,
             stickyStripMaterialArea: string.Empty,
-            isDerived: true,
+            isStickyStrip: true,
             tableCells: Array.Empty<QdTableCell>());
     }
 
@@ -726,7 +726,7 @@ public static class QdDisplayRows
             {
                 return FormatIntegerish(directDiameter);
             }
-            var qdValues = clause.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+            var qdValues = clause.Split('-');
             if (qdValues.Length >= 3
                 && TryParseDouble(qdValues[2], out var middleValue)
                 && middleValue > 0d)

@@ -511,7 +511,7 @@ namespace TortaRia.QdBrowser
                     return true;
                 }
 
-                var parts = token.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = token.Split('-');
                 if (parts.Length >= 3 &&
                     TryParseDouble(parts[2], out width) &&
                     width > 0)

@@ -156,8 +156,8 @@ namespace TortaRia.QdBrowser
         {
             var path = FindRuleCsv();
             if (path == null) return Array.Empty<QfProcessingRule>();
-            // The file is read in the system's default ANSI code page, not UTF-8.
-            return File.ReadLines(path, System.Text.Encoding.Default).Skip(1).Select(ParseRule).Where(rule => rule != null).Cast<QfProcessingRule>().ToList();
+            // The file is read as GBK (936), the code page 002 writes it in.
+            return File.ReadLines(path, System.Text.Encoding.GetEncoding(936)).Skip(1).Select(ParseRule).Where(rule => rule != null).Cast<QfProcessingRule>().ToList();
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace TortaRia.QdBrowser
             foreach (var part in value!.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (TryParseDouble(part, out width) && width > 0) return true;
-                var pieces = part.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                var pieces = part.Split('-');
                 if (pieces.Length >= 3 && TryParseDouble(pieces[2], out width) && width > 0) return true;
             }
             return false;

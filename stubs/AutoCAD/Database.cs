@@ -395,7 +395,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LayerTable : SymbolTable { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord
+    public sealed partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public bool IsLocked { get; set; }

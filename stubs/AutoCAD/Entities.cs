@@ -25,7 +25,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => (Database?.Lookup(layerId) as LayerTableRecord)?.Name ?? "0";
             set
             {
-                var layers = (LayerTable)Database.Lookup(Database.LayerTableId);
+                Database database = Database ?? AcadHost.CommandLine.Current.Database;
+                var layers = (LayerTable)database.Lookup(database.LayerTableId);
                 layerId = layers[value];
             }
         }
@@ -49,7 +50,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal abstract IEnumerable<string> Describe();
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         public abstract double StartParam { get; }
         public abstract double EndParam { get; }
