@@ -117,6 +117,11 @@ public static class QdModelJsonReader
         {
             return null;
         }
+        // Mono's serializer reads through reflection and hands the same errors on wrapped.
+        catch (TargetInvocationException ex) when (ex.InnerException is System.Xml.XmlException || ex.InnerException is System.Runtime.Serialization.SerializationException)
+        {
+            return null;
+        }
     }
 
     private static IEnumerable<string> CandidateJsonTexts(byte[] bytes)

@@ -51,6 +51,10 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["XDATA"] = AttachXData,
+                ["-LINETYPE"] = LinetypeCommand,
+                ["CHPROP"] = ChangePropertiesCommand,
+                ["SAVEAS"] = SaveAsCommand,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));

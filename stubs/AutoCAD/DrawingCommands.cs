@@ -316,6 +316,7 @@ namespace AcadHost
                 Write("\n                  " + entity.DxfName + "  Layer: \"" + entity.Layer + "\"");
                 Write("\n                            Space: Model space");
                 Write("\n                   Handle = " + id.Handle.ToString().ToLowerInvariant());
+                if (entity.ColorIndex != 256 || !entity.Linetype.Equals("ByLayer", StringComparison.OrdinalIgnoreCase)) Write("\n                 Color: " + (entity.ColorIndex == 256 ? "BYLAYER" : entity.ColorIndex.ToString(CultureInfo.InvariantCulture)) + "    Linetype: " + entity.Linetype);
                 foreach (string line in entity.Describe().Concat(entity.DescribeXData())) Write("\n                 " + line);
             }
         }

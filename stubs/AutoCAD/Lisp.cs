@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD: the AutoLISP side of the command line. It reads an expression, calls
 // registered [LispFunction]s with a ResultBuffer of their arguments and prints their result in LISP
-// form. Built-ins: quote, list, entlast, handent, ssget, load, command.
+// form. Built-ins: quote, list, entlast, handent, ssget, sssetfirst, getvar, load, command.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -158,6 +158,9 @@ namespace AcadHost
                     return new List<object> { null, args.Count > 1 ? args[1] : null };
                 case "load":
                     return host.Load(args.Count > 0 ? args[0] as string ?? throw new LispException("bad argument type: stringp " + Print(args[0])) : throw new LispException("too few arguments"));
+                case "getvar":
+                    try { return FromResult(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable(args.Count > 0 ? args[0] as string ?? "" : "")); }
+                    catch (ArgumentException) { return null; }
                 case "command":
                     if (args.Count > 0) host.RunWithAnswers(ToInput(args[0]), args.Skip(1).Select(ToInput).ToList());
                     return null;
