@@ -168,6 +168,7 @@ namespace TortaRia.QdBrowser
             }
         }
 
+        [CommandMethod("qf")]
         public void RunQf()
         {
             Document doc = AcadApp.DocumentManager.MdiActiveDocument;
