@@ -71,6 +71,8 @@ namespace TortaRia.QdBrowser
             catch (SerializationException) { return Array.Empty<QdManualRow>(); }
             catch (XmlException) { return Array.Empty<QdManualRow>(); }
             catch (ArgumentException) { return Array.Empty<QdManualRow>(); }
+            // Mono's serializer reads through reflection and hands the same errors on wrapped.
+            catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException is SerializationException || ex.InnerException is XmlException) { return Array.Empty<QdManualRow>(); }
         }
 
         private static string Serialize(RowJson[] rows)
