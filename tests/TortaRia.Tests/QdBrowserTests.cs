@@ -77,7 +77,7 @@ namespace TortaRia.Tests
         }
 
         /// <summary>A number text on layer 编号 with one XData app per field, as 001's hs_qdsz writes them.</summary>
-        private static IEnumerable<string> Label(double x, string text, params string[] fields)
+        private static IEnumerable<string> Label(int x, string text, params string[] fields)
         {
             yield return "TEXT";
             yield return x + ",100";
