@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock => false;
         public ObjectId DynamicBlockTableRecord => blockId;
 
-        internal string Name => (Database?.Lookup(blockId) as BlockTableRecord)?.Name ?? string.Empty;
+        public string Name => (Database?.Lookup(blockId) as BlockTableRecord)?.Name ?? string.Empty;
 
         internal Vector3d Scale
         {
@@ -161,5 +161,14 @@ namespace AcadHost
             double rotation = AskNumber("\nSpecify rotation angle <0>: ", 0);
             Append(new BlockReference(position, blockId) { Scale = new Vector3d(x, y, 1), Rotation = rotation * Math.PI / 180 });
         }
+    }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public static class SymbolUtilityServices
+    {
+        public static ObjectId GetBlockModelSpaceId(Database database) =>
+            ((BlockTable)database.Lookup(database.BlockTableId))[BlockTableRecord.ModelSpace];
     }
 }

@@ -67,6 +67,10 @@ namespace AcadHost
                 ["IMAGEATTACH"] = AttachImage,
                 ["-BLOCK"] = BlockCommand,
                 ["-INSERT"] = InsertCommand,
+                ["XDATA"] = AttachXData,
+                ["-LINETYPE"] = LinetypeCommand,
+                ["CHPROP"] = ChangePropertiesCommand,
+                ["SAVEAS"] = SaveAsCommand,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
