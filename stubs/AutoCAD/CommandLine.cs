@@ -51,6 +51,11 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["-LINETYPE"] = LinetypeCommand,
+                ["CHPROP"] = ChangeProperties,
+                ["-BLOCK"] = BlockCommand,
+                ["-INSERT"] = InsertCommand,
+                ["WMFOUT"] = WmfOut,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));

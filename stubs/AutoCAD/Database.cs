@@ -160,6 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var styles = new TextStyleTable();
             TextStyleTableId = AddObject(styles, ObjectId.Null);
             Textstyle = styles.AddRecord(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+            LinetypeTableId = AddLinetypeTable();
             NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
             var model = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             blocks.AddRecord(model);
@@ -373,7 +374,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class BlockTable : SymbolTable { }
 
-    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public sealed partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -395,7 +396,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LayerTable : SymbolTable { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord
+    public sealed partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public bool IsLocked { get; set; }

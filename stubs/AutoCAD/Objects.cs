@@ -119,9 +119,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<KeyValuePair<string, ObjectId>> entries = new List<KeyValuePair<string, ObjectId>>();
 
-        public int Count => entries.Count;
+        // An erased object leaves its dictionary, as in AutoCAD.
+        public int Count => entries.Count(e => !e.Value.IsErased);
 
-        private int Find(string key) => entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
+        private int Find(string key) => entries.FindIndex(e => !e.Value.IsErased && string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
 
         public bool Contains(string entryName) => Find(entryName) >= 0;
 
@@ -151,7 +152,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator<DBDictionaryEntry> GetEnumerator() => entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+        public IEnumerator<DBDictionaryEntry> GetEnumerator() => entries.Where(e => !e.Value.IsErased).Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

@@ -12,7 +12,7 @@ namespace AcadHost
         {
             Console.OutputEncoding = new UTF8Encoding(false);
             var output = Console.Out;
-            var commandLine = new CommandLine(Console.In, output);
+            var commandLine = new CommandLine(new LiveInput(Console.In), output);
             foreach (string plugin in args) commandLine.NetLoad(plugin);
             commandLine.Execute();
             return 0;

@@ -24,6 +24,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             if (name.Equals("ACADPREFIX", StringComparison.OrdinalIgnoreCase)) return AppDomain.CurrentDomain.BaseDirectory;
             if (name.Equals("CMDACTIVE", StringComparison.OrdinalIgnoreCase)) return AcadHost.CommandLine.Current.CommandActive;
+            if (name.Equals("DWGPREFIX", StringComparison.OrdinalIgnoreCase)) return AcadHost.CommandLine.Current.DrawingPrefix;
             if (Variables.TryGetValue(name, out object value)) return value;
             throw new ArgumentException("eInvalidInput: " + name);
         }
