@@ -356,6 +356,9 @@ namespace TortaRia.JgManager
                 .Concat(table.Rows.Select(r => r.Unit.Trim())).Where(u => u.Length > 0)
                 .Distinct(StringComparer.Ordinal).Cast<object>().ToArray());
             var dup = new HashSet<string>(table.DuplicateNames(), StringComparer.Ordinal);
+            // Mono's grid starts an edit of the first cell while rows are added, before it holds its
+            // value; that edit stays empty and overwrites the cell when left. Rows go in without it.
+            grid.EditMode = DataGridViewEditMode.EditProgrammatically;
             grid.Rows.Clear();
             for (int i = 0; i < table.Rows.Count; i++)
             {
@@ -378,6 +381,7 @@ namespace TortaRia.JgManager
                 // Row headers show 1-based numbers, for example "3" for the table row at index 2.
                 grid.Rows[i].HeaderCell.Value = (i + 1).ToString();
             }
+            grid.EditMode = DataGridViewEditMode.EditOnEnter;
             loading = false;
 
             if (selectRow >= 0 && selectRow < grid.Rows.Count)

@@ -587,6 +587,9 @@ namespace TortaRia.JgManager
                 .Distinct(StringComparer.Ordinal)
                 .Cast<object>().ToArray());
 
+            // Mono's grid starts an edit of the first cell while rows are added, before it holds its
+            // value; that edit stays empty and overwrites the cell when left. Rows go in without it.
+            grid.EditMode = DataGridViewEditMode.EditProgrammatically;
             grid.Rows.Clear();
             for (int index = 0; index < scheme.Rows.Count; index++)
             {
@@ -603,6 +606,7 @@ namespace TortaRia.JgManager
                     blank ? null : JgMeasure.Label(row.Measure),
                     JgMeasure.NormalizeWidth(row.StickyWidth), null, string.Empty, null);
             }
+            grid.EditMode = DataGridViewEditMode.EditOnEnter;
 
             // Conflicts are indexes of rows in the current scheme. Inconsistent names are checked
             // across the whole model.

@@ -148,6 +148,29 @@ namespace TortaRia.Tests
             button.BeginInvoke(new Action(button.PerformClick));
         }
 
+        /// <summary>Types the path as the file name of a file dialog and accepts it.</summary>
+        public static void AnswerFile(Form dialog, string path)
+        {
+            On(dialog, () =>
+            {
+                All(dialog, null).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = path;
+                dialog.AcceptButton.PerformClick();
+            });
+        }
+
+        /// <summary>Types a value into a cell of a grid, or picks it from a cell's list, and leaves the cell.</summary>
+        public static void Type(DataGridView grid, int row, string column, string value)
+        {
+            On(grid, () =>
+            {
+                grid.CurrentCell = grid.Rows[row].Cells[column];
+                grid.BeginEdit(false);
+                grid.EditingControl.Text = value;
+                grid.NotifyCurrentCellDirty(true);
+                grid.EndEdit();
+            });
+        }
+
         /// <summary>Presses a button cell of a grid, as a click on it does.</summary>
         public static void ClickCell(DataGridView grid, int row, string column)
         {
