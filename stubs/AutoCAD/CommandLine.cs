@@ -31,6 +31,7 @@ namespace AcadHost
         private readonly Dictionary<string, (MethodInfo method, CommandFlags flags)> commands = new Dictionary<string, (MethodInfo, CommandFlags)>(StringComparer.OrdinalIgnoreCase);
         private readonly Stack<(string name, CommandFlags flags)> running = new Stack<(string, CommandFlags)>();
         private int lispDepth;
+        private int linesRead;
         private readonly Dictionary<string, MethodInfo> lispFunctions = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<Type, object> instances = new Dictionary<Type, object>();
         private readonly Lisp lisp;
@@ -69,14 +70,21 @@ namespace AcadHost
                 ["-INSERT"] = InsertCommand,
                 ["XDATA"] = AttachXData,
                 ["-LINETYPE"] = LinetypeCommand,
-                ["CHPROP"] = ChangePropertiesCommand,
+                ["CHPROP"] = ChangeProperties,
                 ["SAVEAS"] = SaveAsCommand,
+                ["WMFOUT"] = WmfOut,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
         }
 
         public static CommandLine Current { get; private set; }
+
+        /// <summary>How many script lines have been taken, for a test that feeds lines while forms are open.</summary>
+        public int LinesRead => Volatile.Read(ref linesRead);
+
+        /// <summary>Whether the command line waits at the command prompt for the next script line.</summary>
+        public bool WaitingAtPrompt { get; private set; }
 
         public DocumentCollection Documents { get; }
 
@@ -219,9 +227,12 @@ namespace AcadHost
                 if (sources.Count > 1) line = ReadSourceLine();
                 else if (!scriptLines.TryTake(out line, 20))
                 {
+                    WaitingAtPrompt = true;
                     if (!scriptLines.IsCompleted) continue;
                     line = null;
                 }
+                else Interlocked.Increment(ref linesRead);
+                WaitingAtPrompt = false;
                 if (line == null)
                 {
                     if (sources.Count > 1) return null;
@@ -266,6 +277,7 @@ namespace AcadHost
                 if (scriptLines.IsCompleted) return null;
                 PumpEvents();
             }
+            Interlocked.Increment(ref linesRead);
             return line;
         }
 

@@ -160,6 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var styles = new TextStyleTable();
             TextStyleTableId = AddObject(styles, ObjectId.Null);
             Textstyle = styles.AddRecord(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+            LinetypeTableId = AddLinetypeTable();
             NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
             var model = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             blocks.AddRecord(model);

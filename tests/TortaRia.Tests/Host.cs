@@ -91,13 +91,23 @@ namespace TortaRia.Tests
         {
             private readonly System.Collections.Concurrent.BlockingCollection<string> lines = new System.Collections.Concurrent.BlockingCollection<string>();
 
+            private int sent;
+
             internal Feeder Send(params string[] batch)
             {
                 foreach (string line in batch) lines.Add(line);
+                sent += batch.Length;
                 return this;
             }
 
             internal void End() => lines.CompleteAdding();
+
+            /// <summary>Waits until the command line has run every line sent and waits at the command prompt.</summary>
+            internal void WaitUntilRead()
+            {
+                for (int i = 0; i < 1000 && !(CommandLine.Current != null && CommandLine.Current.LinesRead >= sent && CommandLine.Current.WaitingAtPrompt); i++)
+                    System.Threading.Thread.Sleep(10);
+            }
 
             public override string ReadLine() => lines.TryTake(out string line, -1) ? line : null;
         }

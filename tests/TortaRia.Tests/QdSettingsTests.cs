@@ -111,16 +111,18 @@ namespace TortaRia.Tests
         private static void PickDimension()
         {
             var feeder = new Host.Feeder();
-            Task<string> run = Start(feeder, "DIMALIGNED", "0,-50", "1234.5,-50", "0,-60", "DIMALIGNED", "0,-80", "10,-80", "T", "<>+5", "0,-90",
-                "(sssetfirst nil (ssget \"X\"))", "hs_qdsz");
+            Task<string> run = Start(feeder, "(sssetfirst nil (ssget \"X\"))", "hs_qdsz");
             QdszForm form = Host.WaitForForm<QdszForm>();
             var picked = new List<string>();
-            foreach (string dimension in new[] { "10", "11" })
+            // Each dimension is drawn while the manager stays open, then picked as the last entity.
+            foreach (string[] dimension in new[] { new[] { "0,-50", "1234.5,-50", "0,-60" }, new[] { "0,-80", "10,-80", "T", "<>+5", "0,-90" } })
             {
+                feeder.Send("DIMALIGNED").Send(dimension);
+                feeder.WaitUntilRead();
                 Press(form, "pick_05石材长度");
-                feeder.Send(dimension);
+                feeder.Send("L");
                 form = Host.WaitForForm<QdszForm>();
-                System.Threading.Thread.Sleep(200);
+                feeder.WaitUntilRead();
                 Host.OnForm(form, f => picked.Add(Host.Find(f, "value_05石材长度").Text));
             }
             feeder.End();
