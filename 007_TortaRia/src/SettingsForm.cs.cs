@@ -90,7 +90,7 @@ var panel=new TableLayoutPanel{Name=StringTable.GetString212(),Dock=DockStyle.Fi
  /// <summary>
  /// Uses the DPI of the monitor the form is currently on.
  /// </summary>
- internal void ApplyLayoutForWidth(int width){ApplyLayout(width,DeviceDpi);}
+ internal void ApplyLayoutForWidth(int width){using(Graphics graphics=CreateGraphics())ApplyLayout(width,(int)graphics.DpiX);}
  /* Explicit DPI keeps the calculation independent of the current monitor. */
  internal void ApplyLayout(int width,int dpi){bool vertical=width<ScaleForDpi(dpi);if(verticalLayout==vertical&&(vertical||layoutDpi==dpi))return;verticalLayout=vertical;layoutDpi=vertical?null:(int?)dpi;host.SuspendLayout();host.ColumnStyles.Clear();host.RowStyles.Clear();if(vertical){host.RowCount=2;host.ColumnCount=1;host.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));host.RowStyles.Add(new RowStyle(SizeType.AutoSize));host.RowStyles.Add(new RowStyle(SizeType.AutoSize));host.SetCellPosition(plateGroup,new TableLayoutPanelCellPosition(0,0));host.SetCellPosition(techGroup,new TableLayoutPanelCellPosition(0,1));}else{host.ColumnCount=2;host.SetCellPosition(plateGroup,new TableLayoutPanelCellPosition(0,0));host.SetCellPosition(techGroup,new TableLayoutPanelCellPosition(1,0));host.RowCount=1;host.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,ScaleForDpi(defaultPlatePanelWidth,dpi)));host.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));host.RowStyles.Add(new RowStyle(SizeType.AutoSize));}host.ResumeLayout(true);}
  /// <summary>
@@ -103,7 +103,7 @@ var panel=new TableLayoutPanel{Name=StringTable.GetString212(),Dock=DockStyle.Fi
  /// </summary>
  static int ScaleForDpi(int value,int dpi){if(dpi<=0)throw new ArgumentOutOfRangeException(StringTable.GetString249());return (int)Math.Ceiling(value*(double)dpi/96);}
  /* Content scrolls while buttons stay visible. */
- internal void FitToScreen(Rectangle workingArea){Size previousSize=Size;int missingClientWidth=ScaleForDpi(DeviceDpi)-outerPanel.ClientSize.Width;if(missingClientWidth>0)Width+=missingClientWidth; ApplyLayoutForWidth(outerPanel.ClientSize.Width); host.PerformLayout();int missingClientHeight=host.Height-outerPanel.ClientSize.Height;if(missingClientHeight>0)Height+=missingClientHeight;Left-=(Width-previousSize.Width)/2;Top-=(Height-previousSize.Height)/2;ClampToArea(workingArea);ApplyLayoutForWidth(outerPanel.ClientSize.Width);}
+ internal void FitToScreen(Rectangle workingArea){Size previousSize=Size;int missingClientWidth;using(Graphics graphics=CreateGraphics())missingClientWidth=ScaleForDpi((int)graphics.DpiX)-outerPanel.ClientSize.Width;if(missingClientWidth>0)Width+=missingClientWidth; ApplyLayoutForWidth(outerPanel.ClientSize.Width); host.PerformLayout();int missingClientHeight=host.Height-outerPanel.ClientSize.Height;if(missingClientHeight>0)Height+=missingClientHeight;Left-=(Width-previousSize.Width)/2;Top-=(Height-previousSize.Height)/2;ClampToArea(workingArea);ApplyLayoutForWidth(outerPanel.ClientSize.Width);}
  /* Keep the dialog within small screens by scrolling its content instead. */
  internal void ClampToArea(Rectangle workingArea){MinimumSize=new Size(Math.Min(MinimumSize.Width,workingArea.Width),Math.Min(MinimumSize.Height,workingArea.Height));Size=new Size(Math.Min(Size.Width,workingArea.Width),Math.Min(Size.Height,workingArea.Height));Left=Math.Max(workingArea.Left,Math.Min(Left,workingArea.Right-Width));Top=Math.Max(workingArea.Top,Math.Min(Top,workingArea.Bottom-Height));}
  /// <summary>

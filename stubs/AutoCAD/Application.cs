@@ -113,7 +113,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public sealed class SelectionSet
+    public sealed partial class SelectionSet
     {
         private readonly ObjectId[] ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { this.ids = new List<ObjectId>(ids).ToArray(); }

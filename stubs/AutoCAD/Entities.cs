@@ -267,7 +267,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A 2D (heavy) polyline; its vertices are Vertex2d objects of its own.</summary>
-    public sealed class Polyline2d : Curve, IEnumerable
+    public sealed partial class Polyline2d : Curve, IEnumerable
     {
         private List<ObjectId> vertexIds = new List<ObjectId>();
         private Vector3d normal = Vector3d.ZAxis;

@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
     }
 
-    public struct Point3d
+    public partial struct Point3d
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -82,11 +82,11 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     /// <summary>A 4x4 affine matrix, row-major, applied to column vectors.</summary>
-    public struct Matrix3d
+    public partial struct Matrix3d
     {
         private readonly double[] m;
 
-        private Matrix3d(double[] values) { m = values; }
+        public Matrix3d(double[] values) { m = values; }
 
         private double[] Values => m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 

@@ -257,7 +257,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class AttributeReference : DBText
+    public partial class AttributeReference : DBText
     {
         internal override string DxfName => "ATTRIB";
         public string Tag { get; set; } = string.Empty;

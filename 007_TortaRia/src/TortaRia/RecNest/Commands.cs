@@ -340,7 +340,7 @@ namespace TortaRia.RecNest
                     IReadOnlyList<Point2> outline;
                     if (sharedOutlines.TryGetValue(sourceId, out outline))
                     {
-                        part.WithOutline(outline, sharedAreas[sourceId]);
+                        part.WithOutline(outline);
                     }
                     parts.Add(part);
                 }
@@ -371,7 +371,7 @@ namespace TortaRia.RecNest
                     settings.PartSpacing,
                     false,
                     new string[0],
-                    rejectedEmpty);
+                    rejectedEmpty, null, false, false, null, null);
                 ShowRejectedSummary(editor, rejectedEmpty);
                 return;
             }

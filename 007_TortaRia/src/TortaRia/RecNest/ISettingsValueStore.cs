@@ -4,6 +4,7 @@ public enum PartSourceMode
 {
     Entity,
     Number,
+    Identifier = Entity,
 }
 
 public interface ISettingsValueStore

@@ -20,6 +20,7 @@ public enum LegacyPolylineKind
     FitCurvePoly,
     QuadSplinePoly,
     CubicSplinePoly,
+    Heavy = SimplePoly,
 }
 
 public enum BoardReadError

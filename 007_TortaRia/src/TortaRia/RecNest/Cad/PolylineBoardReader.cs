@@ -210,9 +210,9 @@ namespace TortaRia.RecNest.Cad
             string error;
             if (!SimplePolygonRegion.TryCreate(vertices, tolerance, out original, out error))
             {
-                // Only the exact error text "selfintersecting" maps to SelfIntersecting. Any other
+                // Only the region's self-intersection text maps to SelfIntersecting. Any other
                 // TryCreate error becomes Degenerate.
-                return Fail(sourceId, error == "selfintersecting" ? BoardReadError.SelfIntersecting : BoardReadError.Degenerate);
+                return Fail(sourceId, error == "Polygon self-intersects." ? BoardReadError.SelfIntersecting : BoardReadError.Degenerate);
             }
 
             SimplePolygonRegion usable = null;
