@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.PlottingServices;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace CaldaTor {
     /// <summary>
@@ -31,7 +32,7 @@ namespace CaldaTor {
                 // The device is sized to the fitted pixel dimensions, so each distinct size gets
                 // its own configuration files.
                 string pc3Name = _configCache.Ensure(size, rasterHdiPath, printerConfigDir);
-                Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath)) ?? ".");
 
                 using (Transaction transaction = document.Database.TransactionManager.StartTransaction()) {
                     ObjectId layoutId = LayoutManager.Current.GetLayoutId(LayoutManager.Current.CurrentLayout);

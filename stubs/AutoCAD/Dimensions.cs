@@ -1,139 +1,72 @@
-// Stand-in for AutoCAD: the dimensions of Autodesk.AutoCAD.DatabaseServices, held as their
-// defining points; their extents and transforms follow those points.
+// Stand-in for AutoCAD: dimensions of Autodesk.AutoCAD.DatabaseServices (an aligned dimension
+// measures the distance between its extension line origins), and the DIMALIGNED command.
 using System.Collections.Generic;
-using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class Dimension : Entity
+    public abstract partial class Dimension : Entity
     {
         internal override string DxfName => "DIMENSION";
 
-        /// <summary>The points that define the dimension, in the order of its properties.</summary>
-        internal abstract Point3d[] DefiningPoints { get; set; }
+        /// <summary>The text override; empty shows the measurement, "&lt;&gt;" stands for it.</summary>
+        public string DimensionText { get; set; } = string.Empty;
+
+        public abstract double Measurement { get; }
+
+        internal override IEnumerable<string> Describe()
+        {
+            yield return "measurement " + Format.Number(Measurement);
+            yield return "text override \"" + DimensionText + "\"";
+        }
+    }
+
+    public sealed partial class AlignedDimension : Dimension
+    {
+        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
+        {
+            XLine1Point = xLine1Point;
+            XLine2Point = xLine2Point;
+            DimLinePoint = dimensionLinePoint;
+            DimensionText = dimensionText ?? string.Empty;
+        }
+
+        public Point3d XLine1Point { get; set; }
+        public Point3d XLine2Point { get; set; }
+        public Point3d DimLinePoint { get; set; }
+        public override double Measurement => XLine1Point.DistanceTo(XLine2Point);
 
         public override Extents3d GeometricExtents
         {
             get
             {
                 Extents3d extents = Extents3d.Empty;
-                foreach (Point3d p in DefiningPoints) extents.AddPoint(p);
+                foreach (Point3d p in new[] { XLine1Point, XLine2Point, DimLinePoint }) extents.AddPoint(p);
                 return extents;
             }
         }
-
-        internal override IEnumerable<string> Describe() => DefiningPoints.Select(p => "defining point " + Format.Point(p));
     }
+}
 
-    public sealed class RotatedDimension : Dimension
+namespace AcadHost
+{
+    public sealed partial class CommandLine
     {
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-
-        internal override Point3d[] DefiningPoints
+        /// <summary>DIMALIGNED: two extension line origins, then the dimension line location, or T and a text override first.</summary>
+        private void DrawAlignedDimension()
         {
-            get => new[] { XLine1Point, XLine2Point };
-            set { XLine1Point = value[0]; XLine2Point = value[1]; }
-        }
-    }
-
-    public sealed class AlignedDimension : Dimension
-    {
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { XLine1Point, XLine2Point };
-            set { XLine1Point = value[0]; XLine2Point = value[1]; }
-        }
-    }
-
-    public sealed class RadialDimension : Dimension
-    {
-        public Point3d Center { get; set; }
-        public Point3d ChordPoint { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { Center, ChordPoint };
-            set { Center = value[0]; ChordPoint = value[1]; }
-        }
-    }
-
-    public sealed class RadialDimensionLarge : Dimension
-    {
-        public Point3d Center { get; set; }
-        public Point3d ChordPoint { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { Center, ChordPoint };
-            set { Center = value[0]; ChordPoint = value[1]; }
-        }
-    }
-
-    public sealed class DiametricDimension : Dimension
-    {
-        public Point3d ChordPoint { get; set; }
-        public Point3d FarChordPoint { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { ChordPoint, FarChordPoint };
-            set { ChordPoint = value[0]; FarChordPoint = value[1]; }
-        }
-    }
-
-    public sealed class OrdinateDimension : Dimension
-    {
-        public Point3d DefiningPoint { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { DefiningPoint };
-            set { DefiningPoint = value[0]; }
-        }
-    }
-
-    public sealed class Point3AngularDimension : Dimension
-    {
-        public Point3d CenterPoint { get; set; }
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { CenterPoint, XLine1Point, XLine2Point };
-            set { CenterPoint = value[0]; XLine1Point = value[1]; XLine2Point = value[2]; }
-        }
-    }
-
-    public sealed class ArcDimension : Dimension
-    {
-        public Point3d CenterPoint { get; set; }
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { CenterPoint, XLine1Point, XLine2Point };
-            set { CenterPoint = value[0]; XLine1Point = value[1]; XLine2Point = value[2]; }
-        }
-    }
-
-    public sealed class LineAngularDimension2 : Dimension
-    {
-        public Point3d XLine1Start { get; set; }
-        public Point3d XLine1End { get; set; }
-        public Point3d XLine2Start { get; set; }
-        public Point3d XLine2End { get; set; }
-
-        internal override Point3d[] DefiningPoints
-        {
-            get => new[] { XLine1Start, XLine1End, XLine2Start, XLine2End };
-            set { XLine1Start = value[0]; XLine1End = value[1]; XLine2Start = value[2]; XLine2End = value[3]; }
+            Point3d first = AskPoint("\nSpecify first extension line origin: ");
+            Point3d second = AskPoint("\nSpecify second extension line origin: ");
+            string text = string.Empty;
+            string input = Ask("\nSpecify dimension line location or [Text]: ");
+            if (input.Equals("T", System.StringComparison.OrdinalIgnoreCase))
+            {
+                text = ReadPromptInput("\nEnter dimension text: ") ?? throw new CancelException();
+                input = Ask("\nSpecify dimension line location: ");
+            }
+            if (!TryParsePoint(input, out Point3d location)) location = AskPoint("\nSpecify dimension line location: ");
+            Append(new AlignedDimension(first, second, location, text, ObjectId.Null));
         }
     }
 }

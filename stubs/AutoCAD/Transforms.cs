@@ -1,6 +1,5 @@
 // Stand-in for AutoCAD: Entity.TransformBy for the entities the stand-in holds (curves, polylines
-// with bulges, texts, block references, dimensions), rotations of Matrix3d, Point3d.IsEqualTo and
-// an entity's visibility.
+// with bulges, texts, block references, dimensions), Point3d.IsEqualTo and an entity's visibility.
 using System;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
@@ -9,24 +8,6 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public partial struct Matrix3d
     {
-        /// <summary>A turn by angle (radians, counter-clockwise about the axis) about the line through center.</summary>
-        public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
-        {
-            Vector3d u = axis.GetNormal();
-            double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
-            double[] r =
-            {
-                t * u.X * u.X + c, t * u.X * u.Y - s * u.Z, t * u.X * u.Z + s * u.Y,
-                t * u.X * u.Y + s * u.Z, t * u.Y * u.Y + c, t * u.Y * u.Z - s * u.X,
-                t * u.X * u.Z - s * u.Y, t * u.Y * u.Z + s * u.X, t * u.Z * u.Z + c,
-            };
-            // The translation keeps the centre in place: center - R * center.
-            double tx = center.X - (r[0] * center.X + r[1] * center.Y + r[2] * center.Z);
-            double ty = center.Y - (r[3] * center.X + r[4] * center.Y + r[5] * center.Z);
-            double tz = center.Z - (r[6] * center.X + r[7] * center.Y + r[8] * center.Z);
-            return new Matrix3d(new[] { r[0], r[1], r[2], tx, r[3], r[4], r[5], ty, r[6], r[7], r[8], tz, 0, 0, 0, 1.0 });
-        }
-
         /// <summary>The determinant of the linear part; negative for a mirror.</summary>
         internal double LinearDeterminant
         {
