@@ -61,7 +61,7 @@ namespace TortaRia.RecNest.Cad
         public static IReadOnlyList<Point2> LocalOutline(PartReadResult part, Transaction transaction, double tolerance, out double area)
         {
             area = 0.0;
-            List<Shape> shapes = ReadShapes(part, transaction, out string message);
+            List<Shape> shapes = ReadShapes(part, transaction);
             if (shapes == null)
             {
                 return null;
@@ -79,7 +79,7 @@ namespace TortaRia.RecNest.Cad
         /// <summary>The area enclosed by the part's outer closed contours; 0 when none is closed.</summary>
         public static double MeasureOuterArea(PartReadResult part, Transaction transaction, double tolerance)
         {
-            List<Shape> shapes = ReadShapes(part, transaction, out string message);
+            List<Shape> shapes = ReadShapes(part, transaction);
             return shapes == null ? 0.0 : OuterArea(shapes, tolerance);
         }
 
@@ -181,9 +181,8 @@ namespace TortaRia.RecNest.Cad
         }
 
         /// <summary>The shapes of the part's geometry, sampled for the part's own turn; null if one cannot be read.</summary>
-        private static List<Shape> ReadShapes(PartReadResult part, Transaction transaction, out string message)
+        private static List<Shape> ReadShapes(PartReadResult part, Transaction transaction)
         {
-            message = null;
             PartSource source = part == null || part.Part == null ? null : part.SourceIdentity as PartSource;
             if (source == null || source.GeometryObjectIds.Count == 0)
             {
@@ -194,7 +193,7 @@ namespace TortaRia.RecNest.Cad
             List<Shape> shapes = new List<Shape>();
             foreach (ObjectId id in source.GeometryObjectIds)
             {
-                Shape shape = ReadShape(id, transaction, angle, out message);
+                Shape shape = ReadShape(id, transaction, angle, out string message);
                 if (shape == null)
                 {
                     return null;
