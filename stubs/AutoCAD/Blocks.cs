@@ -32,7 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A reference to a block definition, placed at a position with scales and a rotation.</summary>
-    public sealed class BlockReference : Entity
+    public sealed partial class BlockReference : Entity
     {
         private ObjectId blockId;
         private Vector3d scale = new Vector3d(1, 1, 1);

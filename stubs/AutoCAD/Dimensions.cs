@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class Dimension : Entity
+    public abstract partial class Dimension : Entity
     {
         internal override string DxfName => "DIMENSION";
 
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class AlignedDimension : Dimension
+    public sealed partial class AlignedDimension : Dimension
     {
         public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
         {

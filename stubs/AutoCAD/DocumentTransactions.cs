@@ -1,5 +1,8 @@
-// Stand-in for AutoCAD: the document's transaction manager of Autodesk.AutoCAD.ApplicationServices,
-// which also redraws changed entities; the command line draws nothing, so the flush calls do nothing.
+// Stand-in for AutoCAD: the document's transaction manager of Autodesk.AutoCAD.ApplicationServices:
+// the transactions of its drawing database, and the graphics flushes, which do nothing as the
+// command line draws nothing.
+using Autodesk.AutoCAD.DatabaseServices;
+
 namespace Autodesk.AutoCAD.ApplicationServices
 {
     public sealed class TransactionManager
@@ -7,6 +10,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal TransactionManager(Document document) { Document = document; }
 
         internal Document Document { get; }
+
+        public Transaction StartTransaction() => Document.Database.TransactionManager.StartTransaction();
+
+        public OpenCloseTransaction StartOpenCloseTransaction() => Document.Database.TransactionManager.StartOpenCloseTransaction();
 
         public void QueueForGraphicsFlush() { }
 

@@ -116,6 +116,12 @@ namespace TortaRia.Tests
         internal static string LastValue(string output) =>
             output.Split('\n').Where(line => line.Length > 0).Last();
 
+        private static readonly Lazy<long> FirstHandle = new Lazy<long>(() =>
+            Convert.ToInt64(Handles(Run("LINE", "0,0", "1,1", "", "LIST", "L", ""))[0], 16));
+
+        /// <summary>The handle of the n-th object (from 0) that a script adds to a new drawing.</summary>
+        internal static string H(int n) => (FirstHandle.Value + n).ToString("x");
+
         /// <summary>The handles that LIST printed, in order.</summary>
         internal static string[] Handles(string output) =>
             System.Text.RegularExpressions.Regex.Matches(output, "Handle = ([0-9a-f]+)").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToArray();
