@@ -721,7 +721,7 @@ namespace IxdaBex
             return dest;
         }
 
-        private static List<PointF[]> ParsePolygons(string text)
+        internal static List<PointF[]> ParsePolygons(string text)
         {
             var list = new List<PointF[]>();
             if (string.IsNullOrWhiteSpace(text)) return list;
@@ -746,7 +746,7 @@ namespace IxdaBex
             return list;
         }
 
-        private static bool TryParseWindow(string text, out double[] win)
+        internal static bool TryParseWindow(string text, out double[] win)
         {
             win = new double[4];
             var parts = (text ?? string.Empty).Split(',');

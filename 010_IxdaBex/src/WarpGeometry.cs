@@ -11,7 +11,7 @@ public sealed class WarpGeometry
     /// Drawing units become pixels at 1.5 per unit; a 200 by 100 unit quad yields a 300 by 150
     /// image.
     /// </summary>
-    private const float OutputScale = 1.5f;
+    internal const float OutputScale = 1.5f;
 
     public WarpGeometry(PointF[] destinationPoints, PointF[]? sourcePoints = null)
     {
