@@ -28,9 +28,16 @@ namespace TortaRia.ImageInsert
 
         public static float GetDpiScale(Control control)
         {
-            return control == null
-                ? 1.0f
-                : Math.Min(Math.Max(control.DeviceDpi / 96.0f, 1.0f), 3.0f);
+            if (control == null)
+            {
+                return 1.0f;
+            }
+
+            // Mono has no DeviceDpi, so the DPI of the control's Graphics is read.
+            using (Graphics graphics = control.CreateGraphics())
+            {
+                return Math.Min(Math.Max(graphics.DpiX / 96.0f, 1.0f), 3.0f);
+            }
         }
 
         /// <summary>

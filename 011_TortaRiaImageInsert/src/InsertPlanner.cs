@@ -142,6 +142,7 @@ namespace TortaRia.ImageInsert
             var plans = new List<InsertItemPlan>(images.Count);
             int row = 0;
             int col = 0;
+            double rowX = 0;
             double rowMaxHeight = 0;
 
             foreach (ImageInfo image in images)
@@ -149,9 +150,10 @@ namespace TortaRia.ImageInsert
                 (double width, double height, double baseWidth, double scaleX, double scaleY) =
                     ResolveSize(settings, image);
                 rowMaxHeight = Math.Max(rowMaxHeight, height);
-                // Column step is baseWidth plus spacing. With 3000 width and 300 spacing the
-                // columns start at 0, 3300 and 6600.
-                double x = basePoint.X + col * (baseWidth + settings.HorizontalSpacing);
+                // Each column starts one baseWidth plus spacing after the previous one. With 3000
+                // width and 300 spacing the columns start at 0, 3300 and 6600.
+                double x = basePoint.X + rowX;
+                rowX += baseWidth + settings.HorizontalSpacing;
                 // The row step uses the tallest height seen so far across every row, not just the
                 // current one, so mixed heights change the spacing of later rows and can make
                 // images in one row sit at different Y values.
@@ -174,6 +176,7 @@ namespace TortaRia.ImageInsert
                 if (col >= settings.RowCount)
                 {
                     col = 0;
+                    rowX = 0;
                     row++;
                 }
             }

@@ -34,8 +34,10 @@ public static class DpiFontScaler
             return 1f;
         }
 
-        // DeviceDpi 144 divided by 96 gives 1.5; values below 96 DPI are clamped to 1.
-        return Math.Min(Math.Max(control.DeviceDpi / 96f, 1f), 3f);
+        // 144 DPI divided by 96 gives 1.5; values below 96 DPI are clamped to 1. Mono has no
+        // DeviceDpi, so the DPI of the control's Graphics is read.
+        using Graphics graphics = control.CreateGraphics();
+        return Math.Min(Math.Max(graphics.DpiX / 96f, 1f), 3f);
     }
 
     public static void ApplyTo(Control? root, float dpiScale)

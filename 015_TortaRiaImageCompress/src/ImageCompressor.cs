@@ -110,8 +110,12 @@ namespace TortaRia.ImageCompress
                 float dpiY = decoded.VerticalResolution;
                 Bitmap bitmap = new Bitmap(decoded);
                 // The Bitmap copy constructor does not carry the resolution over, so it is
-                // restored from the decoded image.
-                bitmap.SetResolution(dpiX, dpiY);
+                // restored from the decoded image when it has one; libgdiplus reads 0 from a JPEG
+                // without density units, which ResolveDpi replaces by the fallback.
+                if (dpiX > 0 && dpiY > 0)
+                {
+                    bitmap.SetResolution(dpiX, dpiY);
+                }
                 return (bitmap, dpiX, dpiY);
             }
         }

@@ -51,6 +51,7 @@ namespace AcadHost
                 ["MTEXT"] = DrawMText,
                 ["ERASE"] = EraseEntities,
                 ["-LAYER"] = LayerCommand,
+                ["SAVEAS"] = SaveAs,
             };
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
