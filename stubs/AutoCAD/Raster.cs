@@ -49,6 +49,18 @@ namespace Autodesk.AutoCAD.Geometry
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    public enum UnitsValue
+    {
+        Undefined = 0,
+        Millimeters = 4,
+    }
+
+    public sealed partial class Database
+    {
+        /// <summary>INSUNITS: the unit of the drawing, kept as set.</summary>
+        public UnitsValue Insunits { get; set; }
+    }
+
     /// <summary>The definition of an attached picture: its file and its size in pixels, read from the file.</summary>
     public sealed class RasterImageDef : DBObject
     {
@@ -63,10 +75,36 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsEmbedded => false;
         public bool ImageModified => false;
 
+        /// <summary>
+        /// Reads the file's pixel size. A relative name (".\\a.jpg") is found beside the
+        /// definition's drawing, or the active drawing when the definition is in none yet.
+        /// </summary>
+        public void Load() => Load(Database ?? AcadHost.CommandLine.Current.Document.Database);
+
+        public void Unload(bool modifyDatabase) { }
+
+        private const string ImageDictionaryName = "ACAD_IMAGE_DICT";
+
+        /// <summary>The image dictionary of the named-objects dictionary, or Null when the drawing has none.</summary>
+        public static ObjectId GetImageDictionary(Database database)
+        {
+            var named = (DBDictionary)database.Lookup(database.NamedObjectsDictionaryId);
+            return named.Contains(ImageDictionaryName) ? named.GetAt(ImageDictionaryName) : ObjectId.Null;
+        }
+
+        public static ObjectId CreateImageDictionary(Database database)
+        {
+            ObjectId existing = GetImageDictionary(database);
+            if (!existing.IsNull) return existing;
+            var named = (DBDictionary)database.Lookup(database.NamedObjectsDictionaryId);
+            named.UpgradeOpen();
+            return named.SetAt(ImageDictionaryName, new DBDictionary());
+        }
+
         /// <summary>Finds the source file (as given, or beside the drawing) and reads its pixel size from its header.</summary>
         internal void Load(Database drawing)
         {
-            string path = SourceFileName;
+            string path = SourceFileName.Replace('\\', Path.DirectorySeparatorChar);
             if (!Path.IsPathRooted(path) && !File.Exists(path) && !string.IsNullOrEmpty(drawing.Filename))
                 path = Path.Combine(Path.GetDirectoryName(drawing.Filename), path);
             if (!File.Exists(path)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Cannot find \"" + SourceFileName + "\".");
@@ -94,6 +132,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CoordinateSystem3d Orientation { get; set; }
         public bool ShowImage { get; set; } = true;
         public bool IsClipped { get; set; }
+
+        /// <summary>The stand-in keeps no reactors between images and their definitions.</summary>
+        public static void EnableReactors(bool enable) { }
+
+        public void AssociateRasterDef(RasterImageDef imageDef) => ImageDefId = imageDef.ObjectId;
 
         private Vector2d PixelSize => ((RasterImageDef)Database.Lookup(ImageDefId)).Size;
 
