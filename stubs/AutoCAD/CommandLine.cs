@@ -74,9 +74,16 @@ namespace AcadHost
                 ["SAVEAS"] = SaveAsCommand,
                 ["WMFOUT"] = WmfOut,
             };
+            // AutoCAD is a WinForms program: its windows are set up before any plug-in loads. Under
+            // Mono this also has WinForms read its GTK+ 2 colours before a plug-in's native library
+            // brings in GTK+ 3, which would end the process.
+            InitializeWindows();
             Documents = new DocumentCollection();
             Documents.Add(new Document("Drawing1.dwg"));
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void InitializeWindows() => System.Windows.Forms.Application.DoEvents();
 
         public static CommandLine Current { get; private set; }
 

@@ -38,6 +38,10 @@ namespace TortaRia.Tests
 
     public class StonePhotoTests
     {
+        // The pictures are made with OpenCV before the host starts: WinForms is set up first, as the
+        // host does, since under Mono its GTK+ 2 colours can't be read once OpenCV brought in GTK+ 3.
+        static StonePhotoTests() => System.Windows.Forms.Application.DoEvents();
+
         private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tortaria-stone-" + Guid.NewGuid().ToString("N"))).FullName;
 
         // The slab of the stone photos, in pixels of a 400x300 picture.
