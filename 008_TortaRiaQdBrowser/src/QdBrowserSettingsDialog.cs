@@ -47,11 +47,11 @@ namespace TortaRia.QdBrowser
 
             locationInput.Text = settings.Location;
             locationInput.Width = 180;
-            ConfigurePickButton(pickLocationButton, locationInput);
+            ConfigurePickButton(this, pickCadText, pickLocationButton, locationInput);
 
             materialInput.Text = settings.Material;
             materialInput.Width = 180;
-            ConfigurePickButton(pickMaterialButton, materialInput);
+            ConfigurePickButton(this, pickCadText, pickMaterialButton, materialInput);
 
             handwriteModeInput.Text = "手写模式";
             handwriteModeInput.Checked = settings.HandwriteMode;
@@ -167,22 +167,23 @@ namespace TortaRia.QdBrowser
             numberAfterInput.Enabled = handwriteModeInput.Checked;
         }
 
-        private void ConfigurePickButton(Button button, TextBox target)
+        // Also used by QfSettingsDialog, whose 部位/材料 inputs pick text the same way.
+        internal static void ConfigurePickButton(Form dialog, Func<string> pickCadText, Button button, TextBox target)
         {
             button.Text = "提取";
             button.Width = 58;
             // Without a picker the buttons stay disabled, and PickTextInto also returns early.
             button.Enabled = pickCadText != null;
-            button.Click += delegate { PickTextInto(target); };
+            button.Click += delegate { PickTextInto(dialog, pickCadText, target); };
         }
 
-        private void PickTextInto(TextBox target)
+        private static void PickTextInto(Form dialog, Func<string> pickCadText, TextBox target)
         {
             Func<string> picker = pickCadText;
             if (picker == null) return;
             // The dialog hides so the user can select text in the drawing; finally always shows it
             // again, even when the picker throws.
-            Hide();
+            dialog.Hide();
             try
             {
                 string text = picker();
@@ -191,8 +192,8 @@ namespace TortaRia.QdBrowser
             }
             finally
             {
-                Show();
-                Activate();
+                dialog.Show();
+                dialog.Activate();
             }
         }
 

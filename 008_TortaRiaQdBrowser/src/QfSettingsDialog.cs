@@ -58,10 +58,10 @@ namespace TortaRia.QdBrowser
 
             locationInput.Text = this.settings.Get("A4", "");
             locationInput.Width = 200;
-            ConfigurePickButton(pickLocationButton, locationInput);
+            QdBrowserSettingsDialog.ConfigurePickButton(this, pickCadText, pickLocationButton, locationInput);
             materialInput.Text = this.settings.Get("A04", "");
             materialInput.Width = 200;
-            ConfigurePickButton(pickMaterialButton, materialInput);
+            QdBrowserSettingsDialog.ConfigurePickButton(this, pickCadText, pickMaterialButton, materialInput);
             thicknessInput.Text = this.settings.Get("A05", "");
             stickyWidthInput.Text = this.settings.Get("A6", "");
             marginInput.Text = this.settings.Get("A45", "");
@@ -158,33 +158,6 @@ namespace TortaRia.QdBrowser
             layout.Controls.Add(input, 1, row);
             if (button != null) layout.Controls.Add(button, 2, row);
             else layout.SetColumnSpan(input, 2);
-        }
-
-        private void ConfigurePickButton(Button button, TextBox target)
-        {
-            button.Text = "提取";
-            button.Width = 58;
-            // Without a picker the buttons stay disabled.
-            button.Enabled = pickCadText != null;
-            button.Click += delegate { PickTextInto(target); };
-        }
-
-        private void PickTextInto(TextBox target)
-        {
-            Func<string> picker = pickCadText;
-            if (picker == null) return;
-            // The dialog hides so the user can select text in the drawing, and shows again after.
-            Hide();
-            try
-            {
-                string text = picker();
-                if (!string.IsNullOrWhiteSpace(text)) target.Text = text.Trim();
-            }
-            finally
-            {
-                Show();
-                Activate();
-            }
         }
     }
 }

@@ -78,10 +78,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => OwningDatabase;
         public Handle Handle => new Handle(HandleValue);
         public bool IsErased => Erased;
-        public bool IsNewObject => OwningDatabase == null;
 
         public void UpgradeOpen() => OwningDatabase?.Touch(this);
-        public void DowngradeOpen() { }
 
         public void Erase() => Erase(true);
 
@@ -239,8 +237,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database database) { this.database = database; }
 
         internal Transaction Top => active.Count == 0 ? null : active[active.Count - 1];
-        public Transaction TopTransaction => Top;
-        public int NumberOfActiveTransactions => active.Count;
 
         public Transaction StartTransaction() => Push(new Transaction(database, this));
         public OpenCloseTransaction StartOpenCloseTransaction() => (OpenCloseTransaction)Push(new OpenCloseTransaction(database, this));
@@ -312,7 +308,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ended = true;
             manager.End(this);
             // A nested transaction hands what it saved to the one around it, which may still roll back.
-            Transaction outer = manager.TopTransaction;
+            Transaction outer = manager.Top;
             if (outer != null)
             {
                 foreach (var pair in saved)

@@ -102,10 +102,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed => true;
         public double Area => Math.PI * Radius * Radius;
 
-        public override Point3d GetPointAtParameter(double value)
+        public override Point3d GetPointAtParameter(double value) => PointAt(Center, normal, Radius, value);
+
+        /// <summary>The point at an angle on a circle, measured in its plane from the plane's X axis.</summary>
+        internal static Point3d PointAt(Point3d center, Vector3d normal, double radius, double angle)
         {
             Matrix3d.ArbitraryAxes(normal, out Vector3d x, out Vector3d y);
-            return Center + x * (Radius * Math.Cos(value)) + y * (Radius * Math.Sin(value));
+            return center + x * (radius * Math.Cos(angle)) + y * (radius * Math.Sin(angle));
         }
 
         internal override IEnumerable<string> Describe()
@@ -155,11 +158,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override bool Closed => false;
 
-        public override Point3d GetPointAtParameter(double value)
-        {
-            Matrix3d.ArbitraryAxes(normal, out Vector3d x, out Vector3d y);
-            return Center + x * (Radius * Math.Cos(value)) + y * (Radius * Math.Sin(value));
-        }
+        public override Point3d GetPointAtParameter(double value) => Circle.PointAt(Center, normal, Radius, value);
 
         internal override IEnumerable<string> Describe()
         {
@@ -278,13 +277,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public new Vector3d Normal { get => normal; set => normal = value.GetNormal(); }
         public double Elevation { get; set; }
 
-        public ObjectId AppendVertex(Vertex2d vertex)
-        {
-            ObjectId id = Database.AddObject(vertex, ObjectId);
-            vertexIds.Add(id);
-            return id;
-        }
-
         private List<Vertex2d> Vertices => vertexIds.Select(id => Database.Lookup(id)).OfType<Vertex2d>().ToList();
         public override double StartParam => 0;
         public override double EndParam => Math.Max(0, Closed ? Vertices.Count : Vertices.Count - 1);
@@ -323,15 +315,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "REGION";
         public Vector3d Normal => Vector3d.ZAxis;
-
-        public static DBObjectCollection CreateFromCurves(DBObjectCollection curves)
-        {
-            var region = new Region();
-            region.boundary.AddRange(curves.Items.OfType<Curve>());
-            var result = new DBObjectCollection();
-            result.Add(region);
-            return result;
-        }
 
         public void Explode(DBObjectCollection entitySet)
         {

@@ -50,34 +50,31 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool SingleOnly { get; set; }
     }
 
     public class PromptResult
     {
-        internal PromptResult(PromptStatus status, string text) { Status = status; StringResult = text; }
+        internal PromptResult(PromptStatus status) { Status = status; }
         public PromptStatus Status { get; }
-        public string StringResult { get; }
     }
 
     public sealed class PromptPointResult : PromptResult
     {
-        internal PromptPointResult(PromptStatus status, Point3d value) : base(status, null) { Value = value; }
+        internal PromptPointResult(PromptStatus status, Point3d value) : base(status) { Value = value; }
         public Point3d Value { get; }
     }
 
     public sealed class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus status, ObjectId id, Point3d picked) : base(status, null) { ObjectId = id; PickedPoint = picked; }
+        internal PromptEntityResult(PromptStatus status, ObjectId id, Point3d picked) : base(status) { ObjectId = id; PickedPoint = picked; }
         public ObjectId ObjectId { get; }
         public Point3d PickedPoint { get; }
     }
 
     public sealed class PromptSelectionResult : PromptResult
     {
-        internal PromptSelectionResult(PromptStatus status, SelectionSet value) : base(status, null) { Value = value; }
+        internal PromptSelectionResult(PromptStatus status, SelectionSet value) : base(status) { Value = value; }
         public SelectionSet Value { get; }
     }
 
@@ -87,8 +84,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly TypedValue[] values;
 
         public SelectionFilter(TypedValue[] value) { values = value; }
-
-        public TypedValue[] GetFilter() => values;
 
         internal bool Matches(Entity entity)
         {
