@@ -286,9 +286,9 @@ namespace TortaRia.QdSettings
             if (string.IsNullOrWhiteSpace(name))
                 return;
             name = QdszZtPresets.CleanName(name);
-            // Renaming to its own name skips the overwrite question; any other existing name must
-            // be confirmed.
-            if (name != item.Preset.Name && presets.Any(p => p.Name == name)
+            // Renaming a saved preset to its own name skips the overwrite question; any other
+            // existing name must be confirmed.
+            if ((item.IsRecent || name != item.Preset.Name) && presets.Any(p => p.Name == name)
                 && MessageBox.Show(this, $"已有方案“{name}”，覆盖它？", Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
                 return;
             // A recent entry becomes a new saved preset and stays in the recent list; a saved
