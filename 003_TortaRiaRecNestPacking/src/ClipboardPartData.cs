@@ -62,8 +62,9 @@ namespace TortaRia.RecNest.Packing
             foreach (string row in rows)
             {
                 string[] split = row.Split('\t');
-                // Cells from all rows are pooled into one flat list, so a record may span lines.
-                // Only the total cell count must be a multiple of four.
+                // Cells from all rows are pooled into one flat list, but no record may span lines.
+                // Each row's cell count must be a multiple of four.
+                if (split.Length % 4 != 0) return ClipboardPartDataResult.Fail("剪贴板数据必须每条包含 4 列：编号、长、高、数量。");
                 for (int i = 0; i < split.Length; i++) cells.Add(split[i].Trim());
             }
             if (cells.Count == 0 || cells.Count % 4 != 0) return ClipboardPartDataResult.Fail("剪贴板数据必须每条包含 4 列：编号、长、高、数量。");

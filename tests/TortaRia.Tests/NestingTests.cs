@@ -102,6 +102,14 @@ namespace TortaRia.Tests
             AssertApart(plan.Placements.Select(p => (p.BoardIndex, p.Bounds)).ToList(), 0);
         }
 
+        [Fact]
+        public void ClipboardRowsHoldWholeRecordsOfFourCells()
+        {
+            Assert.Equal(new[] { "A1", "A2" }, ClipboardPartData.Parse("A1\t600\t300\t2\tA2\t400\t200\t1\r\n").Records.Select(r => r.Identifier));
+            // Two rows of two cells are not one record.
+            Assert.False(ClipboardPartData.Parse("A1\t600\r\n300\t2\r\n").Success);
+        }
+
         private static double D(Group group) => double.Parse(group.Value, CultureInfo.InvariantCulture);
 
         private static void AssertApart(List<(int board, Rect2 rect)> placed, double spacing)
