@@ -84,6 +84,8 @@ public static class InsetMask
         }
 
         using var temporary = new Mat();
+        using var sourceCopy = source.Data == destination.Data ? source.Clone() : null;
+        var erodeSource = sourceCopy ?? source;
         var destinationFilled = false;
         int previousWidth = 0;
         var bytes = structureOriginal.DataPointer;
@@ -102,7 +104,7 @@ public static class InsetMask
 
             using var partial = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(width, (radiusY - row) * 2 + 1));
             Cv2.Erode(
-                source,
+                erodeSource,
                 destinationFilled ? temporary : destination,
                 partial,
                 iterations: 1,
