@@ -44,7 +44,7 @@ public static class PlatePresetList
         // is.
         if (!double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var length) ||
             !double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var width) ||
-            length <= 0 || width <= 0 || double.IsInfinity(length) || double.IsInfinity(width))
+            !(length > 0) || !(width > 0) || double.IsInfinity(length) || double.IsInfinity(width))
         {
             return false;
         }
