@@ -38,13 +38,18 @@ namespace TortaRia.QdBrowser
 
         public static void ApplyTo(Control root, float dpiScale)
         {
+            ApplyTo(root, dpiScale, true);
+        }
+
+        private static void ApplyTo(Control root, float dpiScale, bool isRoot)
+        {
             if (root == null)
             {
                 return;
             }
 
             Font font = root.Font;
-            if (font != null)
+            if (font != null && (isRoot || root.Parent == null || !ReferenceEquals(font, root.Parent.Font)))
             {
                 // Each call replaces the font, so applying twice shrinks it again.
                 root.Font = new Font(font.FontFamily, ScaleFontSize(font.SizeInPoints, dpiScale, DefaultMinFontSize), font.Style, GraphicsUnit.Point);
@@ -52,7 +57,7 @@ namespace TortaRia.QdBrowser
 
             foreach (Control child in root.Controls)
             {
-                ApplyTo(child, dpiScale);
+                ApplyTo(child, dpiScale, false);
             }
         }
     }
