@@ -167,10 +167,15 @@ namespace TortaRia.QdBrowser
                 var y = listTop;
                 foreach (var row in rows)
                 {
+                    // Multi-line text is centred on the row anchor, so the anchor is first lowered
+                    // by half the row's extra height to keep the text clear of the previous row.
+                    var rowSpacing = HandwriteRowSpacing(row, cellHeight);
+                    var multiLineExtra = rowSpacing - cellHeight * 1.1 * 2;
+                    y -= multiLineExtra / 2;
                     WriteHandwriteRow(transaction, modelSpace, created, row, columnWidths, topLeft.X, y, topLeft.Z, cellHeight, TableLayerName, textStyleId);
                     // Rows of different heights are advanced by their own spacing, so multi-line
                     // cells do not overlap the next row.
-                    y -= HandwriteRowSpacing(row, cellHeight);
+                    y -= rowSpacing - multiLineExtra / 2;
                 }
                 transaction.Commit();
                 return created;
