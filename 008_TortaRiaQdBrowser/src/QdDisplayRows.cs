@@ -435,6 +435,9 @@ public static class QdDisplayRows
         // When no member has a positive sticky-strip area, the first member's text is kept as it
         // is.
         var stickyStripAreaText = stickyStripArea > 0 ? FormatArea(stickyStripArea) : first.StickyStripArea;
+        var stickyStripMaterialAreaText = stickyStripArea > 0
+            ? group.Select(record => record.StickyStripMaterialArea).Aggregate(SumStats)
+            : first.StickyStripMaterialArea;
         return first.With(
             handle: string.Empty,
             number: number,
@@ -443,6 +446,7 @@ public static class QdDisplayRows
             relatedArea: relatedAreaText,
             processingTotal: processingTotal,
             stickyStripArea: stickyStripAreaText,
+            stickyStripMaterialArea: stickyStripMaterialAreaText,
             lineProcessingStats: lineProcessingTotal,
             blockProcessingStats: blockProcessingTotal,
             linkedHandles: linkedHandles);
