@@ -444,13 +444,9 @@ namespace TortaRia.QdBrowser
                     totals[name] += definition.BaseLength * definition.Multiplier * pieces * 0.001;
                 }
 
-                // The scan resumes at the end of the name. When the name is empty it steps one
-                // character past the label's end, so the loop always moves forward and ends.
+                // The scan resumes at the end of the name. When the name is empty it resumes at the
+                // label's end, which lies past the label's start, so the loop always moves forward and ends.
                 index = Math.Max(nameEnd, nameStart);
-                if (index == nameStart)
-                {
-                    index++;
-                }
             }
 
             return string.Join(";", order
