@@ -43,7 +43,7 @@ namespace TortaRia.QdBrowser
             var order = new List<string>();
             var search = 0;
             // The search always moves forward. When a label is followed directly by another label,
-            // the name is empty and the search still steps on by one, so the loop ends.
+            // the name is empty and the search resumes at that next label, so the loop ends.
             while (TryFindNextDirection(processingNotes, search, definitions, out var labelStart, out var definition))
             {
                 var contentStart = labelStart + definition.Label.Length;
@@ -62,7 +62,6 @@ namespace TortaRia.QdBrowser
                 // The search resumes at the content end, so text after a line break is scanned for
                 // the next label.
                 search = Math.Max(contentEnd, contentStart);
-                if (search == contentStart) search++;
             }
             return JoinStats(order, totals);
         }

@@ -186,5 +186,14 @@ namespace TortaRia.Tests
             Assert.Equal(stickyArea, record.StickyStripArea);
             Assert.Equal(stickyMaterialArea, record.StickyStripMaterialArea);
         }
+
+        [Fact]
+        public void ASideLabelRightAfterAnotherOwnsTheNameThatFollows()
+        {
+            var xdata = new Dictionary<string, string> { ["05石材长度"] = "600", ["06石材高度"] = "300", ["08加工说明"] = "(上长)(下长)加厚" };
+
+            Assert.Equal("加厚=1.2", QdRecordFactory.FromTextAndXData("A1=2", xdata, "C", 0, 0, 0).LineProcessingStats);
+            Assert.Equal("加厚=1.2", QfProcessingCalculator.CalculateDirectionalStats("(上长)(下长)加厚", 600, 300, 2));
+        }
     }
 }
