@@ -375,7 +375,12 @@ namespace TortaRia.AsdToolbox
             listPanel.SuspendLayout();
             try
             {
+                Control[] oldItems = listPanel.Controls.Cast<Control>().ToArray();
                 listPanel.Controls.Clear();
+                foreach (Control oldItem in oldItems)
+                {
+                    oldItem.Dispose();
+                }
                 // Nodes are added from last to first. Reversing this loop reverses the order of
                 // items in listPanel.Controls.
                 for (int i = nodes.Count - 1; i >= 0; i--)
