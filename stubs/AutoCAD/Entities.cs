@@ -305,6 +305,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The vertex in its polyline's own coordinates.</summary>
         public Point3d Position { get; set; }
         public double Bulge { get; set; }
+        public Vertex2dType VertexType { get; set; }
         internal override IEnumerable<string> Describe() { yield return "at point " + Format.Point(Position); }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD: the kind of a 2D (heavy) polyline and its vertices' world positions.
+// Stand-in for AutoCAD: the kind of a 2D (heavy) polyline and of its vertices, and their world positions.
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -9,6 +9,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         FitCurvePoly = 1,
         QuadSplinePoly = 2,
         CubicSplinePoly = 3,
+    }
+
+    /// <summary>A plain vertex, or a spline's control vertex (not on the curve).</summary>
+    public enum Vertex2dType
+    {
+        SimpleVertex = 0,
+        SplineControlVertex = 1,
     }
 
     public sealed partial class Polyline2d

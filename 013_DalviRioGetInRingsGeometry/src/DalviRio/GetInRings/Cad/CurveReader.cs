@@ -142,9 +142,10 @@ internal static class CurveReader
         var vertices = new List<Vertex2d>();
         foreach (ObjectId id in polyline)
         {
-            // Only Vertex2d children are kept, and every vertex id is opened read-only through the
-            // caller's transaction.
-            if (transaction.GetObject(id, OpenMode.ForRead) is Vertex2d vertex)
+            // Only Vertex2d children that are not spline control vertices are kept, and every
+            // vertex id is opened read-only through the caller's transaction.
+            if (transaction.GetObject(id, OpenMode.ForRead) is Vertex2d vertex &&
+                vertex.VertexType != Vertex2dType.SplineControlVertex)
                 vertices.Add(vertex);
         }
 
