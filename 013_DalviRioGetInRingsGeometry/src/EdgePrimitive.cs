@@ -239,6 +239,10 @@ internal sealed class EdgePrimitive
         // at the seam.
         if (magnitude >= 2.0 * Math.PI - 1.0e-12 && relative <= angularTolerance)
             relative = 0.0;
+        // Angles just before the start, within tolerance, count as the start.
+        if (relative > magnitude + angularTolerance &&
+            relative >= 2.0 * Math.PI - angularTolerance)
+            relative = 0.0;
         if (relative <= magnitude + angularTolerance)
         {
             parameter = magnitude <= 1.0e-30 ? 0.0 : relative / magnitude;
