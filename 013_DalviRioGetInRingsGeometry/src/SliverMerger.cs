@@ -16,7 +16,7 @@ internal static class SliverMerger
 
     /// <summary>
     /// Faces that fail the filter and are not wedge slivers are dropped; each wedge sliver is
-    /// merged into every accepted face sharing an edge key with it.
+    /// merged into the first accepted face sharing an edge key with it that it can be joined to.
     /// </summary>
     internal static IReadOnlyList<Face> Apply(IReadOnlyList<Face> faces, RingLimits limits)
     {
@@ -38,6 +38,7 @@ internal static class SliverMerger
             return accepted;
         }
         var sliverKeys = wedgeSlivers.Select(sliver => new HashSet<string>(sliver.Edges.Select(EdgeKey))).ToList();
+        var used = new bool[wedgeSlivers.Count];
         var merged = new List<Face>(accepted.Count);
         foreach (var original in accepted)
         {
@@ -45,7 +46,7 @@ internal static class SliverMerger
             var result = original;
             for (var index = 0; index < wedgeSlivers.Count; index++)
             {
-                if (!sliverKeys[index].Overlaps(originalKeys))
+                if (used[index] || !sliverKeys[index].Overlaps(originalKeys))
                 {
                     continue;
                 }
@@ -55,6 +56,7 @@ internal static class SliverMerger
                 if (combined != null)
                 {
                     result = combined;
+                    used[index] = true;
                 }
             }
             merged.Add(result);
