@@ -16,11 +16,12 @@ namespace TortaRia.Tests
         };
 
         /// <summary>Draws, then runs the call with "CURVES" replaced by the list of the drawn curves, then LISTs what it made.</summary>
-        private static string RunWithCurves(string call)
+        private static string RunWithCurves(string call, string[] drawing = null)
         {
-            string[] handles = Host.Handles(Host.Run(Drawing.Concat(new[] { "LIST", "ALL", "" }).ToArray()));
+            drawing = drawing ?? Drawing;
+            string[] handles = Host.Handles(Host.Run(drawing.Concat(new[] { "LIST", "ALL", "" }).ToArray()));
             string curves = "(list " + string.Join(" ", handles.Select(h => "(handent \"" + h + "\")")) + ")";
-            return Host.Run(Drawing.Concat(new[] { call.Replace("CURVES", curves), "LIST", "ALL", "" }).ToArray());
+            return Host.Run(drawing.Concat(new[] { call.Replace("CURVES", curves), "LIST", "ALL", "" }).ToArray());
         }
 
         [Fact]
@@ -34,6 +35,16 @@ namespace TortaRia.Tests
             Assert.Contains("Handle = " + made[0] + "\n                 Closed\n                 Constant width 0.0\n                 at point X=0.0  Y=0.0  Z=0.0\n                 at point X=50.0  Y=0.0  Z=0.0\n                 at point X=50.0  Y=50.0  Z=0.0\n                 at point X=0.0  Y=50.0  Z=0.0", output);
             Assert.Contains("at point X=100.0  Y=10.0  Z=0.0  bulge 1.33333333", output);
             Assert.Contains("CIRCLE  Layer: \"0\"\n                            Space: Model space\n                   Handle = " + made[3] + "\n                 center point X=200.0  Y=25.0  Z=0.0\n                 radius 10.0", output);
+        }
+
+        [Fact]
+        public void AnArcEndIsBridgedToAnotherEdgeOnlyWithinTheTolerance()
+        {
+            // The arc's ends lie 20 from the square's sides, closer than its radius of 30.
+            string output = RunWithCurves("(hs-getinrings CURVES 0.5 0 1000000 0 1000)",
+                new[] { "LINE", "0,0", "100,0", "100,100", "0,100", "C", "ARC", "20,50", "50,80", "80,50" });
+
+            Assert.Single(Host.Handles(output).Skip(5));
         }
 
         [Fact]
