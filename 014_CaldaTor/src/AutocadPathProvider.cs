@@ -51,7 +51,7 @@ namespace CaldaTor {
             }
 
             // Keep a plugin-local fallback for portability.
-            string appFolder = AppDomain.CurrentDomain.BaseDirectory;
+            string appFolder = Path.GetDirectoryName(typeof(AutocadPathProvider).Assembly.Location);
             if (Directory.Exists(appFolder)) {
                 // The search is recursive here, unlike the other locations, and may still yield
                 // null.
