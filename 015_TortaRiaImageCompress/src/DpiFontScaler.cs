@@ -57,9 +57,21 @@ public static class DpiFontScaler
                 GraphicsUnit.Point);
         }
 
-        foreach (Control child in root.Controls)
+        ApplyToChildren(root, dpiScale);
+    }
+
+    private static void ApplyToChildren(Control parent, float dpiScale)
+    {
+        foreach (Control child in parent.Controls)
         {
-            ApplyTo(child, dpiScale);
+            if (ReferenceEquals(child.Font, parent.Font))
+            {
+                ApplyToChildren(child, dpiScale);
+            }
+            else
+            {
+                ApplyTo(child, dpiScale);
+            }
         }
     }
 }
