@@ -52,10 +52,23 @@ public static class DpiFontScaler
         }
 
         ApplyFont(root, dpiScale, minSize);
-        // Recurses into children so every nested control's font is rescaled, not only the root's.
+        // Recurses into children; those inheriting the parent font already follow the scaled parent.
         foreach (Control child in root.Controls)
         {
-            ApplyTo(child, dpiScale, minSize);
+            ApplyToChild(child, dpiScale, minSize);
+        }
+    }
+
+    private static void ApplyToChild(Control control, float dpiScale, float minSize)
+    {
+        if (control.Parent == null || !Equals(control.Font, control.Parent.Font))
+        {
+            ApplyFont(control, dpiScale, minSize);
+        }
+
+        foreach (Control child in control.Controls)
+        {
+            ApplyToChild(child, dpiScale, minSize);
         }
     }
 
