@@ -56,10 +56,11 @@ public static class FrameOrdering
                 for (var index = remaining.Count - 1; index >= 0; index--)
                 {
                     var candidate = remaining[index];
-                    // The tolerance is the larger of the row's average height and the candidate's
-                    // own height, so one tall frame can join a row of short ones.
-                    var candidateTolerance = Math.Max(tolerance, candidate.Bounds.Height);
-                    if (Math.Abs(candidate.Bounds.CenterY - anchor) > candidateTolerance)
+                    // The tolerance is half the sum of the row's average height and the candidate's
+                    // own height, so frames join only when they overlap vertically, and one tall
+                    // frame can still join a row of short ones.
+                    var candidateTolerance = (tolerance + candidate.Bounds.Height) / 2;
+                    if (Math.Abs(candidate.Bounds.CenterY - anchor) >= candidateTolerance)
                     {
                         continue;
                     }

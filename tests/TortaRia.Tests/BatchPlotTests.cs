@@ -222,6 +222,9 @@ namespace TortaRia.Tests
             };
 
             Assert.Equal("CDAB", string.Concat(FrameOrdering.Sort(frames).Select(f => f.Name)));
+            // Frames stacked edge to edge lie in two rows.
+            FrameInfo[] grid = { Frame("E", 0, 0, 100, 100), Frame("F", 100, 0, 200, 100), Frame("G", 0, 100, 100, 200), Frame("H", 100, 100, 200, 200) };
+            Assert.Equal("GHEF", string.Concat(FrameOrdering.Sort(grid).Select(f => f.Name)));
         }
 
         [Theory]
