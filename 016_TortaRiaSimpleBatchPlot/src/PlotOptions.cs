@@ -33,7 +33,9 @@ namespace TortaRia.SimpleBatchPlot
             // and -5 becomes 0.
             MarginPercent = target == PlotTarget.Paper ? 0 : System.Math.Min(20, System.Math.Max(0, marginPercent));
             MergePdf = mergePdf;
-            BaseFileName = OutputPathService.MakeSafeFileStem(baseFileName);
+            BaseFileName = string.IsNullOrWhiteSpace(baseFileName)
+                ? string.Empty
+                : OutputPathService.MakeSafeFileStem(baseFileName);
             PrinterName = printerName ?? string.Empty;
             // Copies are clamped to 1 to 99, so 0 becomes 1 and 150 becomes 99.
             PrintCopies = System.Math.Min(99, System.Math.Max(1, printCopies));
