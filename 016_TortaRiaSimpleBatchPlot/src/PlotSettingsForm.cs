@@ -206,9 +206,9 @@ namespace TortaRia.SimpleBatchPlot
             Shown += delegate { okButton.Focus(); };
             KeyDown += delegate(object sender, KeyEventArgs args)
             {
-                // Space stays a toggle for the date check box and the profile radios; elsewhere
-                // Enter and Space both press OK.
-                if (args.KeyCode == Keys.Space && (addDateCheckBox.Focused || profileRadioButtons.Any(delegate(RadioButton radio) { return radio.Focused; })))
+                // Space stays a toggle for check boxes and radios and types into text boxes;
+                // elsewhere Enter and Space both press OK.
+                if (args.KeyCode == Keys.Space && (ActiveControl is TextBoxBase || ActiveControl is CheckBox || ActiveControl is RadioButton))
                     return;
                 if (args.KeyCode != Keys.Return && args.KeyCode != Keys.Space) return;
                 args.Handled = true;
