@@ -36,12 +36,14 @@ namespace TortaRia.Loader
             // the handle set keeps that from loading twice.
             Application.DocumentManager.DocumentCreated += OnDocumentCreated;
             Application.DocumentManager.DocumentActivated += OnDocumentActivated;
+            Application.DocumentManager.DocumentToBeDestroyed += OnDocumentToBeDestroyed;
         }
 
         public void Terminate()
         {
             Application.DocumentManager.DocumentCreated -= OnDocumentCreated;
             Application.DocumentManager.DocumentActivated -= OnDocumentActivated;
+            Application.DocumentManager.DocumentToBeDestroyed -= OnDocumentToBeDestroyed;
         }
 
         private static void OnDocumentCreated(object sender, DocumentCollectionEventArgs e)
@@ -52,6 +54,14 @@ namespace TortaRia.Loader
         private static void OnDocumentActivated(object sender, DocumentCollectionEventArgs e)
         {
             LoadIntoDocument(e.Document);
+        }
+
+        private static void OnDocumentToBeDestroyed(object sender, DocumentCollectionEventArgs e)
+        {
+            if (e.Document != null)
+            {
+                LoadedDocuments.Remove(e.Document.UnmanagedObject);
+            }
         }
 
         private static void TryLoadIntoActiveDocument()
