@@ -181,7 +181,8 @@ namespace DalviRio.InscribedCenter
 
         private static Boundary ReadCircle(Circle circle)
         {
-            var center = new Point2d(circle.Center.X, circle.Center.Y);
+            var planeCenter = circle.Center.TransformBy(Matrix3d.WorldToPlane(circle.Normal));
+            var center = new Point2d(planeCenter.X, planeCenter.Y);
             var radius = circle.Radius;
             // A full circle is stored as two half arcs, starting at angles 0 and pi, each with
             // bulge 1. This lets it flow through the same bulge-based flattening as polylines.
@@ -190,7 +191,7 @@ namespace DalviRio.InscribedCenter
                 Segment.FromArcEndpoints(center, radius, 0.0, Math.PI),
                 Segment.FromArcEndpoints(center, radius, Math.PI, Math.PI)
             };
-            return new Boundary(segments, circle.Normal, circle.Center.Z);
+            return new Boundary(segments, circle.Normal, planeCenter.Z);
         }
 
         private static bool TryComputeSectorCenter(Boundary boundary, out Point2d center)
