@@ -154,7 +154,8 @@ namespace DalviRio.InscribedCenter
             var vertices = new List<Vertex2d>();
             foreach (ObjectId id in polyline)
             {
-                if (transaction.GetObject(id, OpenMode.ForRead, false) is Vertex2d vertex)
+                if (transaction.GetObject(id, OpenMode.ForRead, false) is Vertex2d vertex &&
+                    vertex.VertexType != Vertex2dType.SplineControlVertex)
                 {
                     vertices.Add(vertex);
                 }

@@ -202,7 +202,8 @@ internal static class CurveReader
         var vertices = new List<Vertex2d>();
         foreach (ObjectId id in polyline)
         {
-            if (transaction.GetObject(id, OpenMode.ForRead) is Vertex2d vertex)
+            if (transaction.GetObject(id, OpenMode.ForRead) is Vertex2d vertex &&
+                vertex.VertexType != Vertex2dType.SplineControlVertex)
             {
                 vertices.Add(vertex);
             }
