@@ -41,7 +41,8 @@ namespace TortaRia.ImageInsert
         }
 
         /// <summary>
-        /// Recurses through every child control, replacing each font with a new scaled one.
+        /// Recurses through every child control, replacing each font it does not inherit with a new
+        /// scaled one.
         /// </summary>
         public static void ApplyTo(Control root, float dpiScale)
         {
@@ -51,7 +52,8 @@ namespace TortaRia.ImageInsert
             }
 
             Font font = root.Font;
-            if (font != null)
+            // A control inheriting its parent's font already shows the scaled font.
+            if (font != null && (root.Parent == null || !ReferenceEquals(font, root.Parent.Font)))
             {
                 root.Font = new Font(
                     font.FontFamily,

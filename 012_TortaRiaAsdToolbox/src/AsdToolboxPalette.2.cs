@@ -449,7 +449,8 @@ namespace TortaRia.AsdToolbox
         private static void ApplyFont(Control control, float dpiScale)
         {
             Font font = control.Font;
-            if (font == null) return;
+            // A control inheriting its parent's font already shows the scaled font.
+            if (font == null || control.Parent != null && ReferenceEquals(font, control.Parent.Font)) return;
             control.Font = new Font(font.FontFamily, ScaleFontSize(font.SizeInPoints, dpiScale), font.Style, GraphicsUnit.Point);
         }
     }

@@ -17,7 +17,8 @@ namespace Licensing
         {
             if (control == null) return;
             var font = control.Font;
-            if (font != null)
+            // A control inheriting its parent's font already shows the scaled font.
+            if (font != null && (control.Parent == null || !ReferenceEquals(font, control.Parent.Font)))
             {
                 // Divides the point size by the clamped scale, with a floor of 6 pt. At scale 1.5
                 // a 9 pt font becomes 6 pt.
