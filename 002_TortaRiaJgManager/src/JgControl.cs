@@ -617,10 +617,10 @@ namespace TortaRia.JgManager
 
             // This counts the rows that are not blank. That figure is what the status text reports
             // as the item count.
-            int blankCount = scheme.Rows.Count(r => !r.IsBlank);
+            int filledCount = scheme.Rows.Count(r => !r.IsBlank);
             string status = conflicts.Count == 0
-                ? string.Format("共 {0} 项。点“拾取”或右键单元格可到图中拾取；拖动列边线/行头下边线可调列宽、行高。", blankCount)
-                : string.Format("共 {0} 项，{1} 行线型冲突（红色），QD 时取靠前的一行。", blankCount, conflicts.Count);
+                ? string.Format("共 {0} 项。点“拾取”或右键单元格可到图中拾取；拖动列边线/行头下边线可调列宽、行高。", filledCount)
+                : string.Format("共 {0} 项，{1} 行线型冲突（红色），QD 时取靠前的一行。", filledCount, conflicts.Count);
             if (inconsistentNames.Count > 0)
                 status = "同名加工的单位/计量方式/粘条宽度不一致：" + string.Join("、", inconsistentNames)
                     + "（QD 按全图方案靠前的一行）。" + status;
