@@ -128,15 +128,15 @@ public static class RemnantCalculator
         }
         xs = DistinctSorted(xs, tolerance);
         ys = DistinctSorted(ys, tolerance);
-        // In this grid true means free and usable, despite the array name; cells outside the
+        // In this grid true means free and usable; cells outside the
         // usable polygon or under a placement are false.
-        var occupied = new bool[xs.Count - 1, ys.Count - 1];
+        var free = new bool[xs.Count - 1, ys.Count - 1];
         for (int column = 0; column < xs.Count - 1; column++)
         for (int row = 0; row < ys.Count - 1; row++)
         {
             var cell = new Rect2(xs[column], ys[row], xs[column + 1] - xs[column], ys[row + 1] - ys[row]);
             bool usable = board.UsablePolygon == null || board.UsablePolygon.Contains(cell, tolerance);
-            occupied[column, row] = usable && !placements.Any(p => Overlap(cell, p.Bounds, tolerance));
+            free[column, row] = usable && !placements.Any(p => Overlap(cell, p.Bounds, tolerance));
         }
 
         // Scans rows top to bottom and columns left to right, so each remnant is anchored at its
@@ -144,7 +144,7 @@ public static class RemnantCalculator
         for (int row = 0; row < ys.Count - 1; row++)
         for (int column = 0; column < xs.Count - 1; column++)
         {
-            if (!occupied[column, row]) continue;
+            if (!free[column, row]) continue;
             int width = 1;
             int height = 1;
             // Remove the largest all-true rectangle anchored at this top-left cell
@@ -155,7 +155,7 @@ public static class RemnantCalculator
             {
                 int candidateWidth = 0;
                 while (column + candidateWidth < xs.Count - 1 &&
-                    occupied[column + candidateWidth, row + candidateHeight - 1]) candidateWidth++;
+                    free[column + candidateWidth, row + candidateHeight - 1]) candidateWidth++;
                 maximumWidth = System.Math.Min(maximumWidth, candidateWidth);
                 // Width can only shrink as height grows, so once a row has no free cell at the
                 // anchor column no taller rectangle is possible.
@@ -166,7 +166,7 @@ public static class RemnantCalculator
             }
             for (int clearColumn = column; clearColumn < column + width; clearColumn++)
             for (int clearRow = row; clearRow < row + height; clearRow++)
-                occupied[clearColumn, clearRow] = false;
+                free[clearColumn, clearRow] = false;
             var remnant = new Rect2(xs[column], ys[row], xs[column + width] - xs[column],
                 ys[row + height] - ys[row]);
             // The area test is strict, so a piece exactly at the minimum is dropped; with a zero
