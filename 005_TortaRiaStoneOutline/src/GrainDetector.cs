@@ -194,10 +194,10 @@ public static class GrainDetector
     private static Mat Foreground(Mat gray)
     {
         using var threshold = new Mat();
-        // Pixels above 32 become foreground. The variable bright is the fraction at or below 32.
+        // Pixels above 32 become foreground. darkFraction is the fraction at or below 32.
         Cv2.Threshold(gray, threshold, 32, 255, ThresholdTypes.Binary);
-        var bright = 1.0 - (Cv2.CountNonZero(threshold) / (double)(gray.Rows * gray.Cols));
-        if (bright < 0.12)
+        var darkFraction = 1.0 - (Cv2.CountNonZero(threshold) / (double)(gray.Rows * gray.Cols));
+        if (darkFraction < 0.12)
         {
             Cv2.Threshold(gray, threshold, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
         }
@@ -206,7 +206,7 @@ public static class GrainDetector
         var border = Math.Max(2, gray.Cols / 30);
         var bottomTransition = Math.Max(2, gray.Rows / 30);
         // The inverted second attempt runs only on the Otsu path.
-        for (var attempt = 0; attempt < (bright < 0.12 ? 2 : 1); attempt++)
+        for (var attempt = 0; attempt < (darkFraction < 0.12 ? 2 : 1); attempt++)
         {
             using var candidate = new Mat();
             if (attempt == 0)
@@ -245,7 +245,7 @@ public static class GrainDetector
             var fill = area / Math.Max(1, extent.Width * extent.Height);
             // 背景外接矩形通常包含四边。
             // 已有投影背景时，不让这种背景抢先成为识别面。
-            if (ratio < 0.15 || ratio > 0.92 || touches > 1 && bright < 0.12 || fill < 0.65)
+            if (ratio < 0.15 || ratio > 0.92 || touches > 1 && darkFraction < 0.12 || fill < 0.65)
             {
                 continue;
             }
