@@ -90,16 +90,15 @@ namespace TortaRia.RecNest.Packing
                 return RectangularBatchOptimizer.ImproveQuick(parts, boards, options, quick);
             }
 
-            // "Regular" here means a sheet that has a usable outline polygon. Its presence
-            // switches the corner policies to right-hand contact and disables the quick seed and
-            // the unrotated pass.
-            var anyRegularSheet = boards.Any(board => board.UsablePolygon != null);
+            // Any sheet that has a usable outline polygon switches the corner policies to
+            // right-hand contact and disables the quick seed and the unrotated pass.
+            var anyPolygonSheet = boards.Any(board => board.UsablePolygon != null);
             var strategies = new List<SearchStrategy>
             {
                 new SearchStrategy(SearchOrdering.Area, CandidatePolicy.Axis),
                 new SearchStrategy(SearchOrdering.LongestSide, CandidatePolicy.Axis)
             };
-            if (anyRegularSheet)
+            if (anyPolygonSheet)
             {
                 strategies.Add(new SearchStrategy(SearchOrdering.Width, CandidatePolicy.BottomRight));
                 strategies.Add(new SearchStrategy(SearchOrdering.Height, CandidatePolicy.RightBottom));
@@ -118,7 +117,7 @@ namespace TortaRia.RecNest.Packing
             // must then beat it, and with 150 or more parts it also cuts the strategy count to
             // one. With polygon sheets the seed is null, and the first strategy's plan is accepted
             // unconditionally.
-            var fastSecondChance = anyRegularSheet ? null : PlanQuick(parts, boards,
+            var fastSecondChance = anyPolygonSheet ? null : PlanQuick(parts, boards,
                 new PackingOptions(options.ProcessEdge, options.Spacing, options.Ordering,
                     PackingMode.Quick, options.AllowRotation, options.MinimumReusableRemnantAreaSquareMeters));
 
@@ -174,12 +173,12 @@ namespace TortaRia.RecNest.Packing
 
             // The batch optimiser is skipped for polygon sheets and whenever any part carries
             // toolpath members.
-            if (parts.Count >= 24 && !anyRegularSheet &&
+            if (parts.Count >= 24 && !anyPolygonSheet &&
                 parts.All(part => part.ToolpathMembers == null))
                 result = RectangularBatchOptimizer.Improve(parts, boards, options, result);
 
             // ColumnFrontFill applies only to polygon sheets in the Optimized and Optimal modes.
-            if (anyRegularSheet && options.Mode is PackingMode.Optimized or PackingMode.Optimal)
+            if (anyPolygonSheet && options.Mode is PackingMode.Optimized or PackingMode.Optimal)
                 result = ColumnFrontFill.Improve(parts, boards, options, result);
 
             return result;
