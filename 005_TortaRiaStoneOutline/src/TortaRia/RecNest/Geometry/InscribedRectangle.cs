@@ -78,8 +78,8 @@ namespace TortaRia.RecNest.Geometry
             int bestBottom = -1;
             // Holds the count of consecutive inside cells ending at the current row for each
             // column, as the histogram input to the stack pass.
-            int[] height_at_column = new int[columns];
-            bool[] inside = new bool[columns];
+            int[] columnHeights = new int[columns];
+            bool[] blocked = new bool[columns];
             List<double> intersections = new List<double>();
             // One extra slot because the sweep pushes a sentinel column at index columns.
             int[] stack = new int[columns + 1];
@@ -89,7 +89,7 @@ namespace TortaRia.RecNest.Geometry
                 double y0 = minimumY + row * cellHeight;
                 double y1 = y0 + cellHeight;
                 double rowY = 0.5 * (y0 + y1);
-                Array.Clear(inside, 0, columns);
+                Array.Clear(blocked, 0, columns);
                 intersections.Clear();
 
                 // Every edge that touches the row band marks the columns it passes through as
@@ -119,7 +119,7 @@ namespace TortaRia.RecNest.Geometry
                         double exitX = ax + (bx - ax) * t1;
                         int start = Clamp((int)Math.Floor((Math.Min(entryX, exitX) - minimumX) / cellWidth), columns);
                         int end = Clamp((int)Math.Floor((Math.Max(entryX, exitX) - minimumX) / cellWidth), columns);
-                        for (int column = start; column <= end; column++) { inside[column] = true; }
+                        for (int column = start; column <= end; column++) { blocked[column] = true; }
                     }
 
                     // Uses the half-open test, so a vertex exactly at rowY is counted once and
@@ -136,8 +136,8 @@ namespace TortaRia.RecNest.Geometry
                     while (cursor < intersections.Count && intersections[cursor] <= cellX) { cursor++; }
                     // Even-odd rule at the cell centre: an odd number of crossings to the left
                     // means inside. Blocked cells are excluded even when their centre is inside.
-                    bool cellInside = !inside[column] && cursor % 2 == 1;
-                    height_at_column[column] = cellInside ? height_at_column[column] + 1 : 0;
+                    bool cellInside = !blocked[column] && cursor % 2 == 1;
+                    columnHeights[column] = cellInside ? columnHeights[column] + 1 : 0;
                 }
 
                 int size = 0;
@@ -145,13 +145,13 @@ namespace TortaRia.RecNest.Geometry
                 // flush the stack.
                 for (int column = 0; column <= columns; column++)
                 {
-                    int current = column == columns ? 0 : height_at_column[column];
+                    int current = column == columns ? 0 : columnHeights[column];
                     // Popping on >= leaves the stack strictly increasing, so left is one past the
                     // next lower bar.
-                    while (size > 0 && height_at_column[stack[size - 1]] >= current)
+                    while (size > 0 && columnHeights[stack[size - 1]] >= current)
                     {
                         int index = stack[--size];
-                        int cellHeightCount = height_at_column[index];
+                        int cellHeightCount = columnHeights[index];
                         int left = size == 0 ? 0 : stack[size - 1] + 1;
                         int cellArea = cellHeightCount * (column - left);
                         if (cellHeightCount > 0 && cellArea > best)
@@ -182,7 +182,7 @@ namespace TortaRia.RecNest.Geometry
 
             // Greedily expand all four sides in every order and keep the largest result.
             // Every accepted state is re-validated against the original contour.
-            double[] best_rectangle = null;
+            double[] bestRectangle = null;
             foreach (int[] order in Orders)
             {
                 double left = gridLeft, top = gridTop, right = gridRight, bottom = gridBottom;
@@ -201,16 +201,16 @@ namespace TortaRia.RecNest.Geometry
                     }
                 }
                 // Strict > keeps the earliest order on ties.
-                if (best_rectangle == null || (right - left) * (bottom - top) > (best_rectangle[2] - best_rectangle[0]) * (best_rectangle[3] - best_rectangle[1]))
+                if (bestRectangle == null || (right - left) * (bottom - top) > (bestRectangle[2] - bestRectangle[0]) * (bestRectangle[3] - bestRectangle[1]))
                 {
-                    best_rectangle = new[] { left, top, right, bottom };
+                    bestRectangle = new[] { left, top, right, bottom };
                 }
             }
 
-            x = best_rectangle[0];
-            y = best_rectangle[1];
-            width = best_rectangle[2] - best_rectangle[0];
-            height = best_rectangle[3] - best_rectangle[1];
+            x = bestRectangle[0];
+            y = bestRectangle[1];
+            width = bestRectangle[2] - bestRectangle[0];
+            height = bestRectangle[3] - bestRectangle[1];
             // Can be false only if expansion collapsed a side, which is not expected after the
             // grid rectangle has been validated.
             return width > 0 && height > 0;
