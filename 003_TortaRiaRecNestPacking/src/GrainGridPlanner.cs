@@ -81,9 +81,9 @@ namespace TortaRia.RecNest.Packing
             for (int direction = 0; direction < 4; direction++)
             {
                 NestingSearchScope.Checkpoint("GrainGridPlanner");
-                var assigned = cells.ToList();
+                var unassigned = cells.ToList();
                 var placements = new List<Placement>();
-                for (int boardIndex = 0; boardIndex < boards.Count && assigned.Count > 0; boardIndex++)
+                for (int boardIndex = 0; boardIndex < boards.Count && unassigned.Count > 0; boardIndex++)
                 {
                     NestingSearchScope.Checkpoint("GrainGridPlanner");
                     Match selected = null;
@@ -92,10 +92,10 @@ namespace TortaRia.RecNest.Packing
                             for (int shiftColumn = 1 - columns.Length; shiftColumn < mask.Columns; shiftColumn++)
                             {
                                 NestingSearchScope.Checkpoint("GrainGridPlanner");
-                                search -= assigned.Count;
+                                search -= unassigned.Count;
                                 if (search < 0)
                                     return best;
-                                Cell[] members = assigned.Where(cell => mask.Contains(cell.Column + shiftColumn,
+                                Cell[] members = unassigned.Where(cell => mask.Contains(cell.Column + shiftColumn,
                                     cell.Row + shiftRow)).ToArray();
                                 // Shifts with fewer members than the current choice are skipped
                                 // before computing adjacency, since they can never win.
@@ -133,11 +133,11 @@ namespace TortaRia.RecNest.Packing
                             selected.Mask.Origin.X + selected.Column * stepX + cell.Source.SourceBounds.X - columns[0],
                             selected.Mask.Origin.Y + selected.Row * stepY + cell.Source.SourceBounds.Y - rows[0],
                             part.Width, part.Height, false));
-                        assigned.Remove(cell);
+                        unassigned.Remove(cell);
                     }
                 }
                 // Cells left unassigned become the unplaced parts of the candidate.
-                var candidate = new NestingPlan(placements, assigned.Select(cell => cell.Source.Part).ToArray());
+                var candidate = new NestingPlan(placements, unassigned.Select(cell => cell.Source.Part).ToArray());
                 candidate = GrainSubsetRefill.Improve(candidate, sources, boards, options);
                 candidate = GrainPlacedToolpathOptimizer.Improve(candidate, boards, options);
                 // The candidate is checked after the refill and toolpath steps, because those
