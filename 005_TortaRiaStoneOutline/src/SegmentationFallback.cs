@@ -269,20 +269,20 @@ namespace TortaRia.StoneOutline
                             var planes = Cv2.Split(blurred);
                             try
                             {
-                                using (var chromaDeviation = new Mat())
-                                using (var luminanceDeviation = new Mat())
+                                using (var aDeviation = new Mat())
+                                using (var bDeviation = new Mat())
                                 {
                                     // The a and b planes are measured against the interior's mean
                                     // colour, and their magnitude is the colour distance from the
                                     // board body. Lightness is left out, so a rim is only peeled
                                     // for its hue, not its brightness.
                                     Cv2.Subtract(planes[1], Scalar.All(interiorColor.Val1),
-                                        chromaDeviation, null, MatType.CV_32F);
+                                        aDeviation, null, MatType.CV_32F);
                                     Cv2.Subtract(planes[2], Scalar.All(interiorColor.Val2),
-                                        luminanceDeviation, null, MatType.CV_32F);
+                                        bDeviation, null, MatType.CV_32F);
                                     using (var chroma = new Mat())
                                     {
-                                        Cv2.Magnitude(chromaDeviation, luminanceDeviation,
+                                        Cv2.Magnitude(aDeviation, bDeviation,
                                             chroma);
                                         using (var coloredCandidates = new Mat())
                                         {
