@@ -1031,14 +1031,14 @@ namespace TortaRia.StoneOutline
                                     Cv2.SetTheRNG(savedRandomState);
                                 }
                                 using (var foreground = new Mat())
-                                using (var underBackground = new Mat())
+                                using (var probableForeground = new Mat())
                                 {
                                     Cv2.InRange(fixedMask, Scalar.All(1), Scalar.All(1),
                                         foreground);
                                     Cv2.InRange(fixedMask, Scalar.All(3), Scalar.All(3),
-                                        underBackground);
+                                        probableForeground);
                                     // Both fixed and probable foreground count as the subject.
-                                    Cv2.BitwiseOr(foreground, underBackground, foreground);
+                                    Cv2.BitwiseOr(foreground, probableForeground, foreground);
                                     Point[] candidate;
                                     try
                                     {
