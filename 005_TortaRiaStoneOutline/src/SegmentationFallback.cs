@@ -902,7 +902,7 @@ namespace TortaRia.StoneOutline
                         // The summed absolute Lab difference between subject and frame must be at
                         // least 18. Otherwise the subject cannot be told from its surroundings.
                         if (labContrast < 18) return null;
-                        bool warmContrastCandidate = false;
+                        bool restrictedCutTried = false;
                         double chromatic = Math.Sqrt(Math.Pow(subjectLab.Val1 - outsideLab.Val1, 2) +
                             Math.Pow(subjectLab.Val2 - outsideLab.Val2, 2));
                         // Only at the full 1000-pixel working size and with an a/b colour gap of
@@ -927,7 +927,7 @@ namespace TortaRia.StoneOutline
                                 {
                                     if (blurCutFrame)
                                     {
-                                        warmContrastCandidate = true;
+                                        restrictedCutTried = true;
                                         Mat area = PhotographCandidate(image, small, lab,
                                             subjectLab, true);
                                         if (area != null) return area;
@@ -937,11 +937,10 @@ namespace TortaRia.StoneOutline
                         }
                         // The unrestricted cut comes next. The restricted cut is retried only when
                         // it was not already tried above.
-                        Mat fixedBorder = PhotographCandidate(image, small, lab, subjectLab,
+                        return PhotographCandidate(image, small, lab, subjectLab,
                             false) ?? (
-                            warmContrastCandidate ? (Mat)null : PhotographCandidate(
+                            restrictedCutTried ? (Mat)null : PhotographCandidate(
                                 image, small, lab, subjectLab, true));
-                        return fixedBorder;
                     }
                 }
             }
