@@ -21,8 +21,8 @@ internal static class GrayBackgroundRefinement
         Cv2.FillPoly(candidate, new[] { reducedReference }, Scalar.All(255));
         // Closing radius is 1.2% of the shorter reduced side with a floor of 4; for a 600x400
         // reduced image that is round(4.8) = 5.
-        var inset = Math.Max(4, (int)Math.Round(Math.Min(reducedSize.Width, reducedSize.Height) * 0.012));
-        using var structure = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(inset * 2 + 1, inset * 2 + 1));
+        var closingRadius = Math.Max(4, (int)Math.Round(Math.Min(reducedSize.Width, reducedSize.Height) * 0.012));
+        using var structure = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(closingRadius * 2 + 1, closingRadius * 2 + 1));
         // Closing fills notches in the scaled-down contour so the reference shape used for the
         // trimap has no small inlets.
         Cv2.MorphologyEx(candidate, candidate, MorphTypes.Close, structure, iterations: 1, borderValue: Scalar.All(0));
@@ -31,7 +31,7 @@ internal static class GrayBackgroundRefinement
         Cv2.FillPoly(candidate, new[] { reference }, Scalar.All(255));
 
         using var interior = new Mat();
-        using var erodeElement = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(inset * 2 + 5, inset * 2 + 5));
+        using var erodeElement = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(closingRadius * 2 + 5, closingRadius * 2 + 5));
         // The rectangular erode element is slightly larger than the closing ellipse, so the
         // definite-foreground core sits inside every pixel that closing could have added.
         Cv2.Erode(candidate, interior, erodeElement, iterations: 1, borderValue: Scalar.All(0));
@@ -72,16 +72,16 @@ internal static class GrayBackgroundRefinement
         definite.SetTo(Scalar.All(0));
         Cv2.FillPoly(definite, new[] { segmented }, Scalar.All(255));
 
-        using var eyesized = new Mat();
-        Cv2.Resize(definite, eyesized, image.Size(), 0, 0, InterpolationFlags.Nearest);
+        using var fullSizeMask = new Mat();
+        Cv2.Resize(definite, fullSizeMask, image.Size(), 0, 0, InterpolationFlags.Nearest);
         // The band is two reduced pixels expressed in full-size pixels, at least 2; 4000 wide
         // reduced to 1000 gives 8.
         var tolerance = Math.Max(2, (int)Math.Ceiling((double)image.Width / reducedSize.Width * 2));
         using var tolerant = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(tolerance * 2 + 1, tolerance * 2 + 1));
         using var shrunk = new Mat();
         using var grown = new Mat();
-        Cv2.Erode(eyesized, shrunk, tolerant, iterations: 1, borderValue: Scalar.All(0));
-        Cv2.Dilate(eyesized, grown, tolerant, iterations: 1, borderValue: Scalar.All(0));
+        Cv2.Erode(fullSizeMask, shrunk, tolerant, iterations: 1, borderValue: Scalar.All(0));
+        Cv2.Dilate(fullSizeMask, grown, tolerant, iterations: 1, borderValue: Scalar.All(0));
         // AND with the grown mask removes classified pixels far outside the refined edge, and OR
         // with the shrunk mask adds pixels deep inside it, so pixels within the band keep their
         // original value.
