@@ -347,8 +347,8 @@ namespace TortaRia.QdSettings
             // text is blank. Factor scales the stored per-record totals, which were computed for
             // QD数量 pieces, e.g. a label "A1～A4" with QD数量 2 gives factor 2.
             var qty = EffectiveQuantity(record.Text.Trim().Length > 0 ? record.Text : record.TableCell("编号"), record.Get("QD数量"));
-            var database = Atof(record.Get("QD数量"));
-            var factor = database > 0 ? qty / database : 1.0;
+            var storedQuantity = Atof(record.Get("QD数量"));
+            var factor = storedQuantity > 0 ? qty / storedQuantity : 1.0;
             var area = record.Get("QD面积");
             var zt = record.Get("QD粘条面积");
             var ztMat = record.Get("QD粘条材料面积");
