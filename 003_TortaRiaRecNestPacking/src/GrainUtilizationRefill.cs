@@ -27,10 +27,10 @@ namespace TortaRia.RecNest.Packing
             if (boards.Count > 64 || baseline.Placements.Count + baseline.UnplacedParts.Count > 2048)
                 return baseline;
             NestingPlan result = XgaEarlierBoardRefill.Improve(baseline, boards, options);
-            // failures is a budget on the total number of candidate parts tried across all target
+            // candidateBudget caps the total number of candidate parts tried across all target
             // boards. Each board takes at most 128 of it.
-            int failures = 512;
-            for (int target = 0; target < boards.Count && failures > 0; target++)
+            int candidateBudget = 512;
+            for (int target = 0; target < boards.Count && candidateBudget > 0; target++)
             {
                 NestingSearchScope.Checkpoint("GrainUtilizationRefill");
                 NestingBoard board = boards[target];
@@ -53,9 +53,9 @@ namespace TortaRia.RecNest.Packing
                     item => item.Placed.Part.SourceIndex, null)
                     .Select(item => new Origin(item.Placed.Part, item.Index, -1)))
                     .Where(delegate(Origin origin) { return fitsSize(origin.Part); })
-                    .Take(Math.Min(128, failures)).ToArray();
+                    .Take(Math.Min(128, candidateBudget)).ToArray();
                 if (origins.Length == 0) continue;
-                failures -= origins.Length;
+                candidateBudget -= origins.Length;
                 // The target's existing placements are remapped to board 0 because the subset
                 // refill sees only this one board.
                 Placement[] seed = result.Placements.Where(delegate(Placement placed)
@@ -67,10 +67,10 @@ namespace TortaRia.RecNest.Packing
                 HashSet<Placement> protectedSet = new HashSet<Placement>(seed);
                 NestingPlan candidate = new NestingPlan(seed, origins.Select(
                     delegate(Origin origin) { return origin.Part; }).ToArray());
-                Placement[] locked = GrainSubsetRefill.Improve(candidate,
+                Placement[] newlyPlaced = GrainSubsetRefill.Improve(candidate,
                     sources, new[] { board }, options).Placements.Where(
                     delegate(Placement placed) { return !protectedSet.Contains(placed); }).ToArray();
-                if (locked.Length == 0) continue;
+                if (newlyPlaced.Length == 0) continue;
                 // Newly placed parts are matched back to candidates by SourceId in candidate
                 // order. The refill only places candidate parts, so each dequeue has an entry.
                 Dictionary<string, Queue<Origin>> queues = origins.GroupBy(
@@ -85,7 +85,7 @@ namespace TortaRia.RecNest.Packing
                 Dictionary<string, string> groupReplacements = new Dictionary<string, string>(StringComparer.Ordinal);
                 List<Placement> replacement = new List<Placement>();
                 int counter = 0;
-                foreach (Placement placed in locked)
+                foreach (Placement placed in newlyPlaced)
                 {
                     NestingSearchScope.Checkpoint("GrainUtilizationRefill");
                     Origin origin = queues[placed.Part.SourceId].Dequeue();
