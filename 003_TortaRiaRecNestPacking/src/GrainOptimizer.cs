@@ -46,7 +46,7 @@ namespace TortaRia.RecNest.Packing
                 sources.Any(source => source.Quantity != 1) ||
                 sources.Select(source => source.Part.SourceId).Distinct(StringComparer.Ordinal).Count() != sources.Count)
                 return best;
-            var input = new HashSet<int>();
+            var overlappingSources = new HashSet<int>();
             var byX = Enumerable.Range(0, sources.Count)
                 .OrderBy(index => sources[index].SourceBounds.X).ToArray();
             for (int position = 0; position < byX.Length; position++)
@@ -64,8 +64,8 @@ namespace TortaRia.RecNest.Packing
                     if (Math.Min(left.X + left.Width, right.X + right.Width) - Math.Max(left.X, right.X) > 0.01 &&
                         Math.Min(left.Y + left.Height, right.Y + right.Height) - Math.Max(left.Y, right.Y) > 0.01)
                     {
-                        input.Add(byX[position]);
-                        input.Add(byX[other]);
+                        overlappingSources.Add(byX[position]);
+                        overlappingSources.Add(byX[other]);
                     }
                 }
             // Overlapping sources are moved out to a loose row to the right of every source, each
@@ -76,7 +76,7 @@ namespace TortaRia.RecNest.Packing
             var parts = sources.Select((source, index) =>
             {
                 double x = source.SourceBounds.X, y = source.SourceBounds.Y;
-                if (input.Contains(index))
+                if (overlappingSources.Contains(index))
                 {
                     x = looseX;
                     looseX += source.SourceBounds.Width + 100000;
