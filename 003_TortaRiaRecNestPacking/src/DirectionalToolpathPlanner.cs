@@ -202,14 +202,14 @@ internal static class DirectionalToolpathPlanner
         {
             // The grid result is also accepted when it leaves no more parts and no more area
             // unplaced, uses no more boards, and keeps more grain neighbours together.
-            bool fewerSheets = gridResult.UnplacedParts.Count <= limitedBest.UnplacedParts.Count &&
+            bool noMoreUnplaced = gridResult.UnplacedParts.Count <= limitedBest.UnplacedParts.Count &&
                 gridResult.UnplacedParts.Sum(part => part.Area) <= limitedBest.UnplacedParts.Sum(part => part.Area) + Epsilon;
             bool fewerBoards = gridResult.Placements.Select(item => item.BoardIndex).Distinct().Count() <=
                 limitedBest.Placements.Select(item => item.BoardIndex).Distinct().Count();
-            bool caresMore = DirectionalGridPlanner.CountGrainAdjacency(gridResult, sources, options.Spacing) >
+            bool keepsMoreNeighbours = DirectionalGridPlanner.CountGrainAdjacency(gridResult, sources, options.Spacing) >
                 DirectionalGridPlanner.CountGrainAdjacency(limitedBest, sources, options.Spacing);
             if (LegacyGrainPriorityPlanner.Better(gridResult, limitedBest, sources, options.Spacing) ||
-                fewerSheets && fewerBoards && caresMore)
+                noMoreUnplaced && fewerBoards && keepsMoreNeighbours)
                 limitedBest = gridResult;
         }
         timingReport?.Invoke(string.Format(CultureInfo.InvariantCulture,
