@@ -251,17 +251,17 @@ namespace TortaRia.RecNest.Packing
                 // Textures 1 and 2 form one group and 3 and 4 the other. A part is offered only to
                 // boards in its own group. For example, a texture 3 part can go on a board with
                 // texture 4 but not on one with texture 2.
-                var small = remaining.Where(part => part.Texture > 0 && ((part.Texture <= 2) == (board.Texture <= 2))).ToArray();
-                if (small.Length == 0) continue;
+                var offered = remaining.Where(part => part.Texture > 0 && ((part.Texture <= 2) == (board.Texture <= 2))).ToArray();
+                if (offered.Length == 0) continue;
                 // Largest distance any offered part reaches from the origin, used to size the
                 // shift applied to transposed parts.
-                var parityExtent = small.Max(part => Math.Max(Math.Abs(part.SourceMinX) + part.Width, Math.Abs(part.SourceMinY) + part.Height));
+                var parityExtent = offered.Max(part => Math.Max(Math.Abs(part.SourceMinX) + part.Width, Math.Abs(part.SourceMinY) + part.Height));
                 // The factor of 4 plus the board size, spacing and 1 makes the shift larger than
                 // any part or board extent. This keeps transposed source positions well apart from
                 // untransposed ones. For example, extent 100, a 50 by 30 board and spacing 2 give
                 // 4 × 183 = 732.
                 var separation = 4.0 * (parityExtent + board.Width + board.Height + request.Options.Packing.Spacing + 1.0);
-                var runParts = small.Select(part =>
+                var runParts = offered.Select(part =>
                 {
                     // A quarter turn is applied when the part's texture differs from the board's,
                     // for example a texture 1 part on a texture 2 board. Width and height swap,
@@ -282,7 +282,7 @@ namespace TortaRia.RecNest.Packing
                 var engine = new XgaNestEngine();
                 var localResult = engine.Plan(new XgaNestingRequest(1, request.Options, runParts, new[] { runBoard }));
                 runCount++;
-                var byId = small.ToDictionary(part => part.Id, StringComparer.Ordinal);
+                var byId = offered.ToDictionary(part => part.Id, StringComparer.Ordinal);
                 var used = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var local in localResult.Placements)
                 {
