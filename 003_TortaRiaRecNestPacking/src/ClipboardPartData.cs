@@ -74,19 +74,19 @@ namespace TortaRia.RecNest.Packing
             {
                 // One-based record number used in error messages; it counts groups of four cells,
                 // not text lines.
-                int human = c / 4 + 1;
+                int recordNumber = c / 4 + 1;
                 string identifier = cells[c];
                 // Parsing stops at the first invalid record, and no partial records are returned.
-                if (identifier.Length == 0) return Fail(human, "编号不能为空。");
+                if (identifier.Length == 0) return Fail(recordNumber, "编号不能为空。");
                 double width;
-                if (!TryPositive(cells[c + 1], out width)) return Fail(human, "长必须为正数。");
+                if (!TryPositive(cells[c + 1], out width)) return Fail(recordNumber, "长必须为正数。");
                 double height;
-                if (!TryPositive(cells[c + 2], out height)) return Fail(human, "高必须为正数。");
+                if (!TryPositive(cells[c + 2], out height)) return Fail(recordNumber, "高必须为正数。");
                 int quantity;
                 // Integer style rejects decimals and thousands separators, so "2.0" fails. Zero
                 // and negatives are rejected as well.
                 if (!int.TryParse(cells[c + 3], NumberStyles.Integer, CultureInfo.InvariantCulture, out quantity) || quantity < 1)
-                    return Fail(human, "数量必须为正整数。");
+                    return Fail(recordNumber, "数量必须为正整数。");
                 records.Add(new ClipboardPartRecord(identifier, width, height, quantity));
             }
             return ClipboardPartDataResult.Ok(records);
