@@ -211,8 +211,8 @@ namespace TortaRia.RecNest.Packing
                     int bestPart = -1;
                     bool bestRotated = false;
                     Space bestSpace = null;
-                    double bestShort = double.PositiveInfinity;
-                    double bestLong = double.PositiveInfinity;
+                    double bestPrimary = double.PositiveInfinity;
+                    double bestSecondary = double.PositiveInfinity;
                     // Parts with identical width, height and rotatability score the same, so only
                     // the first of each is tried.
                     var dimensions = new HashSet<System.Tuple<double, double, bool>>();
@@ -260,16 +260,16 @@ namespace TortaRia.RecNest.Packing
                                     ? leftover : spread;
                                 // Lower primary wins; on an equal primary, lower secondary wins.
                                 // Exact ties keep the earlier candidate.
-                                if (primary > bestShort + Epsilon
-                                    || (Math.Abs(primary - bestShort) <= Epsilon
-                                    && secondary >= bestLong - Epsilon))
+                                if (primary > bestPrimary + Epsilon
+                                    || (Math.Abs(primary - bestPrimary) <= Epsilon
+                                    && secondary >= bestSecondary - Epsilon))
                                     continue;
                                 bestPart = index;
                                 bestRotated = orientation != 0;
                                 bestSpace = new Space(space.X, space.Y,
                                     candidateWidth, candidateHeight);
-                                bestShort = primary;
-                                bestLong = secondary;
+                                bestPrimary = primary;
+                                bestSecondary = secondary;
                             }
                         }
                         // Strategy 3 takes the first part that fits anywhere, using the
