@@ -175,10 +175,10 @@ internal static class CurveReader
         var result = new List<EdgePrimitive>();
         // An open polyline with n vertices has n−1 segments, and a closed one has n; the modulo
         // wraps the last segment back to vertex 0.
-        var vertexCount = polyline.Closed
+        var segmentCount = polyline.Closed
             ? polyline.NumberOfVertices
             : Math.Max(0, polyline.NumberOfVertices - 1);
-        for (var index = 0; index < vertexCount; index++)
+        for (var index = 0; index < segmentCount; index++)
         {
             var nextIndex = (index + 1) % polyline.NumberOfVertices;
             var start = polyline.GetPoint3dAt(index);
@@ -210,10 +210,10 @@ internal static class CurveReader
         }
 
         var result = new List<EdgePrimitive>();
-        var vertexCount = polyline.Closed
+        var segmentCount = polyline.Closed
             ? vertices.Count
             : Math.Max(0, vertices.Count - 1);
-        for (var index = 0; index < vertexCount; index++)
+        for (var index = 0; index < segmentCount; index++)
         {
             var nextIndex = (index + 1) % vertices.Count;
             EnsureSamePlane(vertices[index].Position, vertices[nextIndex].Position, tolerance);
