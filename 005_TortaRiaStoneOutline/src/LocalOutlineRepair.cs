@@ -20,13 +20,13 @@ public static class LocalOutlineRepair
         if (!Positive(tolerance) || !Positive(unitsX) || !Positive(unitsY))
             throw new ArgumentOutOfRangeException(nameof(tolerance));
 
-        var source_index = new Dictionary<Point, int>();
+        var indexOfVertex = new Dictionary<Point, int>();
         for (int i = 0; i < source.Length; i++)
         {
             // Duplicate vertices would make index lookup ambiguous, so repair is skipped.
-            if (source_index.ContainsKey(source[i]))
+            if (indexOfVertex.ContainsKey(source[i]))
                 return source;
-            source_index.Add(source[i], i);
+            indexOfVertex.Add(source[i], i);
         }
 
         int[] anchors;
@@ -34,9 +34,9 @@ public static class LocalOutlineRepair
             anchors = new[] { 0, source.Length / 2 };
         else
         {
-            if (candidate.Any(point => !source_index.ContainsKey(point)))
+            if (candidate.Any(point => !indexOfVertex.ContainsKey(point)))
                 return source;
-            anchors = candidate.Select(point => source_index[point]).ToArray();
+            anchors = candidate.Select(point => indexOfVertex[point]).ToArray();
             if (anchors.Distinct().Count() != anchors.Length)
                 return source;
             // Anchors must go round the contour exactly once in one direction; reversed input is
