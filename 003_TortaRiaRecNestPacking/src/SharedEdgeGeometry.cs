@@ -87,8 +87,8 @@ internal static class SharedEdgeGeometry
         // Every inflated vertex is at distance/cos(PI/sides), keeping
         // body-to-inflation separation at or above the requested distance.
         const int sides = 48;
-        double halfChord = Math.PI / sides;
-        double circumscribedRadius = distance / Math.Cos(halfChord);
+        double halfAngle = Math.PI / sides;
+        double circumscribedRadius = distance / Math.Cos(halfAngle);
         var result = new List<Point2>(convex.Count * sides);
         for (int i = 0; i < convex.Count; i++)
         {
