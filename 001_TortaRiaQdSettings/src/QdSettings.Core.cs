@@ -20,7 +20,7 @@ namespace TortaRia.QdSettings
             var l = Slots(layer);
             var list = new List<StripRow>();
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < QdszKeys.ZtRowCount; i++)
             {
                 var row = new StripRow
                 {
@@ -82,7 +82,7 @@ namespace TortaRia.QdSettings
             var jg = new List<string>();
             var layer = new List<string>();
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < QdszKeys.ZtRowCount; i++)
             {
                 var row = i < rows.Count ? rows[i] : new StripRow();
                 var w = NormalizeWidth(row.Width);
@@ -226,7 +226,7 @@ namespace TortaRia.QdSettings
         private static string[] Slots(string? value)
         {
             var parts = (value ?? string.Empty).Split('+');
-            var slots = new string[5];
+            var slots = new string[QdszKeys.ZtRowCount];
             for (var i = 0; i < slots.Length; i++)
             {
                 slots[i] = i < parts.Length ? parts[i] : string.Empty;
