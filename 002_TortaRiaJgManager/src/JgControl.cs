@@ -645,9 +645,9 @@ namespace TortaRia.JgManager
             // The limit is 255 bytes in GBK, not 255 characters. Example: 128 Chinese characters
             // take 256 bytes and are rejected. The grid is redrawn from the model to discard the
             // edit.
-            if (JgResolver.GbkByteCount(value) > 255)
+            if (JgResolver.GbkByteCount(value) > JgResolver.MaxFieldBytes)
             {
-                ShowInfo(string.Format("内容超过 {0} 字节，未保存。", 255));
+                ShowInfo(string.Format("内容超过 {0} 字节，未保存。", JgResolver.MaxFieldBytes));
                 Defer(() => RefreshGrid(e.RowIndex));
                 return;
             }
@@ -1315,7 +1315,7 @@ namespace TortaRia.JgManager
                     return false;
                 }
             }
-            if (JgResolver.GbkByteCount(name) > 255) { ShowInfo("方案名称过长。"); return false; }
+            if (JgResolver.GbkByteCount(name) > JgResolver.MaxFieldBytes) { ShowInfo("方案名称过长。"); return false; }
             return true;
         }
 
