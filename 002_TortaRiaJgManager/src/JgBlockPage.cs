@@ -818,7 +818,7 @@ namespace TortaRia.JgManager
             }
             string typed = (Convert.ToString(e.FormattedValue) ?? string.Empty).Trim();
             // Input containing a comma or "标记" is refused and the editor stays open.
-            if (typed.Contains(',') || typed.Contains("标记"))
+            if (typed.Contains(',') || typed.Contains(JgBlockTable.Marker))
             {
                 ShowInfo("单位不能包含逗号和“标记”。");
                 e.Cancel = true;

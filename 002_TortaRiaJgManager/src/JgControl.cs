@@ -675,7 +675,7 @@ namespace TortaRia.JgManager
                 case ColMeasure:
                     // Measuring by length ("len") is stored as empty, the same way the default
                     // unit is.
-                    row.Measure = JgMeasure.FromLabel(value) == "len" ? string.Empty : JgMeasure.FromLabel(value);
+                    row.Measure = JgMeasure.FromLabel(value) == JgMeasure.Length ? string.Empty : JgMeasure.FromLabel(value);
                     SyncSameName(row);
                     break;
                 case ColSticky:
@@ -763,7 +763,7 @@ namespace TortaRia.JgManager
                 return;
             string value = (Convert.ToString(e.FormattedValue) ?? string.Empty).Trim();
             // An empty unit is replaced by the default unit text before it is checked and stored.
-            if (value.Length == 0) value = "米";
+            if (value.Length == 0) value = JgMeasure.DefaultUnit;
             if (JgResolver.HasReservedChars(value) || value.IndexOfAny(new[] { '(', ')', '（', '）' }) >= 0)
             {
                 ShowInfo("单位不能包含 , : ; | 和括号。");

@@ -267,7 +267,7 @@ namespace TortaRia.JgManager
                     yield return new TypedValue(CodeRowSticky, sticky);
                 }
                 string mode = JgMeasure.Normalize(row.Measure);
-                if (mode != "len")
+                if (mode != JgMeasure.Length)
                 {
                     yield return new TypedValue(CodeRowMeasure, mode);
                 }
