@@ -23,9 +23,9 @@ namespace TortaRia.RecNest.Packing
                 var board = boards[group.Key];
                 bool hasPolygon = board.UsablePolygon != null && !QuickToolpathPlanner.IsRectangular(board);
                 if (polygonOnly && !hasPolygon) { assigned.AddRange(group); continue; }
-                // Each board is optimized alone as a one-board plan with board index 0. Line 42
-                // restores the real index; without that, placements from different boards would
-                // collide.
+                // Each board is optimized alone as a one-board plan with board index 0. The last
+                // AddRange in the loop restores the real index; without that, placements from
+                // different boards would collide.
                 var local = new NestingPlan(group.Select(placed => new Placement(placed.Part, 0, placed.X, placed.Y, placed.Width, placed.Height, placed.Rotated)).ToArray(), Array.Empty<NestingPart>());
                 var localBoards = new[] { board };
                 var localPlan = hasPolygon ? PolygonMainSeamPlanner.Improve(board, options, local, 256) : local;
