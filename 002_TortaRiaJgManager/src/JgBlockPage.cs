@@ -794,10 +794,10 @@ namespace TortaRia.JgManager
             }
             if (e.Control is ComboBox combo)
             {
-                bool unitColumn = grid.CurrentCell?.OwningColumn.Name == ColUnit;
+                bool editingUnit = grid.CurrentCell?.OwningColumn.Name == ColUnit;
                 // Only the unit column allows typing; measure stays a fixed pick list.
-                combo.DropDownStyle = unitColumn ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
-                if (unitColumn)
+                combo.DropDownStyle = editingUnit ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
+                if (editingUnit)
                 {
                     editingCombo = combo;
                     combo.SelectionChangeCommitted += OnUnitSelectionCommitted;
