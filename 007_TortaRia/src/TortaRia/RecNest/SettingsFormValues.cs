@@ -68,7 +68,7 @@ public static class SettingsFormMapper
         // before any range checks run.
         if (!TryParseDouble(v.PlateLength,out double pl)||!TryParseDouble(v.PlateWidth,out double pw)||!TryParseDouble(v.PartSpacing,out double ps)||
             !TryParseDouble(v.ProcessEdge,out double pe)||!TryParseDouble(v.XBoardSpacing,out double xs)||!TryParseDouble(v.YBoardSpacing,out double ys)||
-            !TryParseDouble(v.GroupDistance,out double gd)||!TryParseDouble(v.MinimumRemnantArea,out double joinArea)||
+            !TryParseDouble(v.GroupDistance,out double gd)||!TryParseDouble(v.MinimumRemnantArea,out double minimumRemnantArea)||
             !TryParseInt(v.ColumnCount,out int columns)||!TryParseInt(v.Multiplier,out int multiplier))
         { error="请检查所有数值字段。"; return false; }
 
@@ -79,7 +79,7 @@ public static class SettingsFormMapper
             Ordering=v.Ordering,OutputInfo=true,OutputAllInfo=true,OutputBoardPartList=v.OutputBoardPartList,
             MergeBoardListRows=v.MergeBoardListRows,MergeSameBoards=v.MergeSameBoards,
             OutputTotalPartList=v.OutputTotalPartList,ActualAreaInTotalList=v.ActualAreaInTotalList,
-            MergeTotalListRows=v.MergeTotalListRows,OutputRemnants=v.OutputRemnants,MinimumRemnantAreaSquareMeters=joinArea,
+            MergeTotalListRows=v.MergeTotalListRows,OutputRemnants=v.OutputRemnants,MinimumRemnantAreaSquareMeters=minimumRemnantArea,
             LinkedPlacement=v.LinkedPlacement,NormalizeMinimumBox=v.NormalizeMinimumBox,
             OptimizeToolpath=v.OptimizeToolpath,ToolpathLossPercent=v.ToolpathLossPercent,IsClone=v.IsClone,
             Mode=v.Mode,RecognizeQuantity=v.RecognizeQuantity,QuantitySeparator=v.QuantitySeparator,
