@@ -19,7 +19,7 @@ public sealed class NestingSettingsStore
     /// Names checked to decide whether a path holds settings and copied during migration; a value
     /// whose name is not listed here is never migrated.
     /// </summary>
-    private static readonly string[] values =
+    private static readonly string[] knownNames =
     {
         "PlateLength", "PlateWidth", "PartSpacing", "ProcessEdge", "XBorderSpacing", "YBorderSpacing",
         "AutoGroup", "AutoGroupDistance", "Col", "PlateN", "SelQty", "EOLTOECLIP", "IsReadSEL", "QCLIPSYM", "SymAhead",
@@ -35,7 +35,7 @@ public sealed class NestingSettingsStore
     {
         // Migration runs only while no listed name exists at the current path, so after the first
         // Save (or any single listed value) it never runs again.
-        if (!HasCurrent(CurrentPath))
+        if (!HasAnyKnownName(CurrentPath))
             MigrateLegacy();
 
         // Defaults builds a fresh instance on every access, so changing it here cannot leak into
@@ -177,9 +177,9 @@ public sealed class NestingSettingsStore
     {
         // LegacyPath takes priority; values from LegacyLispPath are copied only when LegacyPath
         // holds no listed name.
-        string source = HasCurrent(LegacyPath) ? LegacyPath : HasCurrent(LegacyLispPath) ? LegacyLispPath : null;
+        string source = HasAnyKnownName(LegacyPath) ? LegacyPath : HasAnyKnownName(LegacyLispPath) ? LegacyLispPath : null;
         if (source is null) return;
-        foreach (string name in values)
+        foreach (string name in knownNames)
         {
             string v = store.Read(source, name);
             // Copied as raw strings; parsing and range checks happen later during Load.
@@ -187,9 +187,9 @@ public sealed class NestingSettingsStore
         }
     }
 
-    private bool HasCurrent(string path)
+    private bool HasAnyKnownName(string path)
     {
-        foreach (string name in values)
+        foreach (string name in knownNames)
             if (store.Read(path, name) is not null) return true;
         return false;
     }
