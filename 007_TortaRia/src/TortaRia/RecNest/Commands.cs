@@ -1237,7 +1237,7 @@ namespace TortaRia.RecNest
             IList<PartReadResult> output, Editor editor)
         {
             List<SelectionGroup> boundaries = fixedGroups.Concat(rotatableGroups).ToList();
-            List<AssociatedBoundary> unique = new List<AssociatedBoundary>(boundaries.Count);
+            List<AssociatedBoundary> associatedBoundaries = new List<AssociatedBoundary>(boundaries.Count);
             List<string> sourceIds = new List<string>(boundaries.Count);
             for (int i = 0; i < boundaries.Count; i++)
             {
@@ -1246,7 +1246,7 @@ namespace TortaRia.RecNest
                 // fixedGroups.Count marks a fixed group.
                 string sourceId = "自动分组-" + i;
                 sourceIds.Add(sourceId);
-                unique.Add(AssociatedBoundary.Create(sourceId, i, group.Bounds.Corners.ToArray()));
+                associatedBoundaries.Add(AssociatedBoundary.Create(sourceId, i, group.Bounds.Corners.ToArray()));
             }
 
             Dictionary<string, ObjectId> textBySource = new Dictionary<string, ObjectId>(StringComparer.Ordinal);
@@ -1257,7 +1257,7 @@ namespace TortaRia.RecNest
             {
                 IReadOnlyList<AssociatedText> texts =
                     ScanModelTexts(database, transaction, originallySelected, out textBySource);
-                associations = AssociatedTextOwnership.Assign(unique, texts, tolerance);
+                associations = AssociatedTextOwnership.Assign(associatedBoundaries, texts, tolerance);
             }
             for (int i = 0; i < boundaries.Count; i++)
             {
