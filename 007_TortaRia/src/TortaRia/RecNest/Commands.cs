@@ -834,13 +834,12 @@ namespace TortaRia.RecNest
                 return null;
             }
 
-            IReadOnlyDictionary<string, NestingListSource> sources = listSources;
             // Boards are merged when their placements match by key. The key is the trimmed
             // identifier plus width and height, each passed through BoardMerger.Size. Example:
             // "A1", 600, 400 gives "A1_" + Size(600) + "_" + Size(400).
             BoardMergeResult result = BoardMerger.Merge(plan, boards, delegate(Placement placement)
             {
-                NestingListSource listSource = sources[placement.Part.SourceId];
+                NestingListSource listSource = listSources[placement.Part.SourceId];
                 return (listSource.Identifier ?? string.Empty).Trim()
                        + "_" + BoardMerger.Size(listSource.Width)
                        + "_" + BoardMerger.Size(listSource.Height);
