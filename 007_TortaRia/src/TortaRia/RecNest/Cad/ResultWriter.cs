@@ -92,7 +92,7 @@ namespace TortaRia.RecNest.Cad
                         // Only the ids in GeometryObjectIds are measured for the fit check. Every
                         // other id on the part (text and the like) gets the quantity label and the
                         // 180° text flip instead.
-                        var needsIndividualLabel = new HashSet<ObjectId>(identity.GeometryObjectIds);
+                        var geometryIds = new HashSet<ObjectId>(identity.GeometryObjectIds);
                         var matrix = PartTransform.Create(source.Part, placement).ToMatrix();
                         var transformedEntities = new List<Entity>(identity.ObjectIds.Count);
                         if (isClone)
@@ -113,11 +113,11 @@ namespace TortaRia.RecNest.Cad
                                 var entity = transaction.GetObject(pair.Value, OpenMode.ForWrite) as Entity;
                                 if (entity == null) throw new InvalidOperationException(StringTable.GetString518());
                                 entity.TransformBy(matrix);
-                                if (!needsIndividualLabel.Contains(id)) TransformLabel(entity, quantityLabel);
+                                if (!geometryIds.Contains(id)) TransformLabel(entity, quantityLabel);
                                 // After the part is turned 180°, its text is turned back about its
                                 // own centre so it still reads upright.
-                                if (placement.Rotated180 && !needsIndividualLabel.Contains(id)) RotateText(entity);
-                                if (needsIndividualLabel.Contains(id)) AddTransformedEntity(entity, transaction, transformedEntities);
+                                if (placement.Rotated180 && !geometryIds.Contains(id)) RotateText(entity);
+                                if (geometryIds.Contains(id)) AddTransformedEntity(entity, transaction, transformedEntities);
                             }
                         }
                         else
@@ -128,9 +128,9 @@ namespace TortaRia.RecNest.Cad
                                 var entity = transaction.GetObject(id, OpenMode.ForWrite) as Entity;
                                 if (entity == null) throw new InvalidOperationException(StringTable.GetString511());
                                 entity.TransformBy(matrix);
-                                if (!needsIndividualLabel.Contains(id)) TransformLabel(entity, quantityLabel);
-                                if (placement.Rotated180 && !needsIndividualLabel.Contains(id)) RotateText(entity);
-                                if (needsIndividualLabel.Contains(id))
+                                if (!geometryIds.Contains(id)) TransformLabel(entity, quantityLabel);
+                                if (placement.Rotated180 && !geometryIds.Contains(id)) RotateText(entity);
+                                if (geometryIds.Contains(id))
                                     AddTransformedEntity(entity, transaction, transformedEntities);
                             }
                         }
