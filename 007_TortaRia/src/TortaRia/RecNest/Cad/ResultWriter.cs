@@ -77,7 +77,7 @@ namespace TortaRia.RecNest.Cad
                     var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
                     var modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
                     var layerId = EnsureLayer(database, transaction, StringTable.GetString514(), 7);
-                    var textLayerId = EnsureBoardTextLayer(database, transaction);
+                    var textStyleId = EnsureBoardTextStyle(database, transaction);
                     var boardOutlineLayerId = drawBoardOutlines
                         ? EnsureLayer(database, transaction, StringTable.GetString515(), 1)
                         : ObjectId.Null;
@@ -139,7 +139,7 @@ namespace TortaRia.RecNest.Cad
                         // rolled back.
                         AddFrame(transformedEntities, placement.Bounds, boards[placement.BoardIndex], tolerance);
                     }
-                    AddBoardLabels(modelSpace, transaction, boards, information, layerId, textLayerId);
+                    AddBoardLabels(modelSpace, transaction, boards, information, layerId, textStyleId);
                     if (drawBoardOutlines)
                     {
                         for (var boardIndex = 0; boardIndex < boards.Count; boardIndex++)
@@ -147,9 +147,9 @@ namespace TortaRia.RecNest.Cad
                     }
                     AddRejectedMarkers(database, modelSpace, transaction, rejected);
                     AddNestingLists(modelSpace, transaction, plan, boards, lists, outputBoardList, outputTotalList,
-                        actualArea, mergeTotalList, mergeBoardList, boardMerge, layerId, textLayerId);
+                        actualArea, mergeTotalList, mergeBoardList, boardMerge, layerId, textStyleId);
                     AddRemnantList(modelSpace, transaction, boards, remnants, remnantGroups, boardMerge,
-                        remnantLayerId, textLayerId);
+                        remnantLayerId, textStyleId);
                     transaction.Commit();
                 }
                 catch { transaction.Abort(); throw; }
@@ -187,7 +187,7 @@ namespace TortaRia.RecNest.Cad
                     var modelSpace = (BlockTableRecord)transaction.GetObject(
                         blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
                     var layerId = EnsureLayer(database, transaction, StringTable.GetString514(), 7);
-                    var textLayerId = EnsureBoardTextLayer(database, transaction);
+                    var textStyleId = EnsureBoardTextStyle(database, transaction);
                     var boardOutlineLayerId = drawBoardOutlines
                         ? EnsureLayer(database, transaction, StringTable.GetString515(), 1)
                         : ObjectId.Null;
@@ -198,18 +198,18 @@ namespace TortaRia.RecNest.Cad
                     {
                         var placement = plan.Placements[placementIndex];
                         AddGeneratedPartOutline(modelSpace, transaction, placement.Bounds,
-                            sources[placement.Part.SourceId].Identifier, layerId, textLayerId);
+                            sources[placement.Part.SourceId].Identifier, layerId, textStyleId);
                     }
-                    AddBoardLabels(modelSpace, transaction, boards, information, layerId, textLayerId);
+                    AddBoardLabels(modelSpace, transaction, boards, information, layerId, textStyleId);
                     if (drawBoardOutlines)
                     {
                         for (var boardIndex = 0; boardIndex < boards.Count; boardIndex++)
                             AddBoardOutline(modelSpace, transaction, boards[boardIndex], boardOutlineLayerId);
                     }
                     AddNestingLists(modelSpace, transaction, plan, boards, lists, outputBoardList, outputTotalList,
-                        actualArea, mergeTotalList, mergeBoardList, boardMerge, layerId, textLayerId);
+                        actualArea, mergeTotalList, mergeBoardList, boardMerge, layerId, textStyleId);
                     AddRemnantList(modelSpace, transaction, boards, remnants, remnantGroups, boardMerge,
-                        remnantLayerId, textLayerId);
+                        remnantLayerId, textStyleId);
                     transaction.Commit();
                 }
                 catch { transaction.Abort(); throw; }
@@ -579,7 +579,7 @@ namespace TortaRia.RecNest.Cad
             return id;
         }
 
-        private static ObjectId EnsureBoardTextLayer(Database database, Transaction transaction)
+        private static ObjectId EnsureBoardTextStyle(Database database, Transaction transaction)
         {
             var styles = (TextStyleTable)transaction.GetObject(database.TextStyleTableId, OpenMode.ForRead);
             if (styles.Has(StringTable.GetString540()))
