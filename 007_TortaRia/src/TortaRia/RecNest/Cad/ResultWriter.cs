@@ -407,25 +407,25 @@ namespace TortaRia.RecNest.Cad
                 rows.Add(new[] { StringTable.GetString527(), StringTable.GetString530(), (originalArea * 1e-6).ToString(StringTable.GetString531()), StringTable.GetString527(), StringTable.GetString527(), StringTable.GetString527() });
                 rows.Add(new[] { StringTable.GetString527(), StringTable.GetString532(), reportPlan.Placements.Count.ToString(), StringTable.GetString527(), StringTable.GetString527(), StringTable.GetString527() });
                 rows.Add(new[] { StringTable.GetString527(), StringTable.GetString533(), (partArea * 1e-6).ToString(StringTable.GetString531()), StringTable.GetString527(), StringTable.GetString527(), StringTable.GetString527() });
-                var columnWidth = Area(rows, textHeight);
+                var tableWidth = TableWidth(rows, textHeight);
                 var firstBoard = actualBoards[0];
                 var tableTop = firstBoard.OutlineY + firstBoard.OutlineHeight;
                 AddTable(modelSpace, transaction,
-                    new Point3d(firstBoard.OutlineX - 500.0 - columnWidth, tableTop, 0),
+                    new Point3d(firstBoard.OutlineX - 500.0 - tableWidth, tableTop, 0),
                     rows, textHeight, layerId, textStyleId);
             }
         }
 
         private static void AddTable(BlockTableRecord modelSpace, Transaction transaction,
-            Point3d topLeft, IReadOnlyList<string[]> rows, double actualBoardWidth,
+            Point3d topLeft, IReadOnlyList<string[]> rows, double textHeight,
             ObjectId layerId, ObjectId textStyleId)
         {
-            var columns = ColumnWidths(rows, actualBoardWidth);
+            var columns = ColumnWidths(rows, textHeight);
             var columnCount = columns.Length;
             var right = topLeft.X + columns.Sum();
             // Each row is twice the text height, and text sits at mid height of its row. Starting
             // one text height below the top centres it vertically.
-            var tableHeight = rows.Count * actualBoardWidth * 2;
+            var tableHeight = rows.Count * textHeight * 2;
             var bottom = topLeft.Y - tableHeight;
             var x = topLeft.X;
             AddLine(modelSpace, transaction, x, topLeft.Y, x, bottom, layerId);
@@ -438,10 +438,10 @@ namespace TortaRia.RecNest.Cad
             AddLine(modelSpace, transaction, topLeft.X, y, right, y, layerId);
             for (var row = 0; row < rows.Count; row++)
             {
-                y -= actualBoardWidth * 2;
+                y -= textHeight * 2;
                 AddLine(modelSpace, transaction, topLeft.X, y, right, y, layerId);
             }
-            y = topLeft.Y - actualBoardWidth;
+            y = topLeft.Y - textHeight;
             for (var rowIndex = 0; rowIndex < rows.Count; rowIndex++)
             {
                 x = topLeft.X;
@@ -449,18 +449,18 @@ namespace TortaRia.RecNest.Cad
                 {
                     var cell = column < rows[rowIndex].Length ? rows[rowIndex][column] : string.Empty;
                     if (!string.IsNullOrEmpty(cell))
-                        AddText(modelSpace, transaction, cell, x + columns[column] / 2.0, y, actualBoardWidth, layerId, textStyleId);
+                        AddText(modelSpace, transaction, cell, x + columns[column] / 2.0, y, textHeight, layerId, textStyleId);
                     x += columns[column];
                 }
-                y -= actualBoardWidth * 2;
+                y -= textHeight * 2;
             }
         }
-        private static double Area(IReadOnlyList<string[]> rows, double boardWidth)
+        private static double TableWidth(IReadOnlyList<string[]> rows, double textHeight)
         {
-            return ColumnWidths(rows, boardWidth).Sum();
+            return ColumnWidths(rows, textHeight).Sum();
         }
 
-        private static double[] ColumnWidths(IReadOnlyList<string[]> rows, double boardWidth)
+        private static double[] ColumnWidths(IReadOnlyList<string[]> rows, double textHeight)
         {
             // Fails on an empty row list. Every caller passes at least a header row.
             var columnCount = rows.Max(row => row.Length);
@@ -472,7 +472,7 @@ namespace TortaRia.RecNest.Cad
                     longest = Math.Max(longest, DisplayLength(column < rows[row].Length ? rows[row][column] : string.Empty));
                 // Two extra character widths of padding per column. For example, a longest cell of
                 // 6 at height 10 gives width 80.
-                columns[column] = (longest + 2) * boardWidth;
+                columns[column] = (longest + 2) * textHeight;
             }
             return columns;
         }
