@@ -137,7 +137,7 @@ namespace TortaRia.RecNest.Cad
                         // The union of the measured extents must fit inside the placement bounds
                         // and the board, within tolerance. Otherwise everything written so far is
                         // rolled back.
-                        AddFrame(transformedEntities, placement.Bounds, boards[placement.BoardIndex], tolerance);
+                        EnsureExtentsFitPlacement(transformedEntities, placement.Bounds, boards[placement.BoardIndex], tolerance);
                     }
                     AddBoardLabels(modelSpace, transaction, boards, information, layerId, textStyleId);
                     if (drawBoardOutlines)
@@ -233,7 +233,7 @@ namespace TortaRia.RecNest.Cad
             }
         }
 
-        private static void AddFrame(IReadOnlyList<Entity> transformed, Rect2 bounds, ResultBoardRegion board, double tolerance)
+        private static void EnsureExtentsFitPlacement(IReadOnlyList<Entity> transformed, Rect2 bounds, ResultBoardRegion board, double tolerance)
         {
             // A part with no geometry entities cannot be checked and is treated as an error, not
             // as a pass.
