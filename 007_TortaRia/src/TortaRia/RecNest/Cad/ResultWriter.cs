@@ -366,7 +366,7 @@ namespace TortaRia.RecNest.Cad
                 {
                     // Board number and size are written only on the first row of each board; the
                     // rows after it leave those cells blank.
-                    var forceSeparateRows = true;
+                    var isFirstRowOfBoard = true;
                     var actualBoard = displayBoard(boardIndex);
                     foreach (var row in lists.TotalRows.Where(row => row.BoardIndex == boardIndex))
                     {
@@ -384,15 +384,15 @@ namespace TortaRia.RecNest.Cad
                         {
                             rows.Add(new[]
                             {
-                                forceSeparateRows ? (boardIndex + 1).ToString() : string.Empty,
-                                forceSeparateRows ? Value(actualBoard.OutlineWidth) : string.Empty,
-                                forceSeparateRows ? Value(actualBoard.OutlineHeight) : string.Empty,
+                                isFirstRowOfBoard ? (boardIndex + 1).ToString() : string.Empty,
+                                isFirstRowOfBoard ? Value(actualBoard.OutlineWidth) : string.Empty,
+                                isFirstRowOfBoard ? Value(actualBoard.OutlineHeight) : string.Empty,
                                 LabelText(row.Identifier),
                                 Value(row.Width),
                                 Value(row.Height)
                             });
                         }
-                        forceSeparateRows = false;
+                        isFirstRowOfBoard = false;
                     }
                 }
                 rows.AddRange(TotalListMerger.Merge(totalLines));
