@@ -94,15 +94,15 @@ namespace TortaRia.RecNest.Cad {
             for (int i = 0; i < candidates.Count; ++i) {
                 LinkedPartCandidate parent = candidates[i];
                 if (parent.IsBlockReference || parent.Boundary == null) continue;
-                bool nestedRotatable = false;
-                for (int j = 0; j < candidates.Count && !nestedRotatable; ++j) {
+                bool insideLargerBoundary = false;
+                for (int j = 0; j < candidates.Count && !insideLargerBoundary; ++j) {
                     if (i == j || candidates[j].IsBlockReference || candidates[j].Boundary == null) continue;
                     // Equal or near-equal areas within tolerance do not count as larger, so two
                     // matching outlines do not disqualify each other.
-                    nestedRotatable = !(Area(candidates[j].Boundary) <= Area(parent.Boundary) + tolerance)
+                    insideLargerBoundary = !(Area(candidates[j].Boundary) <= Area(parent.Boundary) + tolerance)
                                       && IsInside(candidates[j].Boundary, parent.ContainmentPoints, tolerance);
                 }
-                if (!nestedRotatable) fillParents.Add(i);
+                if (!insideLargerBoundary) fillParents.Add(i);
             }
 
             Dictionary<int, List<int>> children = new Dictionary<int, List<int>>();
