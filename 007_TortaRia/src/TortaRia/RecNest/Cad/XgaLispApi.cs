@@ -78,7 +78,7 @@ namespace TortaRia.RecNest.Cad
             {
                 // Caps the token count at 1,000,000 so an oversized request fails before the list
                 // grows without bound.
-                if (tokens.Count >= 1000000)
+                if (tokens.Count >= NestedListConverter.MaxNodes)
                 {
                     throw new LispTokenException(StringTable.GetString315());
                 }
@@ -102,7 +102,7 @@ namespace TortaRia.RecNest.Cad
             // made up front so the whole point either fits under the cap or is rejected; it is
             // never added in part.
             int count = value.TypeCode == LispPoint2d ? 4 : 5;
-            if (tokens.Count > 1000000 - count)
+            if (tokens.Count > NestedListConverter.MaxNodes - count)
             {
                 throw new LispTokenException(StringTable.GetString547());
             }
