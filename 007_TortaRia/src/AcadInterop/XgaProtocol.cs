@@ -44,23 +44,23 @@ namespace AcadInterop
 
         internal static IReadOnlyList<object> FlattenWithLimits(
             IReadOnlyList<TaggedValue> tokens,
-            int limit,
+            int tokenLimit,
             int depthLimit,
-            int byteLimit)
+            int itemLimit)
         {
-            ValidateProtocolLimits(tokens, limit, depthLimit, byteLimit);
+            ValidateProtocolLimits(tokens, tokenLimit, depthLimit, itemLimit);
             // When the stream opens with a list, that outer list is unwrapped, and nothing may
             // follow its close.
-            bool omittedResponse = tokens[0].Type == Grade.First;
+            bool unwrapsOuterList = tokens[0].Type == Grade.First;
             var root = new List<object>();
             var builders = new Stack<List<object>>();
             builders.Push(root);
-            bool omittedOuter = false;
+            bool outerListClosed = false;
 
             for (int index = 0; index < tokens.Count; index++)
             {
                 TaggedValue token = tokens[index] ?? throw Protocol(StringTable.GetString305());
-                if (omittedResponse && omittedOuter)
+                if (unwrapsOuterList && outerListClosed)
                 {
                     throw Protocol(StringTable.GetString306());
                 }
@@ -73,7 +73,7 @@ namespace AcadInterop
                         throw Protocol(StringTable.GetString307());
                     }
                     var child = new List<object>();
-                    Add(builders.Peek(), child, byteLimit);
+                    Add(builders.Peek(), child, itemLimit);
                     builders.Push(child);
                 }
                 else if (token.Type == Grade.Second)
@@ -83,14 +83,14 @@ namespace AcadInterop
                         throw Protocol(StringTable.GetString308());
                     }
                     builders.Pop();
-                    if (omittedResponse && builders.Count == 1)
+                    if (unwrapsOuterList && builders.Count == 1)
                     {
-                        omittedOuter = true;
+                        outerListClosed = true;
                     }
                 }
                 else
                 {
-                    Add(builders.Peek(), DecodeScalar(token), byteLimit);
+                    Add(builders.Peek(), DecodeScalar(token), itemLimit);
                 }
             }
 
@@ -98,9 +98,9 @@ namespace AcadInterop
             {
                 throw Protocol(StringTable.GetString309());
             }
-            if (omittedResponse)
+            if (unwrapsOuterList)
             {
-                if (!omittedOuter || root.Count != 1)
+                if (!outerListClosed || root.Count != 1)
                 {
                     throw Protocol(StringTable.GetString310());
                 }
@@ -125,9 +125,9 @@ namespace AcadInterop
         /// </summary>
         internal static IReadOnlyList<TaggedValue> FlattenWithLimits(
             IReadOnlyList<object> values,
-            int limit,
+            int tokenLimit,
             int depthLimit,
-            int byteLimit)
+            int itemLimit)
         {
             if (values == null || values.Count == 0) throw Protocol(StringTable.GetString312());
             var tokens = new List<TaggedValue>();
@@ -139,14 +139,14 @@ namespace AcadInterop
                 Frame frame = frames.Pop();
                 if (frame.isEndMarker)
                 {
-                    AddToken(tokens, new TaggedValue(Grade.Second, null), limit);
+                    AddToken(tokens, new TaggedValue(Grade.Second, null), tokenLimit);
                     continue;
                 }
                 if (frame.childItems != null)
                 {
                     if (frame.depth > depthLimit) throw Protocol(StringTable.GetString307());
-                    if (frame.childItems.Count > byteLimit) throw Protocol(StringTable.GetString313());
-                    AddToken(tokens, new TaggedValue(Grade.First, null), limit);
+                    if (frame.childItems.Count > itemLimit) throw Protocol(StringTable.GetString313());
+                    AddToken(tokens, new TaggedValue(Grade.First, null), tokenLimit);
                     // The end marker goes on before the children, so it is popped only after the
                     // whole list has been written.
                     frames.Push(Frame.EndMarker());
@@ -166,7 +166,7 @@ namespace AcadInterop
                 }
                 else
                 {
-                    AddToken(tokens, EncodeScalar(frame.leafValue), limit);
+                    AddToken(tokens, EncodeScalar(frame.leafValue), tokenLimit);
                 }
             }
 
@@ -175,15 +175,15 @@ namespace AcadInterop
 
         private static void ValidateProtocolLimits(
             IReadOnlyList<TaggedValue> tokens,
-            int limit,
+            int tokenLimit,
             int depthLimit,
-            int byteLimit)
+            int itemLimit)
         {
             if (tokens == null || tokens.Count == 0)
             {
                 throw Protocol(StringTable.GetString314());
             }
-            if (limit < 1 || depthLimit < 1 || byteLimit < 1 || tokens.Count > limit)
+            if (tokenLimit < 1 || depthLimit < 1 || itemLimit < 1 || tokens.Count > tokenLimit)
             {
                 throw Protocol(StringTable.GetString315());
             }
@@ -237,15 +237,15 @@ namespace AcadInterop
             return copy;
         }
 
-        private static void Add(List<object> values, object value, int byteLimit)
+        private static void Add(List<object> values, object value, int itemLimit)
         {
-            if (values.Count >= byteLimit) throw Protocol(StringTable.GetString313());
+            if (values.Count >= itemLimit) throw Protocol(StringTable.GetString313());
             values.Add(value);
         }
 
-        private static void AddToken(List<TaggedValue> tokens, TaggedValue token, int limit)
+        private static void AddToken(List<TaggedValue> tokens, TaggedValue token, int tokenLimit)
         {
-            if (tokens.Count >= limit) throw Protocol(StringTable.GetString318());
+            if (tokens.Count >= tokenLimit) throw Protocol(StringTable.GetString318());
             tokens.Add(token);
         }
 
