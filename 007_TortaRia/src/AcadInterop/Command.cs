@@ -34,15 +34,15 @@ namespace AcadInterop
     internal static class SelectionGroupReader
     {
         private const string XDataAppName = "K:RtnBox4SSGroup";
-        private const int MinEntityPaddingCode = 5001;
+        private const int RealCode = 5001;
         private const int PointCode = 5002;
-        private const int SourceEntityCode = 5003;
+        private const int Int16Code = 5003;
         private const int FunctionNameCode = 5005;
         private const int SelectionSetCode = 5007;
-        private const int ThirdNumberCode = 5010;
-        private const int VertexListCode = 5014;
-        private const int BoundaryCode = 5016;
-        private const int BoundaryEndCode = 5017;
+        private const int Int32Code = 5010;
+        private const int VoidCode = 5014;
+        private const int ListBeginCode = 5016;
+        private const int ListEndCode = 5017;
 
         internal static IReadOnlyList<SelectionGroup> GetSelectionGroups(ObjectId[] objectIds, double minEntityPadding)
         {
@@ -80,7 +80,7 @@ namespace AcadInterop
                 using (var request = new ResultBuffer(
                     new TypedValue(FunctionNameCode, StringTable.GetString383()),
                     new TypedValue(SelectionSetCode, selectionSet),
-                    new TypedValue(MinEntityPaddingCode, minEntityPadding)))
+                    new TypedValue(RealCode, minEntityPadding)))
                 using (var response = Application.Invoke(request))
                 {
                     // A null reply is treated as a failure, not as zero groups.
@@ -120,9 +120,9 @@ namespace AcadInterop
             {
                 switch (value.TypeCode)
                 {
-                    case MinEntityPaddingCode:
-                    case SourceEntityCode:
-                    case ThirdNumberCode:
+                    case RealCode:
+                    case Int16Code:
+                    case Int32Code:
                         // Codes read as numbers must carry a value, and this is checked before any
                         // conversion.
                         if (value.Value == null)
@@ -132,29 +132,29 @@ namespace AcadInterop
 
                 switch (value.TypeCode)
                 {
-                    case BoundaryCode:
+                    case ListBeginCode:
                         tokens.Add(Token.OpenGroup());
                         break;
-                    case BoundaryEndCode:
+                    case ListEndCode:
                         tokens.Add(Token.CloseGroup());
                         break;
-                    case MinEntityPaddingCode:
+                    case RealCode:
                         tokens.Add(Token.FromNumber(NumericReader.ReadNumber(Tier.First, value.Value)));
                         break;
                     case PointCode:
                         ParsePoint(value, tokens);
                         break;
-                    case SourceEntityCode:
+                    case Int16Code:
                         tokens.Add(Token.FromNumber(NumericReader.ReadNumber(Tier.Second, value.Value)));
                         break;
-                    case ThirdNumberCode:
+                    case Int32Code:
                         tokens.Add(Token.FromNumber(NumericReader.ReadNumber(Tier.Third, value.Value)));
                         break;
                     case SelectionSetCode:
                         tokens.Add(ParseSelectionSet(value, selected));
                         break;
-                    // Vertex lists are accepted but produce no token.
-                    case VertexListCode:
+                    // Void values are accepted but produce no token.
+                    case VoidCode:
                         break;
                     // Unknown codes fail instead of being skipped, so a changed reply format
                     // cannot be misread quietly.
