@@ -87,7 +87,7 @@ namespace AcadInterop { internal static class EntityPartCollector {
             foreach (TypedValue value in result) {
                 // Type codes 5016, 5017 and 5018 are list begin, list end and dotted-pair markers;
                 // skipping them makes index count only real items.
-                if (value.TypeCode is 5016 or 5017 or 5018) { continue; }
+                if (value.TypeCode is (short)LispDataType.ListBegin or (short)LispDataType.ListEnd or (short)LispDataType.DottedPair) { continue; }
                 if (index >= parts.Count) { break; }
                 // A non-ObjectId entry still uses up one label's slot, so later results stay
                 // aligned with the order of parts.
