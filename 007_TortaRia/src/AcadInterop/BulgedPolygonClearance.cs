@@ -9,14 +9,14 @@ namespace AcadInterop {
         readonly Point2[] vertices;
         readonly double[] bulges;
 
-        internal BulgedPolygonClearance(IReadOnlyList<Point2> p, IReadOnlyList<double> d) {
+        internal BulgedPolygonClearance(IReadOnlyList<Point2> points, IReadOnlyList<double> bulges) {
             // Each vertex carries the bulge of the segment that starts at it, including the
             // closing segment back to the first vertex.
-            if (p == null || d == null || p.Count < 2 || p.Count != d.Count) {
+            if (points == null || bulges == null || points.Count < 2 || points.Count != bulges.Count) {
                 throw new ArgumentException(StringTable.GetString400());
             }
-            vertices = p.ToArray();
-            bulges = d.ToArray();
+            vertices = points.ToArray();
+            this.bulges = bulges.ToArray();
         }
 
         internal bool IsWithinClearance(Point2 p, double tol) {
