@@ -7,7 +7,7 @@ namespace AcadInterop {
     /// </summary>
     sealed class LinkedEntity {
         public ObjectId EntityId;
-        public string Handle;
+        public string LabelText;
         public Rect2 Bounds;
         public ObjectId OwnerId;
     }

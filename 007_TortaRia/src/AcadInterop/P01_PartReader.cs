@@ -39,7 +39,7 @@ namespace AcadInterop { internal static class EntityPartCollector {
                 Extents3d extents;
                 // Entities without computable extents are dropped, as are those with blank text.
                 try { extents = entity!.GeometricExtents; } catch { continue; }
-                LinkedEntity item = new LinkedEntity { EntityId = textId, Handle = text!.Trim(), Bounds = new Rect2(extents.MinPoint.X, extents.MinPoint.Y, extents.MaxPoint.X - extents.MinPoint.X, extents.MaxPoint.Y - extents.MinPoint.Y), OwnerId = ObjectId.Null };
+                LinkedEntity item = new LinkedEntity { EntityId = textId, LabelText = text!.Trim(), Bounds = new Rect2(extents.MinPoint.X, extents.MinPoint.Y, extents.MaxPoint.X - extents.MinPoint.X, extents.MaxPoint.Y - extents.MinPoint.Y), OwnerId = ObjectId.Null };
                 parts.Add(item);
                 centers.Add(new Point3d((extents.MinPoint.X + extents.MaxPoint.X) / 2.0, (extents.MinPoint.Y + extents.MaxPoint.Y) / 2.0, 0.0));
             }

@@ -1204,11 +1204,11 @@ namespace TortaRia.RecNest
                         if (read.Success)
                         {
                             // The source objects are the generated owner followed by the label, so
-                            // SourceIds[0] is the owner's id. Its handle becomes the only
+                            // SourceIds[0] is the owner's id. The label's text becomes the only
                             // associated text.
                             output.Add(read
                                 .WithSourceObjects(new[] { group.OwnerId, group.EntityId })
-                                .WithAssociatedTexts(new[] { group.Handle }));
+                                .WithAssociatedTexts(new[] { group.LabelText }));
                             continue;
                         }
                         message = read.Message;
@@ -1216,11 +1216,11 @@ namespace TortaRia.RecNest
                     // A group without an owner, or whose read fails, is counted as failed and
                     // rejected, using the label bounds as its size.
                     failed++;
-                    editor.WriteMessage("\n编号 " + group.Handle + "：" + message + "，已跳过。");
+                    editor.WriteMessage("\n编号 " + group.LabelText + "：" + message + "，已跳过。");
                     rejected.Add(RejectedPart.Create(group.EntityId.ToString(), message,
                         group.Bounds,
-                        ListIdentifier(new[] { group.Handle },
-                            group.Handle, settings),
+                        ListIdentifier(new[] { group.LabelText },
+                            group.LabelText, settings),
                         group.Bounds.Width,
                         group.Bounds.Height));
                 }
