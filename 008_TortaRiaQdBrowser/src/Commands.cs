@@ -658,7 +658,7 @@ namespace TortaRia.QdBrowser
                 // The clipboard carries plain text for simple pasting plus a custom format holding
                 // JSON with the drawing path and the time of the copy. The true argument keeps the
                 // data on the clipboard after the host exits.
-                data.SetData("TortaRia.QddOrder.v1", QdOrderClipboard.BuildJson(
+                data.SetData(QdOrderClipboard.Format, QdOrderClipboard.BuildJson(
                     doc.Database.Filename ?? string.Empty, export.Detail, export.Lines, DateTime.Now));
                 Clipboard.SetDataObject(data, true);
                 doc.Editor.WriteMessage($"\nQDD清单已复制到剪贴板：汇总 {export.Lines.Count} 行，板件 {export.Detail.Rows.Count} 行。到订单管理软件的订单明细里按 Ctrl+V 粘贴。");

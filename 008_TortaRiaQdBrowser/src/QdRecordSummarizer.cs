@@ -70,9 +70,9 @@ namespace TortaRia.QdBrowser
             var pieceRows = rows.Where(row => !row.IsSummary).ToList();
             var areaRows = rows.Where(row => !row.IsSummary || IsStickyStripDetail(row)).ToList();
             var lines = MaterialSummaries(areaRows)
-                .Select(m => new QdOrderLineItem("材料", m.Name, FormatNumber(m.Value), "㎡"))
+                .Select(m => new QdOrderLineItem(QdOrderLineItem.MaterialKind, m.Name, FormatNumber(m.Value), "㎡"))
                 .ToList();
-            lines.AddRange(ProcessingSummaries(pieceRows).Select(p => new QdOrderLineItem("加工", p.Name, FormatNumber(p.Value), OrderUnit(p.Unit))));
+            lines.AddRange(ProcessingSummaries(pieceRows).Select(p => new QdOrderLineItem(QdOrderLineItem.ProcessKind, p.Name, FormatNumber(p.Value), OrderUnit(p.Unit))));
             return lines;
         }
 
