@@ -274,7 +274,7 @@ namespace TortaRia.QdBrowser
 
                     // Manual-row chunks are kept in order and are not filtered for blank text. The
                     // decoder receives every string piece.
-                    if (string.Equals(currentApp, "HS_QDD_ADDROWS", StringComparison.Ordinal))
+                    if (string.Equals(currentApp, QdManualRowCodec.AppName, StringComparison.Ordinal))
                     {
                         string row = SafeValueAsString(tv);
                         if (row != null)

@@ -1035,11 +1035,11 @@ namespace TortaRia.QdBrowser
             }
 
             int position = anchor.AttachedManualRows.ToList().FindIndex(item => StringComparer.Ordinal.Equals(item.Id, row.Id));
-            // "^" marks the first manual row under its anchor, so it goes back before every other
+            // FirstPosition ("^") marks the first manual row under its anchor, so it goes back before every other
             // manual row; an empty id means the position is not known.
             if (position == 0)
             {
-                return "^";
+                return QdManualRowChangeRequest.FirstPosition;
             }
 
             return position > 0 ? anchor.AttachedManualRows[position - 1].Id : string.Empty;

@@ -165,7 +165,7 @@ namespace TortaRia.QdBrowser
                 anchor = OpenForWrite(tr, anchor);
                 WriteApps(tr, database, anchor, new Dictionary<string, IReadOnlyList<string>>
                 {
-                    ["HS_QDD_ADDROWS"] = chunks
+                    [QdManualRowCodec.AppName] = chunks
                 });
                 tr.Commit();
             }
@@ -235,7 +235,7 @@ namespace TortaRia.QdBrowser
 
                     // The manual-rows app is skipped from its name onward until another app name
                     // appears, since its data is about to be replaced and is counted separately.
-                    if (StringComparer.Ordinal.Equals(app, "HS_QDD_ADDROWS")) continue;
+                    if (StringComparer.Ordinal.Equals(app, QdManualRowCodec.AppName)) continue;
                     bytes += value.Value is string text
                         ? System.Text.Encoding.UTF8.GetByteCount(text) + 4
                         : 16;

@@ -403,12 +403,12 @@ namespace TortaRia.QdBrowser
             try
             {
                 var namedObjects = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
-                if (!namedObjects.Contains("HS_QD_JG_STYLES"))
+                if (!namedObjects.Contains(QdJgLineStyles.DictionaryKey))
                 {
                     return new Dictionary<string, QdJgLineStyle>();
                 }
 
-                var xrecord = transaction.GetObject(namedObjects.GetAt("HS_QD_JG_STYLES"), OpenMode.ForRead) as Xrecord;
+                var xrecord = transaction.GetObject(namedObjects.GetAt(QdJgLineStyles.DictionaryKey), OpenMode.ForRead) as Xrecord;
                 if (xrecord?.Data == null)
                 {
                     return new Dictionary<string, QdJgLineStyle>();
