@@ -42,34 +42,34 @@ namespace TortaRia.QdBrowser
                 switch (QdEditFieldMap.FromHeader(header))
                 {
                     case QdEditField.BoxNo:
-                        xdata["01石材分箱"] = value;
+                        xdata[QdXDataKeys.BoxNo] = value;
                         continue;
                     case QdEditField.Location:
-                        xdata["02施工部位"] = value;
+                        xdata[QdXDataKeys.Location] = value;
                         continue;
                     case QdEditField.Material:
-                        xdata["03材料名称"] = value;
+                        xdata[QdXDataKeys.Material] = value;
                         continue;
                     case QdEditField.Number:
-                        xdata["04石材编号"] = value;
+                        xdata[QdXDataKeys.Number] = value;
                         continue;
                     case QdEditField.Length:
-                        xdata["QD_05石材长度"] = value;
+                        xdata[QdXDataKeys.Length] = value;
                         continue;
                     case QdEditField.Height:
-                        xdata["QD_06石材高度"] = value;
+                        xdata[QdXDataKeys.Height] = value;
                         continue;
                     case QdEditField.Thickness:
-                        xdata["07石材厚度"] = value;
+                        xdata[QdXDataKeys.Thickness] = value;
                         continue;
                     case QdEditField.Quantity:
-                        xdata["QD数量"] = value;
+                        xdata[QdXDataKeys.Quantity] = value;
                         continue;
                     case QdEditField.ProcessingNotes:
-                        xdata["08加工说明"] = QdXDataKeys.ToMText(value);
+                        xdata[QdXDataKeys.ProcessingNotes] = QdXDataKeys.ToMText(value);
                         continue;
                     case QdEditField.Area:
-                        xdata["QD面积"] = value;
+                        xdata[QdXDataKeys.QdArea] = value;
                         continue;
                 }
                 var storageKey = QdXDataKeys.BackBoltKey(normalized);
@@ -78,9 +78,9 @@ namespace TortaRia.QdBrowser
                 if (storageKey != null) xdata[storageKey] = value;
                 else if (!tableDrawing && QdXDataKeys.IsPositiveNumber(value)) processParts.Add(header + "=" + value);
             }
-            if (processParts.Count > 0) xdata["QD加工统计"] = string.Join(";", processParts);
+            if (processParts.Count > 0) xdata[QdXDataKeys.ProcessingStats] = string.Join(";", processParts);
 
-            var anchorHandles = string.IsNullOrWhiteSpace(row.AnchorHandle) ? anchor.Handle : row.AnchorHandle;
+            var anchorHandle = string.IsNullOrWhiteSpace(row.AnchorHandle) ? anchor.Handle : row.AnchorHandle;
             return QdRecordFactory.FromTextAndXData(
                     row.ValueOf("编号").Trim(),
                     xdata,
@@ -88,7 +88,7 @@ namespace TortaRia.QdBrowser
                     anchor.CenterX,
                     anchor.CenterY,
                     anchor.CenterZ,
-                    string.IsNullOrWhiteSpace(anchorHandles) ? anchor.LinkedHandles : (IReadOnlyList<string>)new[] { anchorHandles })
+                    string.IsNullOrWhiteSpace(anchorHandle) ? anchor.LinkedHandles : (IReadOnlyList<string>)new[] { anchorHandle })
                 .With(manualRow: row);
         }
     }
