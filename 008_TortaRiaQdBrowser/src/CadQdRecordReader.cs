@@ -237,7 +237,7 @@ namespace TortaRia.QdBrowser
                 {
                     // Code 1001 starts a new application section. Every following value belongs to
                     // that app until the next 1001.
-                    if (tv.TypeCode == 1001)
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
                     {
                         currentApp = SafeValueAsString(tv);
                         // Table-cell apps are recorded in the order they appear, because the
@@ -267,7 +267,7 @@ namespace TortaRia.QdBrowser
                         continue;
                     }
 
-                    if (tv.TypeCode != 1000)
+                    if (tv.TypeCode != (int)DxfCode.ExtendedDataAsciiString)
                     {
                         continue;
                     }
