@@ -58,7 +58,7 @@ namespace TortaRia.QdBrowser
             var number = parsed.Number;
             var quantity = parsed.Quantity;
             var explicitQuantity = parsed.HasExplicitQuantity;
-            var boxNo = FirstNonEmpty(TableValue(tableCells, "编号"), FirstNonEmpty(xdata, Keys.Number, Keys.FullNumber), number) ?? string.Empty;
+            var displayNumber = FirstNonEmpty(TableValue(tableCells, "编号"), FirstNonEmpty(xdata, Keys.Number, Keys.FullNumber), number) ?? string.Empty;
             // An explicit "number=qty" in the label text outranks the xdata quantity. The bare
             // default of "1" is used only after the xdata quantity has been checked.
             var quantityText = FirstNonEmpty(TableValue(tableCells, "数量"), explicitQuantity ? quantity : null, FirstNonEmpty(xdata, Keys.Quantity), quantity) ?? string.Empty;
@@ -142,7 +142,7 @@ namespace TortaRia.QdBrowser
                 ValueOrEmpty(xdata, Keys.BoxNo),
                 ValueOrEmpty(xdata, Keys.Location),
                 ValueOrEmpty(xdata, Keys.Material),
-                boxNo,
+                displayNumber,
                 length,
                 height,
                 ValueOrEmpty(xdata, Keys.Thickness),
