@@ -91,17 +91,17 @@ namespace TortaRia.QdBrowser
                 // Numeric table columns are split into block stats and processing stats by name. A
                 // column whose name matches a scaled block stat goes to the block side, and any
                 // other column is taken as processing.
-                var archivedStatParts = ParseStatParts(ExtractProcessingStatsFromTableCells(tableCells)).ToList();
-                var statBackedProcessingNotes = string.Join(";", archivedStatParts
+                var tableStatParts = ParseStatParts(ExtractProcessingStatsFromTableCells(tableCells)).ToList();
+                var tableProcessingStats = string.Join(";", tableStatParts
                     .Where(part => !blockNames.Contains(part.Name))
                     .Select(part => part.Text));
-                var statBackedBlockStats = string.Join(";", archivedStatParts
+                var statBackedBlockStats = string.Join(";", tableStatParts
                     .Where(part => blockNames.Contains(part.Name))
                     .Select(part => part.Text));
                 // Table-column stats win, then scaled xdata stats, then stats derived from the
                 // notes. A later source only adds names the earlier ones have not already given.
                 processingStats = CombineProcessingStats(
-                    statBackedProcessingNotes,
+                    tableProcessingStats,
                     CombineProcessingStats(
                         ScaleStats(FirstNonEmpty(xdata, Keys.ProcessingStats), scale),
                         DeriveDirectionalProcessingStats(processingNotes, length, height, quantityText)));
