@@ -286,7 +286,7 @@ public static class QdModelJsonReader
     {
         IReadOnlyList<QdTableCell> cells = ReadCells(headers, row.Cells);
         string number = CellValue(cells, HeaderNumber);
-        string quantity = CellValue(cells, HeaderArea);
+        string area = CellValue(cells, HeaderArea);
         return new QdRecord(
             row.Handle ?? string.Empty,
             0,
@@ -300,9 +300,9 @@ public static class QdModelJsonReader
             CellValue(cells, HeaderHeight),
             CellValue(cells, HeaderThickness),
             CellValue(cells, HeaderQuantity),
-            quantity,
+            area,
             CellValue(cells, HeaderProcessingNotes),
-            quantity,
+            area,
             string.Empty,
             IsSummaryRow(row.Kind, number),
             "",
