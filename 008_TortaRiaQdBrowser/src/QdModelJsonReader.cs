@@ -41,7 +41,6 @@ public static class QdModelJsonReader
             .Where(row => row != null)
             .Select(row => ReadRowSafely(row, model.Headers))
             .Where(row => row != null)
-            .Cast<QdRecord>()
             .ToArray();
     }
 
@@ -345,7 +344,6 @@ public static class QdModelJsonReader
     {
         List<QdModelCellJson> cells = (rowCells ?? Array.Empty<QdModelCellJson>())
             .Where(cell => cell != null)
-            .Cast<QdModelCellJson>()
             .ToList();
         // With no headers, every cell is kept. A cell uses its own positive index if no other cell
         // has taken it. Otherwise it gets the next free index, counting from its position + 1. The

@@ -221,7 +221,6 @@ namespace TortaRia.QdBrowser
             return xdata
                 .Select(pair => ParseTableCell(pair.Key, pair.Value))
                 .Where(cell => cell != null)
-                .Cast<QdTableCell>()
                 .OrderBy(cell => cell.Index)
                 .ToList();
         }

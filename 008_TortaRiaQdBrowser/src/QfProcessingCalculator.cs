@@ -156,7 +156,7 @@ namespace TortaRia.QdBrowser
             var path = FindRuleCsv();
             if (path == null) return Array.Empty<QfProcessingRule>();
             // The file is read as GBK (936), the code page 002 writes it in.
-            return File.ReadLines(path, System.Text.Encoding.GetEncoding(936)).Skip(1).Select(ParseRule).Where(rule => rule != null).Cast<QfProcessingRule>().ToList();
+            return File.ReadLines(path, System.Text.Encoding.GetEncoding(936)).Skip(1).Select(ParseRule).Where(rule => rule != null).ToList();
         }
 
         /// <summary>
