@@ -20,14 +20,14 @@ public static class QdDisplayRows
         // Summary rows and manual rows from the input are dropped here. Summaries are rebuilt at
         // the end, and manual rows are re-inserted from AttachedManualRows.
         var originals = source.Where(record => !record.IsSummary && record.ManualRow is null).ToList();
-        var orphanedMaterialRows = new Dictionary<string, QdRecord>(StringComparer.OrdinalIgnoreCase);
+        var manualRowOwnersByHandle = new Dictionary<string, QdRecord>(StringComparer.OrdinalIgnoreCase);
         foreach (var record in originals.Where(record => record.AttachedManualRows.Count > 0 && !string.IsNullOrWhiteSpace(record.Handle)))
         {
             // The first original with a given handle wins. Later duplicates of that handle do not
             // add their manual rows.
-            if (!orphanedMaterialRows.ContainsKey(record.Handle))
+            if (!manualRowOwnersByHandle.ContainsKey(record.Handle))
             {
-                orphanedMaterialRows[record.Handle] = record;
+                manualRowOwnersByHandle[record.Handle] = record;
             }
         }
 
@@ -39,14 +39,14 @@ public static class QdDisplayRows
             AddWithStickyRow(rows, row);
             foreach (var handle in QdEditRules.TargetHandles(row))
             {
-                if (!orphanedMaterialRows.TryGetValue(handle, out var original))
+                if (!manualRowOwnersByHandle.TryGetValue(handle, out var original))
                 {
                     continue;
                 }
                 // Each original's manual rows are emitted only once, after the first display row
                 // that targets its handle. Merged rows can target several handles, and removing
                 // the entry stops a second row from repeating them.
-                orphanedMaterialRows.Remove(handle);
+                manualRowOwnersByHandle.Remove(handle);
                 foreach (var manualRow in original.AttachedManualRows)
                 {
                     // A null hidden set means every attached manual row is shown.
