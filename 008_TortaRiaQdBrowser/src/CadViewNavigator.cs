@@ -130,42 +130,42 @@ namespace TortaRia.QdBrowser
             double dirY = viewDirectionY / length;
             double dirZ = viewDirectionZ / length;
 
-            double upX;
-            double upY;
-            double upZ;
+            double xAxisX;
+            double xAxisY;
+            double xAxisZ;
             // The 1/64 threshold is AutoCAD's arbitrary-axis rule. Near the Z axis, a vector built
             // from X and Z replaces the usual horizontal one, which would otherwise collapse to
             // zero length.
             if (Math.Abs(dirX) < 0.015625 && Math.Abs(dirY) < 0.015625)
             {
-                upX = dirZ;
-                upY = 0.0;
-                upZ = -dirX;
+                xAxisX = dirZ;
+                xAxisY = 0.0;
+                xAxisZ = -dirX;
             }
             else
             {
-                upX = -dirY;
-                upY = dirX;
-                upZ = 0.0;
+                xAxisX = -dirY;
+                xAxisY = dirX;
+                xAxisZ = 0.0;
             }
 
-            double upLength = Math.Sqrt(upX * upX + upY * upY + upZ * upZ);
-            upX /= upLength;
-            upY /= upLength;
-            upZ /= upLength;
+            double xAxisLength = Math.Sqrt(xAxisX * xAxisX + xAxisY * xAxisY + xAxisZ * xAxisZ);
+            xAxisX /= xAxisLength;
+            xAxisY /= xAxisLength;
+            xAxisZ /= xAxisLength;
 
-            double rightX = dirY * upZ - dirZ * upY;
-            double rightY = dirZ * upX - dirX * upZ;
-            double rightZ = dirX * upY - dirY * upX;
+            double yAxisX = dirY * xAxisZ - dirZ * xAxisY;
+            double yAxisY = dirZ * xAxisX - dirX * xAxisZ;
+            double yAxisZ = dirX * xAxisY - dirY * xAxisX;
 
             double dx = worldX - targetX;
             double dy = worldY - targetY;
             double dz = worldZ - targetZ;
 
-            // The up vector gives the display X and the right vector the display Y. Twist then
-            // rotates that pair.
-            double screenX = dx * upX + dy * upY + dz * upZ;
-            double screenY = dx * rightX + dy * rightY + dz * rightZ;
+            // Projecting onto the two axis vectors gives the display X and Y. Twist then rotates
+            // that pair.
+            double screenX = dx * xAxisX + dy * xAxisY + dz * xAxisZ;
+            double screenY = dx * yAxisX + dy * yAxisY + dz * yAxisZ;
             double cosine = Math.Cos(viewTwist);
             double sine = Math.Sin(viewTwist);
 
