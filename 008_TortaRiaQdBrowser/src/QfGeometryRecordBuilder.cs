@@ -311,11 +311,11 @@ namespace TortaRia.QdBrowser
                     // Length is in drawing units and multiplied by 0.001. For example, a 1200-long
                     // line on a label with quantity 3 gives 1.2 × 3 = 3.6. A quantity below 1
                     // still counts once.
-                    double area = lineLength * 0.001 * Math.Max(quantity, 1.0);
+                    double lengthMeters = lineLength * 0.001 * Math.Max(quantity, 1.0);
                     // The order list records the first time each name is seen so totals can be
                     // reported in drawing order. A dictionary alone does not keep that order.
                     if (!totals.ContainsKey(name)) { totals[name] = 0.0; order.Add(name); }
-                    totals[name] += area;
+                    totals[name] += lengthMeters;
                 }
             }
             string notes = string.Join("\n", directionedHits);
