@@ -375,7 +375,7 @@ namespace TortaRia.QdBrowser
                 row.Add(string.Empty);
             }
 
-            bool dimensionChanged = false;
+            bool rowChanged = false;
             foreach (QdCellChange change in changes)
             {
                 string value = TrimValue(change.NewValue);
@@ -400,9 +400,9 @@ namespace TortaRia.QdBrowser
                 row[cellIndex] = cellIndex == 6
                     ? QdXDataKeys.ToMText(value).Replace('|', ' ').Replace(';', ' ')
                     : value;
-                dimensionChanged = true;
+                rowChanged = true;
             }
-            if (!dimensionChanged)
+            if (!rowChanged)
             {
                 return new QdEntityEdit(new Dictionary<string, string>(), null);
             }
