@@ -1523,8 +1523,8 @@ namespace TortaRia.QdBrowser
                 : SortOrder.Ascending;
             // Grouped row order is passed to the sort only for tables built from the drawing's
             // marks.
-            bool dimensionColumns = sourceRecords != null && sourceSettings.RowOrder.GroupsRows;
-            return QdColumnSort.Sort(displayRecords, sortColumn.GetValue, sortDescending, dimensionColumns);
+            bool rowsGrouped = sourceRecords != null && sourceSettings.RowOrder.GroupsRows;
+            return QdColumnSort.Sort(displayRecords, sortColumn.GetValue, sortDescending, rowsGrouped);
         }
 
         private void ScheduleFitColumnsToContent()
