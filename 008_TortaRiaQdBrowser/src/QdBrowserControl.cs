@@ -259,8 +259,7 @@ namespace TortaRia.QdBrowser
 
         public void SetRecords(IEnumerable<QdRecord> newRecords)
         {
-            QdTableSettings loadedSettings = QdTableSettings.Load();
-            SetRecords(newRecords, loadedSettings);
+            SetRecords(newRecords, QdTableSettings.Load());
         }
 
         /// <summary>

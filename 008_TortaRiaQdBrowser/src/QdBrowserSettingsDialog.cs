@@ -179,14 +179,13 @@ namespace TortaRia.QdBrowser
 
         private static void PickTextInto(Form dialog, Func<string> pickCadText, TextBox target)
         {
-            Func<string> picker = pickCadText;
-            if (picker == null) return;
+            if (pickCadText == null) return;
             // The dialog hides so the user can select text in the drawing; finally always shows it
             // again, even when the picker throws.
             dialog.Hide();
             try
             {
-                string text = picker();
+                string text = pickCadText();
                 // Blank picks leave the existing text in place.
                 if (!string.IsNullOrWhiteSpace(text)) target.Text = text.Trim();
             }

@@ -726,12 +726,11 @@ namespace TortaRia.QdBrowser
             var line = new Line(start, end) { Layer = layerName };
             if (!string.IsNullOrWhiteSpace(lineTypeName))
             {
-                var resolved = lineTypeName;
                 // A linetype that is not loaded in the drawing is skipped, so the line keeps its
                 // default linetype and assigning it cannot throw.
-                if (LinetypeExists(transaction, modelSpace.Database, resolved))
+                if (LinetypeExists(transaction, modelSpace.Database, lineTypeName))
                 {
-                    line.Linetype = resolved;
+                    line.Linetype = lineTypeName;
                 }
             }
             if (lineTypeScale.HasValue && lineTypeScale.Value > 0)

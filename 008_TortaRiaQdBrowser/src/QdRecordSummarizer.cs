@@ -315,12 +315,11 @@ namespace TortaRia.QdBrowser
         {
             // Every root is tried with the subfolder first, then every root directly, so a
             // subfolder copy in any root wins over a bare file.
-            var candidates = CandidateRoots()
+            return CandidateRoots()
                 .Select(root => Path.Combine(root, "hs_用户自定义命令", "定义QD图块加工统计计量方式.csv"))
                 .Concat(CandidateRoots().Select(root => Path.Combine(root, "定义QD图块加工统计计量方式.csv")))
                 .Where(File.Exists)
                 .FirstOrDefault();
-            return candidates;
         }
 
         /// <summary>
