@@ -47,14 +47,14 @@ namespace IxdaBex
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldJson = reader.StringAt(1);
-                string screenJson = reader.StringAt(2);
-                string style = reader.OptionalStringAt(3);
+                string outputPath = reader.StringAt(1);
+                string destinationQuad = reader.StringAt(2);
+                string sourceQuad = reader.OptionalStringAt(3);
                 // The probe must finish before warping so ExifOrientation.Enabled is settled when
                 // the picture is read.
                 EnsureExifProbe();
 
-                return ImageWarpRunner.Warp(imagePath, worldJson, screenJson, style)
+                return ImageWarpRunner.Warp(imagePath, outputPath, destinationQuad, sourceQuad)
                     ? TrueResult()
                     : null;
             }
@@ -82,9 +82,9 @@ namespace IxdaBex
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldBoundary = reader.StringAt(1);
-                string screenBoundary = reader.StringAt(2);
-                string style = reader.StringAt(3);
+                string outputPath = reader.StringAt(1);
+                string boundaryData = reader.StringAt(2);
+                string sourceQuad = reader.StringAt(3);
                 // The fifth argument is optional; CurvedBoundary clamps it, so values under 36
                 // fall back to 72 and values above 1000 become 1000.
                 int arcSegments = reader.Count >= 5
@@ -94,9 +94,9 @@ namespace IxdaBex
 
                 return ImageWarpRunner.WarpCurved(
                     imagePath,
-                    worldBoundary,
-                    screenBoundary,
-                    style,
+                    outputPath,
+                    boundaryData,
+                    sourceQuad,
                     arcSegments)
                     ? TrueResult()
                     : null;
@@ -125,23 +125,23 @@ namespace IxdaBex
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldQuad = reader.StringAt(1);
-                string screenQuad = reader.StringAt(2);
-                // Shadow never runs the orientation probe; softness defaults to 1 and opacity to 0
+                string outputPath = reader.StringAt(1);
+                string window = reader.StringAt(2);
+                // Shadow never runs the orientation probe; level defaults to 1 and mode to 0
                 // when omitted.
-                string mode = reader.OptionalStringAt(3);
-                int softness = reader.OptionalIntAt(4, 1);
-                int opacity = reader.OptionalIntAt(5, 0);
-                string color = reader.OptionalStringAt(6);
+                string polygons = reader.OptionalStringAt(3);
+                int level = reader.OptionalIntAt(4, 1);
+                int mode = reader.OptionalIntAt(5, 0);
+                string imagePolygons = reader.OptionalStringAt(6);
 
                 return ImageShadowRunner.Apply(
                     imagePath,
-                    worldQuad,
-                    screenQuad,
+                    outputPath,
+                    window,
+                    polygons,
+                    level,
                     mode,
-                    softness,
-                    opacity,
-                    color)
+                    imagePolygons)
                     ? TrueResult()
                     : null;
             }
@@ -169,11 +169,11 @@ namespace IxdaBex
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldJson = reader.StringAt(1);
-                string screenJson = reader.StringAt(2);
+                string outputPath = reader.StringAt(1);
+                string polygon = reader.StringAt(2);
                 EnsureExifProbe();
 
-                return ImageMaskRunner.CropPolygon(imagePath, worldJson, screenJson)
+                return ImageMaskRunner.CropPolygon(imagePath, outputPath, polygon)
                     ? TrueResult()
                     : null;
             }
@@ -201,16 +201,16 @@ namespace IxdaBex
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldJson = reader.StringAt(1);
-                string screenJson = reader.StringAt(2);
+                string window = reader.StringAt(1);
+                string polygons = reader.StringAt(2);
                 string rgb = reader.StringAt(3);
                 // Feather width defaults to 2 when the fifth argument is absent.
                 int feather = reader.OptionalIntAt(4, 2);
 
                 return ImageMaskRunner.MaskPlot(
                     imagePath,
-                    worldJson,
-                    screenJson,
+                    window,
+                    polygons,
                     rgb,
                     feather)
                     ? TrueResult()
@@ -234,21 +234,21 @@ namespace IxdaBex
             try
             {
                 var reader = new LispArgumentReader(args);
-                // Needs path, world data and the four integers x, y, width, height.
+                // Needs input and output paths and the four integers x, y, width, height.
                 if (reader.Count < 6)
                 {
                     return null;
                 }
 
                 string imagePath = reader.StringAt(0);
-                string worldJson = reader.StringAt(1);
+                string outputPath = reader.StringAt(1);
                 int x = reader.IntAt(2);
                 int y = reader.IntAt(3);
                 int width = reader.IntAt(4);
                 int height = reader.IntAt(5);
                 EnsureExifProbe();
 
-                return ImageCropRunner.Crop(imagePath, worldJson, x, y, width, height)
+                return ImageCropRunner.Crop(imagePath, outputPath, x, y, width, height)
                     ? TrueResult()
                     : null;
             }
