@@ -15,7 +15,7 @@ public static class ImageWarpRunner
         string outputPath,
         string boundaryData,
         string sourceQuad,
-        int arcSegments = 72)
+        int arcSegments = CurvedBoundary.DefaultArcSegments)
     {
         if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath))
         {
