@@ -300,11 +300,11 @@ namespace IxdaBex
 
             // Signed distance from chord midpoint to centre; bulge=1 (a half circle) gives 0, with
             // the centre on the chord.
-            double radius = chord * (1d - bulge * bulge) / (4d * bulge);
+            double centreOffset = chord * (1d - bulge * bulge) / (4d * bulge);
             double mx = (start.X + end.X) * 0.5;
             double my = (start.Y + end.Y) * 0.5;
-            double cx = mx - dy / chord * radius;
-            double cy = my + dx / chord * radius;
+            double cx = mx - dy / chord * centreOffset;
+            double cy = my + dx / chord * centreOffset;
             double start0 = Math.Atan2(start.Y - cy, start.X - cx);
             double included = 4d * Math.Atan(bulge);
             double r = Math.Sqrt(
