@@ -326,10 +326,10 @@ namespace IxdaBex
 
             // ② 斜面：对形体做盒式模糊，由其梯度得到近似外向法线。
             double bevelPx = Math.Max(1.0, bevel * scale); // 光边/暗边宽度
-            var collected = (float[])alpha.Clone();
-            BoxBlur3(collected, lw, lh, Math.Max(1, (int)Math.Round(bevelPx / 2.0)));
+            var blurred = (float[])alpha.Clone();
+            BoxBlur3(blurred, lw, lh, Math.Max(1, (int)Math.Round(bevelPx / 2.0)));
 
-            // 梯度必须取自模糊后的 collected，不能用二值的 alpha，
+            // 梯度必须取自模糊后的 blurred，不能用二值的 alpha，
             // 否则过渡带只有 1px、边缘出现刚性分界线。法线斜率按 1.6*bevel 放大。
             const double altitude = LightAltitudeDeg * Math.PI / 180.0;
             double lx = lightX * Math.Cos(altitude);
@@ -347,8 +347,8 @@ namespace IxdaBex
                     int i = y * lw + x;
                     if (alpha[i] <= 0f) continue; // 只在形体内缘起算
 
-                    double gx = (collected[i + 1] - collected[i - 1]) * 0.5;
-                    double gy = (collected[i + lw] - collected[i - lw]) * 0.5;
+                    double gx = (blurred[i + 1] - blurred[i - 1]) * 0.5;
+                    double gy = (blurred[i + lw] - blurred[i - lw]) * 0.5;
                     // Flat interior cells, where the blurred mask is constant, get no bevel.
                     if (gx == 0 && gy == 0) continue;
 
