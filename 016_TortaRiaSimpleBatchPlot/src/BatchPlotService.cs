@@ -217,16 +217,16 @@ public sealed class BatchPlotService
         }
 
         using var view = editor.GetCurrentView();
-        var worldToDisplay = Matrix3d.PlaneToWorld(view.ViewDirection);
+        var displayToWorld = Matrix3d.PlaneToWorld(view.ViewDirection);
         // The transform is built from the view direction, the target and the negative twist. Its
         // inverse maps world points into the view's display plane.
-        worldToDisplay = worldToDisplay.PreMultiplyBy(Matrix3d.Displacement(view.Target - Point3d.Origin));
-        worldToDisplay = worldToDisplay.PreMultiplyBy(
+        displayToWorld = displayToWorld.PreMultiplyBy(Matrix3d.Displacement(view.Target - Point3d.Origin));
+        displayToWorld = displayToWorld.PreMultiplyBy(
             Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target));
-        var displayToWorld = worldToDisplay.Inverse();
+        var worldToDisplay = displayToWorld.Inverse();
 
-        var first = new Point3d(original.MinPoint.X, original.MinPoint.Y, 0).TransformBy(displayToWorld);
-        var second = new Point3d(original.MaxPoint.X, original.MaxPoint.Y, 0).TransformBy(displayToWorld);
+        var first = new Point3d(original.MinPoint.X, original.MinPoint.Y, 0).TransformBy(worldToDisplay);
+        var second = new Point3d(original.MaxPoint.X, original.MaxPoint.Y, 0).TransformBy(worldToDisplay);
         // Only two corners are transformed. Min and max are taken again because a twisted view can
         // swap them.
         return new Extents2d(
