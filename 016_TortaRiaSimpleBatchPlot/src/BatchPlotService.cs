@@ -45,9 +45,9 @@ public sealed class BatchPlotService
                     .ToArray()
                 : Array.Empty<string>();
             var jobOrder = PlotJobOrderService.Build(frames.Count, options);
-            foreach (var plotIndex in jobOrder)
+            foreach (var job in jobOrder)
             {
-                var frameIndex = plotIndex.FrameIndex;
+                var frameIndex = job.FrameIndex;
                 // For paper output the path stays empty, and BeginDocument is told not to plot to
                 // file.
                 var outputPath = options.Target == PlotTarget.Pdf ? outputPaths[frameIndex] : string.Empty;
