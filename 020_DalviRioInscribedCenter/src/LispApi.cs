@@ -139,9 +139,9 @@ namespace DalviRio.InscribedCenter
             // accept.
             if (bulgedIndices.Count == 2)
             {
-                var ocsToWcs = Matrix3d.WorldToPlane(polyline.Normal);
-                var first = polyline.GetPointAtParameter(bulgedIndices[0] + 0.5).TransformBy(ocsToWcs);
-                var second = polyline.GetPointAtParameter(bulgedIndices[1] + 0.5).TransformBy(ocsToWcs);
+                var wcsToOcs = Matrix3d.WorldToPlane(polyline.Normal);
+                var first = polyline.GetPointAtParameter(bulgedIndices[0] + 0.5).TransformBy(wcsToOcs);
+                var second = polyline.GetPointAtParameter(bulgedIndices[1] + 0.5).TransformBy(wcsToOcs);
                 nativeArcMidpoints.Add(new Point2d(first.X, first.Y));
                 nativeArcMidpoints.Add(new Point2d(second.X, second.Y));
             }
