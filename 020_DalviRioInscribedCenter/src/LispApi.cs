@@ -456,8 +456,8 @@ namespace DalviRio.InscribedCenter
                 // This is the signed offset from the chord midpoint to the centre along the
                 // chord's perpendicular. At a bulge of 1, tan(pi/2) is huge, so the offset is
                 // about 0 and the centre sits on the chord midpoint.
-                var sagitta = length / (2.0 * Math.Tan(includedAngle / 2.0));
-                var center = midpoint + normal * sagitta;
+                var centerOffset = length / (2.0 * Math.Tan(includedAngle / 2.0));
+                var center = midpoint + normal * centerOffset;
                 var startAngle = (start - center).Angle;
                 var arcMidpoint = center + new Vector2d(Math.Cos(startAngle + includedAngle / 2.0), Math.Sin(startAngle + includedAngle / 2.0)) * radius;
                 return new ArcInfo(arcMidpoint, center, radius, startAngle, includedAngle);
