@@ -226,7 +226,6 @@ namespace DalviRio.InscribedCenter
             // The centre tolerance scales with the larger arc radius but never drops below 1e-3 of
             // one drawing unit. For example, radii 500 and 300 give a tolerance of 0.5.
             var centerTolerance = Math.Max(Math.Max(arcs[0].Radius, arcs[1].Radius), 1.0) * SectorCenterRelativeTolerance;
-            var angleTolerance = SectorAngleTolerance;
 
             // A ring sector needs both arcs on one shared centre, radii that clearly differ
             // (otherwise both arcs lie on one circle), equal sweep magnitudes, and opposite sweep
@@ -234,7 +233,7 @@ namespace DalviRio.InscribedCenter
             // directions.
             if (arcs[0].Center.GetDistanceTo(arcs[1].Center) > centerTolerance ||
                 Math.Abs(arcs[0].Radius - arcs[1].Radius) <= centerTolerance ||
-                Math.Abs(Math.Abs(arcs[0].Sweep) - Math.Abs(arcs[1].Sweep)) > angleTolerance ||
+                Math.Abs(Math.Abs(arcs[0].Sweep) - Math.Abs(arcs[1].Sweep)) > SectorAngleTolerance ||
                 arcs[0].Sweep * arcs[1].Sweep >= 0.0)
             {
                 return false;
@@ -247,7 +246,7 @@ namespace DalviRio.InscribedCenter
             // and are not rotated apart.
             if (radiusA.Length <= centerTolerance ||
                 radiusB.Length <= centerTolerance ||
-                radiusA.GetNormal().DotProduct(radiusB.GetNormal()) < Math.Cos(angleTolerance))
+                radiusA.GetNormal().DotProduct(radiusB.GetNormal()) < Math.Cos(SectorAngleTolerance))
             {
                 return false;
             }
