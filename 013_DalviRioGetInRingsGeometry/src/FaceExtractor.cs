@@ -128,12 +128,12 @@ namespace DalviRio.GetInRings.Geometry
             {
                 // Outgoing edges are sorted by angle, so the entry one before the twin is the next
                 // edge clockwise. Repeated at every node, this makes a walk trace a single face.
-                var incomingAtTarget = outgoing[edge.To.Id];
-                var arriving = incomingAtTarget.IndexOf(edge.Twin);
+                var outgoingAtTarget = outgoing[edge.To.Id];
+                var twinIndex = outgoingAtTarget.IndexOf(edge.Twin);
                 // Any edge whose start node id is outside nodeCount fails earlier, with an index
                 // error.
-                if (arriving < 0) throw new InvalidOperationException("半边对应的反向边未出现在节点中。");
-                edge.Next = incomingAtTarget[(arriving - 1 + incomingAtTarget.Count) % incomingAtTarget.Count];
+                if (twinIndex < 0) throw new InvalidOperationException("半边对应的反向边未出现在节点中。");
+                edge.Next = outgoingAtTarget[(twinIndex - 1 + outgoingAtTarget.Count) % outgoingAtTarget.Count];
             }
         }
 
