@@ -32,12 +32,12 @@ namespace DalviRio.GetInRings.Geometry
             var firstDirection = first.End - first.Start;
             var secondDirection = second.End - second.Start;
             var determinant = firstDirection.Cross(secondDirection);
-            var tangent = second.Start - first.Start;
+            var startOffset = second.Start - first.Start;
             var scale = Math.Max(1e-12, tolerance * 1e-9);
             // Parallel or degenerate lines yield no point, including when lines overlap.
             if (Math.Abs(determinant) <= Math.Max(scale, 1e-12 * first.Length * second.Length)) return;
-            var firstParameter = tangent.Cross(secondDirection) / determinant;
-            var secondParameter = tangent.Cross(firstDirection) / determinant;
+            var firstParameter = startOffset.Cross(secondDirection) / determinant;
+            var secondParameter = startOffset.Cross(firstDirection) / determinant;
             if (firstParameter >= -scale && firstParameter <= 1.0 + scale && secondParameter >= -scale && secondParameter <= 1.0 + scale)
                 points.Add(first.PointAt(Clamp01(firstParameter)));
         }
@@ -53,16 +53,16 @@ namespace DalviRio.GetInRings.Geometry
             var circleTolerance = Math.Max(1e-12, tolerance * tolerance * 1e-6);
             // A line of zero length has no direction, so there is no equation to solve.
             if (a <= 1e-30) return;
-            var tangent = -b / (2.0 * a);
+            var closestParameter = -b / (2.0 * a);
             // If the closest point on the infinite line lies within tolerance of the circle, one
             // tangent point is reported instead of two roots that are nearly equal.
-            if (Math.Abs((line.Start + direction * tangent).DistanceTo(arc.Center) - arc.Radius) <= TangentGap(tolerance))
+            if (Math.Abs((line.Start + direction * closestParameter).DistanceTo(arc.Center) - arc.Radius) <= TangentGap(tolerance))
             {
-                points.Add(line.PointAt(Clamp01(tangent)));
+                points.Add(line.PointAt(Clamp01(closestParameter)));
                 return;
             }
             if (discriminant < -circleTolerance) return;
-            if (Math.Abs(discriminant) <= circleTolerance) { points.Add(line.PointAt(Clamp01(tangent))); return; }
+            if (Math.Abs(discriminant) <= circleTolerance) { points.Add(line.PointAt(Clamp01(closestParameter))); return; }
             var root = Math.Sqrt(discriminant);
             points.Add(line.PointAt(Clamp01((-b - root) / (2.0 * a))));
             points.Add(line.PointAt(Clamp01((-b + root) / (2.0 * a))));
