@@ -75,13 +75,13 @@ namespace DalviRio.GetInRings.Geometry
             var circleTolerance = Math.Max(1e-12, tolerance * 1e-6);
             // Concentric arcs, and circles too far apart or nested beyond tolerance, cannot meet.
             if (distance <= circleTolerance || distance > first.Radius + second.Radius + tolerance || distance < Math.Abs(first.Radius - second.Radius) - tolerance) return;
-            var normal = centerOffset * (1.0 / distance);
+            var direction = centerOffset * (1.0 / distance);
             var tangentGap = TangentGap(tolerance);
             // For touching circles, the midpoint of the two closest circle points is reported.
-            if (Math.Abs(distance - first.Radius - second.Radius) <= tangentGap) { points.Add((first.Center + normal * first.Radius + second.Center - normal * second.Radius) * 0.5); return; }
+            if (Math.Abs(distance - first.Radius - second.Radius) <= tangentGap) { points.Add((first.Center + direction * first.Radius + second.Center - direction * second.Radius) * 0.5); return; }
             if (Math.Abs(distance - Math.Abs(first.Radius - second.Radius)) <= tangentGap)
             {
-                var external = first.Radius >= second.Radius ? normal : normal * -1.0;
+                var external = first.Radius >= second.Radius ? direction : direction * -1.0;
                 points.Add((first.Center + external * first.Radius + second.Center + external * second.Radius) * 0.5);
                 return;
             }
@@ -90,7 +90,6 @@ namespace DalviRio.GetInRings.Geometry
             var along = (first.Radius * first.Radius - second.Radius * second.Radius + distance * distance) / (2.0 * distance);
             var squared = first.Radius * first.Radius - along * along;
             if (squared < -circleTolerance) return;
-            var direction = centerOffset * (1.0 / distance);
             var center = first.Center + direction * along;
             if (Math.Abs(squared) <= circleTolerance) { points.Add(center); return; }
             var height = Math.Sqrt(squared);
