@@ -19,17 +19,17 @@ namespace DalviRio.GetInRings.Geometry
             // Edges with length up to precision * 1e-8 are dropped before welding. The weld radius
             // equals precision, capped at PrecisionLimit, so for tolerance 0.5 endpoints merge
             // only within 0.01.
-            var manual = WeldDuplicates(source.Where(edge => edge.Length > precision * 1e-8).ToList(), Math.Min(tolerance, PrecisionLimit), precision);
-            var closures = CreateArcClosureEdges(manual, tolerance);
-            manual.AddRange(closures);
+            var welded = WeldDuplicates(source.Where(edge => edge.Length > precision * 1e-8).ToList(), precision, precision);
+            var closures = CreateArcClosureEdges(welded, tolerance);
+            welded.AddRange(closures);
             // Every edge starts with cuts at 0 and 1, so Split returns it whole when nothing
             // crosses or touches it.
-            var touched = manual.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
-            AddIntersections(manual, touched, precision);
-            AddEndpointProjections(manual, touched, precision);
+            var touched = welded.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
+            AddIntersections(welded, touched, precision);
+            AddEndpointProjections(welded, touched, precision);
             // Split pieces have new endpoints that may touch other pieces, so a second projection
             // pass runs on the pieces themselves.
-            var closed = Split(manual, touched, precision);
+            var closed = Split(welded, touched, precision);
             var closedCut = closed.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
             AddEndpointProjections(closed, closedCut, precision);
             var cutsOnlyTopology = BuildTopology(Split(closed, closedCut, precision), precision);
