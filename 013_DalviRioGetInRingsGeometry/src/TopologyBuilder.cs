@@ -24,15 +24,15 @@ namespace DalviRio.GetInRings.Geometry
             welded.AddRange(closures);
             // Every edge starts with cuts at 0 and 1, so Split returns it whole when nothing
             // crosses or touches it.
-            var touched = welded.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
-            AddIntersections(welded, touched, precision);
-            AddEndpointProjections(welded, touched, precision);
+            var cuts = welded.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
+            AddIntersections(welded, cuts, precision);
+            AddEndpointProjections(welded, cuts, precision);
             // Split pieces have new endpoints that may touch other pieces, so a second projection
             // pass runs on the pieces themselves.
-            var closed = Split(welded, touched, precision);
-            var closedCut = closed.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
-            AddEndpointProjections(closed, closedCut, precision);
-            var cutsOnlyTopology = BuildTopology(Split(closed, closedCut, precision), precision);
+            var pieces = Split(welded, cuts, precision);
+            var pieceCuts = pieces.Select(_ => new List<double> { 0.0, 1.0 }).ToList();
+            AddEndpointProjections(pieces, pieceCuts, precision);
+            var cutsOnlyTopology = BuildTopology(Split(pieces, pieceCuts, precision), precision);
             // Gap repairs are only searched after all crossings and touches are cut, so they see
             // the final open ends.
             var repairs = GapRepair.Find(cutsOnlyTopology, tolerance, precision);
