@@ -211,10 +211,9 @@ namespace DalviRio.GetInRings.Geometry
                     }
                     // The bridge may reach only as far as tolerance, whatever the arc's radius.
                     // For example, radius 5 and tolerance 0.5 allow a gap of up to 0.5.
-                    double allowed = tolerance;
                     // bestDistance stays infinite when the arc is the only primitive, and then no
                     // closure is added.
-                    if (!double.IsNaN(bestDistance) && !double.IsInfinity(bestDistance) && bestDistance <= allowed)
+                    if (!double.IsNaN(bestDistance) && !double.IsInfinity(bestDistance) && bestDistance <= tolerance)
                         closures.Add(EdgePrimitive.Line(endpoint, bestTarget));
                 }
             }
