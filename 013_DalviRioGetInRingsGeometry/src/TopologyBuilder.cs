@@ -312,17 +312,17 @@ namespace DalviRio.GetInRings.Geometry
                 .ToList();
 
             var nodes = representatives.Select((group, id) => new TopologyNode(id, group.Position)).ToList();
-            var nodeByPole = new TopologyNode[count];
+            var nodeByEndpoint = new TopologyNode[count];
             for (int index = 0; index < representatives.Count; index++)
-                foreach (int pole in representatives[index].Indices)
-                    nodeByPole[pole] = nodes[index];
+                foreach (int endpointIndex in representatives[index].Indices)
+                    nodeByEndpoint[endpointIndex] = nodes[index];
 
             var edges = new List<TopologyEdge>();
             var canonicalWorkingSegments = new Dictionary<string, List<EdgePrimitive>>(StringComparer.Ordinal);
             for (int pieceIndex = 0; pieceIndex < pieces.Count; pieceIndex++)
             {
-                var start = nodeByPole[pieceIndex * 2];
-                var end = nodeByPole[pieceIndex * 2 + 1];
+                var start = nodeByEndpoint[pieceIndex * 2];
+                var end = nodeByEndpoint[pieceIndex * 2 + 1];
                 // Pieces whose ends merged into one node add no edge and no degree.
                 if (start.Id == end.Id) continue;
                 var identity = Math.Min(start.Id, end.Id) + ":" + Math.Max(start.Id, end.Id);
