@@ -32,11 +32,11 @@ public static class RasterPlotSizeCalculator
         if (limitHeight <= 0)
             limitHeight = 1500;
 
-        var answerRatio = limitHeight / (double)limitWidth;
+        var limitRatio = limitHeight / (double)limitWidth;
         var drawingRatio = dcsHeight / dcsWidth;
         // A window taller than the limit box is fitted by height, e.g. a 1:1 window in 3000x1500
         // gives 1500x1500; otherwise it is fitted by width.
-        if (answerRatio < drawingRatio)
+        if (limitRatio < drawingRatio)
             return new RasterPlotSize(Math.Max(1, (int)(limitHeight / drawingRatio)), limitHeight);
         return new RasterPlotSize(limitWidth, Math.Max(1, (int)(limitWidth * drawingRatio)));
     }
