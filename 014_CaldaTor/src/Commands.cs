@@ -78,10 +78,10 @@ namespace CaldaTor {
         }
 
         /// <summary>
-        /// Type code 5005 is the text type in a result buffer, so the script receives the symbol T.
+        /// The value is typed as text in the result buffer, so the script receives the text "T", not the symbol T.
         /// </summary>
         private static ResultBuffer TrueResult() {
-            return new ResultBuffer(new TypedValue(5005, "T"));
+            return new ResultBuffer(new TypedValue((int)LispDataType.Text, "T"));
         }
     }
 }
