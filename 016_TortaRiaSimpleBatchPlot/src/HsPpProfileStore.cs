@@ -27,8 +27,7 @@ namespace TortaRia.SimpleBatchPlot
                 {
                     object value = root?.GetValue("ActiveProfile");
                     // A missing, non-DWORD or out-of-range value falls back to profile 1.
-                    int activeProfile = value is int candidate && candidate >= 1 && candidate <= 5 ? candidate : 1;
-                    return activeProfile;
+                    return value is int candidate && candidate >= 1 && candidate <= ProfileCount ? candidate : 1;
                 }
             }
         }
@@ -77,8 +76,7 @@ namespace TortaRia.SimpleBatchPlot
 
         private static void ValidateProfile(int profile)
         {
-            // Must match ProfileCount and the range check in ActiveProfile.
-            if (profile < 1 || profile > 5)
+            if (profile < 1 || profile > ProfileCount)
             {
                 throw new ArgumentOutOfRangeException(nameof(profile));
             }
