@@ -67,7 +67,7 @@ namespace TortaRia.SimpleBatchPlot
 
         public static string ResolveOutputFolder(OutputFolderMode mode, string? customFolder, string drawingPath)
         {
-            string folder = mode switch
+            return mode switch
             {
                 OutputFolderMode.DrawingFolder => DefaultOutputFolder(drawingPath),
                 OutputFolderMode.DrawingPdfFolder => Path.Combine(DefaultOutputFolder(drawingPath), "PDF"),
@@ -77,7 +77,6 @@ namespace TortaRia.SimpleBatchPlot
                     : customFolder!,
                 _ => DefaultOutputFolder(drawingPath)
             };
-            return folder;
         }
 
         /// <summary>
