@@ -70,6 +70,6 @@ public static class AutoGroupService
             return DefaultGap;
         }
 
-        return Math.Min(MaxGap, Math.Max(0, gap));
+        return Math.Min(MaxGap, Math.Max(MinGap, gap));
     }
 }
