@@ -90,7 +90,7 @@ namespace TortaRia.SimpleBatchPlot
         public static HsPpSettings Default => new HsPpSettings(
             PlotOutputMode.FrameBlocks,
             PlotTarget.Pdf,
-            500,
+            AutoGroupService.DefaultGap,
             PaperSizeSpec.Default.Name,
             "monochrome.ctb",
             0.1,

@@ -235,7 +235,7 @@ namespace TortaRia.SimpleBatchPlot
             return new PlotOptions(
                 outputMode,
                 target,
-                ParseDouble(groupGapTextBox.Text, 500),
+                ParseDouble(groupGapTextBox.Text, AutoGroupService.DefaultGap),
                 (paperComboBox.SelectedItem as PaperSizeSpec) ?? throw new InvalidOperationException("请选择打印机支持的纸张。"),
                 Convert.ToString(plotStyleComboBox.SelectedItem, CultureInfo.InvariantCulture) ?? string.Empty,
                 ParseDouble(marginTextBox.Text, 1),
@@ -344,7 +344,7 @@ namespace TortaRia.SimpleBatchPlot
             return new HsPpSettings(
                 autoGroupsRadioButton.Checked ? PlotOutputMode.AutoGroups : PlotOutputMode.FrameBlocks,
                 paperModeRadioButton.Checked ? PlotTarget.Paper : PlotTarget.Pdf,
-                ParseDouble(groupGapTextBox.Text, 500),
+                ParseDouble(groupGapTextBox.Text, AutoGroupService.DefaultGap),
                 (paperComboBox.SelectedItem as PaperSizeSpec)?.StorageName ?? requestedPaperName,
                 plotStyleComboBox.Text,
                 ParseDouble(marginTextBox.Text, HsPpSettings.Default.MarginPercent),
