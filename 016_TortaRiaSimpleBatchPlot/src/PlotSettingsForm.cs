@@ -49,7 +49,7 @@ namespace TortaRia.SimpleBatchPlot
         private readonly TextBox outputFolderTextBox = new TextBox { Width = 270 };
         private readonly CheckBox openOutputFolderCheckBox = new CheckBox { Text = "打开所在文件夹", AutoSize = true };
         private readonly CheckBox openPdfFileCheckBox = new CheckBox { Text = "打开 PDF 文件", AutoSize = true };
-        private readonly RadioButton[] profileRadioButtons = new RadioButton[5];
+        private readonly RadioButton[] profileRadioButtons = new RadioButton[HsPpProfileStore.ProfileCount];
         private readonly Label paperStatusLabel = new Label { Left = 18, Top = 418, Width = 524, Height = 48, ForeColor = Color.Firebrick };
         /// <summary>
         /// Paper name wanted by the current profile or user choice; kept even when the current list
