@@ -217,7 +217,7 @@ namespace TortaRia.SimpleBatchPlot
             };
             // Loads before DPI scaling so the scaler sees the final layout and text.
             ApplySettings(this.profileStore.Load(activeProfile));
-            DpiFontScaler.ApplyTo(this, DpiFontScaler.GetDpiScale(this), 5f);
+            DpiFontScaler.ApplyTo(this, DpiFontScaler.GetDpiScale(this), DpiFontScaler.CompactMinFontSize);
         }
 
         /// <summary>
