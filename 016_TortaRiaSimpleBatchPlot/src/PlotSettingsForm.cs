@@ -286,8 +286,8 @@ namespace TortaRia.SimpleBatchPlot
             addDateCheckBox.Enabled = pdf;
             mergePdfCheckBox.Enabled = pdf;
             outputFolderModeComboBox.Enabled = pdf;
-            // Index 3 is the Custom entry ("自定义"); only that mode takes a typed folder.
-            outputFolderTextBox.Enabled = pdf && Math.Max(0, outputFolderModeComboBox.SelectedIndex) == 3;
+            // Only the Custom entry ("自定义") takes a typed folder.
+            outputFolderTextBox.Enabled = pdf && Math.Max(0, outputFolderModeComboBox.SelectedIndex) == (int)OutputFolderMode.Custom;
             openOutputFolderCheckBox.Enabled = pdf;
             openPdfFileCheckBox.Enabled = pdf;
         }
@@ -311,7 +311,7 @@ namespace TortaRia.SimpleBatchPlot
                 {
                     // Picking a folder forces Custom mode so the chosen path is kept; the mode
                     // change runs before the text is set, so the text is not overwritten.
-                    outputFolderModeComboBox.SelectedIndex = 3;
+                    outputFolderModeComboBox.SelectedIndex = (int)OutputFolderMode.Custom;
                     outputFolderTextBox.Text = dialog.SelectedPath;
                 }
         }
