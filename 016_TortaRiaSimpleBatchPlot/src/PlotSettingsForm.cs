@@ -80,7 +80,7 @@ namespace TortaRia.SimpleBatchPlot
             // Without a provider, printer mode lists no papers and the status label reports that
             // none were read.
             this.paperProvider = paperProvider ?? delegate { return Array.Empty<PaperSizeSpec>(); };
-            this.profileStore = profileStore ?? new HsPpProfileStore("Software\\SelraVex\\HS_PP");
+            this.profileStore = profileStore ?? new HsPpProfileStore(HsPpSettings.RegistryPath);
             // Case-insensitive so a saved printer name matches the installed one regardless of
             // case.
             installedPrinters = new HashSet<string>(printers ?? GetPrinters(), StringComparer.OrdinalIgnoreCase);
