@@ -92,7 +92,7 @@ namespace TortaRia.SimpleBatchPlot
             PlotTarget.Pdf,
             AutoGroupService.DefaultGap,
             PaperSizeSpec.Default.Name,
-            "monochrome.ctb",
+            PlotStyleSelector.DefaultPlotStyle,
             0.1,
             mergePdf: true,
             string.Empty,
