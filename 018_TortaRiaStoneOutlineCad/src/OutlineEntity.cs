@@ -20,7 +20,7 @@ public static class OutlineEntity {
         int height, OpenCvSharp.Point2d[] vertices) {
         // The polyline lies in the image plane, whose normal comes from the two image axes.
         var normal = orientation.Xaxis.CrossProduct(orientation.Yaxis).GetNormal();
-        var inverse = Matrix3d.WorldToPlane(normal);
+        var worldToPlane = Matrix3d.WorldToPlane(normal);
         var polyline = new Polyline(vertices.Length);
         try {
             polyline.SetDatabaseDefaults(database);
@@ -28,7 +28,7 @@ public static class OutlineEntity {
             // Elevation is the origin's height along that normal, so every vertex shares the image
             // plane.
             polyline.Elevation =
-                orientation.Origin.TransformBy(inverse).Z;
+                orientation.Origin.TransformBy(worldToPlane).Z;
             polyline.ColorIndex = 1;
             polyline.ConstantWidth = 0;
             polyline.Thickness = 0;
@@ -43,10 +43,10 @@ public static class OutlineEntity {
                         orientation.Xaxis.Z),
                     new ImageVector(orientation.Yaxis.X, orientation.Yaxis.Y,
                         orientation.Yaxis.Z));
-                var outline = new Autodesk.AutoCAD.Geometry.Point3d(mapped.X, mapped.Y, mapped.Z);
+                var worldPoint = new Autodesk.AutoCAD.Geometry.Point3d(mapped.X, mapped.Y, mapped.Z);
                 // Vertices are stored in the plane's own coordinates; only X and Y are kept after
                 // the transform.
-                var local = outline.TransformBy(inverse);
+                var local = worldPoint.TransformBy(worldToPlane);
                 polyline.AddVertexAt(
                     i, new Autodesk.AutoCAD.Geometry.Point2d(local.X, local.Y), 0, 0, 0);
             }
