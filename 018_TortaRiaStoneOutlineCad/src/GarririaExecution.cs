@@ -188,7 +188,7 @@ internal static class GarririaExecution
         // Null means no rectangle fits the outline; callers read ObjectId.Null as that case.
         if (inscribed == null) return ObjectId.Null;
         using var transaction = database.TransactionManager.StartTransaction();
-        ObjectId layer = OutlineEntity.EnsureLayer(database, transaction, "HS_石材外框矩形", 3);
+        ObjectId layer = OutlineEntity.EnsureLayer(database, transaction, OutlineEntity.RectangleLayerName, 3);
         BlockTableRecord space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
         using Polyline polyline = OutlineEntity.Create(database, snapshot.Orientation, snapshot.Width, snapshot.Height, inscribed);
         polyline.LayerId = layer;
