@@ -11,10 +11,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         CubicSplinePoly = 3,
     }
 
-    /// <summary>A plain vertex, or a spline's control vertex (not on the curve).</summary>
+    /// <summary>A vertex's kind; the default 0 is a plain vertex, on the curve.</summary>
     public enum Vertex2dType
     {
-        SimpleVertex = 0,
         SplineControlVertex = 1,
     }
 
