@@ -16,10 +16,9 @@ internal static class DirectionalToolpathPlanner
         PackingOptions options)
     {
         NestingPlan? best = null;
-        // Exhaustive mode tries only 2 orderings; otherwise 4, or 8 with guillotine cuts. Ordering
-        // % 4 picks the sort priority, and orderings 4 and up also search positions in gaps
-        // between placed parts.
-        int layouts = options.Mode == PackingMode.Optimal ? 2 : options.AllowGuillotineCuts ? 8 : 4;
+        // Optimal mode and guillotine cuts try 8 orderings; otherwise 4. Ordering % 4 picks the
+        // sort priority, and orderings 4 and up also search positions in gaps between placed parts.
+        int layouts = options.Mode == PackingMode.Optimal || options.AllowGuillotineCuts ? 8 : 4;
         for (int ordering = 0; ordering < layouts; ordering++)
         {
             NestingSearchScope.Checkpoint(nameof(DirectionalToolpathPlanner));

@@ -242,6 +242,19 @@ namespace TortaRia.Tests
             Assert.Contains("已排2个，未排0个。", output);
         }
 
+        /// <summary>With vertical seams kept clear, the most thorough mode fits six parts on one 1000 x 500 board.</summary>
+        [Fact]
+        public void TheMostThoroughModeWithASeamRestrictionNeedsNoMoreBoards()
+        {
+            double[][] sizes = { new[] { 394.0, 132 }, new[] { 435.0, 157 }, new[] { 157.0, 307 }, new[] { 275.0, 85 }, new[] { 324.0, 46 }, new[] { 359.0, 191 } };
+            string output = Run(sizes.SelectMany((size, i) => Part(500 * i, 0, size[0], size[1], null)).Concat(new[] {
+                Defaults + " \"Mode=MultipleParts\" \"AllowRotation=1\" \"OptimizeToolpath=1\" \"RestrictVerticalSeams=1\" \"PlateLength=1000\" \"PlateWidth=500\" \"PartSpacing=4\" \"ProcessEdge=8\")",
+                string.Join(" ", Enumerable.Range(0, 6).Select(Host.H)), "", "0,-3000" }).ToArray());
+
+            Assert.Contains("一共1块大板", output);
+            Assert.Contains("已排6个，未排0个。", output);
+        }
+
         /// <summary>Waits for a form of the type named, then does the step on its thread.</summary>
         private static void OnForm(string typeName, Action<Form> step)
         {
